@@ -1,0 +1,76 @@
+using ForeverScout.Core;
+
+namespace ForeverScout;
+
+/// <summary>
+/// Exceptions must never close the app.
+///
+/// UI-thread exceptions are caught by the message loop and handed to the
+/// ThreadException handler, which logs them and reports them in the journal.
+/// Fatal and unobserved task exceptions are only logged.
+/// </summary>
+internal static class CrashGuard
+{
+    /// <summary>
+    /// Guards against reentrance while an exception is being reported.
+    /// </summary>
+    private static bool _inHandler;
+
+    /// <summary>Unexpected exceptions observed this session.</summary>
+    public static int Count { get; private set; }
+
+    public static void Install(Func<ScoutApp?> app)
+    {
+        _app = app;
+        // CatchException sends UI-thread exceptions to ThreadException instead of ending the app.
+        // WinForms requires this before any window is created.
+        Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
+        Application.ThreadException += (_, e) => OnUiException(e.Exception);
+        AppDomain.CurrentDomain.UnhandledException += (_, e) =>
+        {
+            // The runtime is terminating on this thread. Do not touch UI: the
+            // log line is the whole job, and it is enough for the next start.
+            if (e.ExceptionObject is Exception ex)
+                UploadLog.Append("crash", 0, "-", CrashReport.Describe(ex));
+        };
+        TaskScheduler.UnobservedTaskException += (_, e) =>
+        {
+            UploadLog.Append("error", 0, "-", "unobserved task: " + CrashReport.Describe(e.Exception));
+            // Marking it observed keeps the runtime from escalating it.
+            e.SetObserved();
+        };
+    }
+
+    private static void OnUiException(Exception ex)
+    {
+        Count++;
+        // Logged before the reentrance check, so nested exceptions are still recorded.
+        UploadLog.Append("error", 0, "-", CrashReport.Describe(ex));   // first: the reason, always
+        // The reporting path itself must never throw out.
+        if (_inHandler) return;
+        _inHandler = true;
+        try
+        {
+            var app = _app();
+            // Nothing is shown while exiting. The throttle reports a signature once a minute, and
+            // two suppressed repeats show as "×3".
+            if (app is { IsExiting: false } &&
+                Journal.ShouldReport(CrashReport.Signature(ex), DateTime.UtcNow, out var suppressed))
+            {
+                app.Log(Strings.F("journal.internal", Strings.When(DateTime.UtcNow),
+                    ex.GetType().Name + (suppressed > 0 ? $" ×{suppressed + 1}" : "")), Theme.Err);
+            }
+        }
+        catch (Exception e)
+        {
+            UploadLog.Append("error", 0, "-", "while reporting: " + CrashReport.Describe(e));
+        }
+        finally { _inHandler = false; }
+    }
+
+    private static readonly ErrorThrottle Journal = new(TimeSpan.FromMinutes(1));
+    /// <summary>
+    /// Returns null until Install replaces it, so calling it never needs a null check.
+    /// </summary>
+    private static Func<ScoutApp?> _app = () => null;
+}
