@@ -7,6 +7,9 @@ public static class AddonInstaller
 {
     public const string AddonName = "ForeverScout";
 
+    // SKELETON: to be written.
+    public static void Install(GameDir dir, IReadOnlyList<AddonFile> files) => throw new NotImplementedException();
+
     public static string TargetDir(GameDir dir) => Path.Combine(dir.AddOnsDir, AddonName);
 
     /// Version from the ## Version: line in an Addons .toc body.

@@ -306,7 +306,7 @@ public sealed class ApiClient : IDisposable
             var declared = resp.Content.Headers.ContentLength;
             if (declared is > 2_000_000) throw new ApiException("download-too-large");
             var stream = await resp.Content.ReadAsStreamAsync(ct);
-            await using (stream)
+            using (stream)
             {
                 using var buf = new MemoryStream();
                 var chunk = new byte[81920];
@@ -390,7 +390,7 @@ public sealed class ApiClient : IDisposable
                 // The request timeout covers headers only, so the body gets its own stall timer.
                 stall.CancelAfter(DownloadStall);
                 var stream = await resp.Content.ReadAsStreamAsync(stall.Token);
-                await using (stream)
+                using (stream)
                 {
                     var chunk = new byte[81920];
                     while (true)

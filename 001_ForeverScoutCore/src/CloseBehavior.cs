@@ -12,7 +12,7 @@ public static class CloseBehavior
         // An explicit exit request always exits, before any other rule.
         if (exitRequested) return CloseDecision.Exit;
         // Only a user close can keep the app in the tray.
-        if (cause != CloseCause.UserAction) return CloseDecision.Exit;   // e.g. the session is ending
+        if (cause != CloseCause.UserClosing) return CloseDecision.Exit;   // e.g. the session is ending
         if (!settings.DontAskOnClose) return CloseDecision.Ask;
         // Any stored action other than "exit", an unknown value included, means tray.
         return settings.CloseAction == "exit" ? CloseDecision.Exit : CloseDecision.Tray;

@@ -17,5 +17,5 @@ public interface IShotEncoder
     /// <summary>
     /// maxWidth and quality bound the re-encoded image.
     /// </summary>
-    byte[] Encode(byte[] original, int maxWidth, int quality);
+    byte[]? Encode(byte[] original, int maxWidth, int quality);
 }

@@ -184,6 +184,34 @@ public static partial class ReleaseVerifier
         public const int Max = 4;
 
         private readonly List<(ECDsa Key, string Fingerprint)> _keys;
+
+        /// <summary>
+        /// Reads each PEM block in turn; a block that is not a P-256 public key fails the whole set,
+        /// so a damaged key list never verifies against fewer keys than it names.
+        /// </summary>
+        public KeySet(string publicKeyPem)
+        {
+            _keys = [];
+            foreach (Match m in PemBlock().Matches(publicKeyPem ?? ""))
+            {
+                if (_keys.Count == Max) break;
+                var b64 = m.Value.Replace("-----BEGIN PUBLIC KEY-----", "").Replace("-----END PUBLIC KEY-----", "");
+                byte[] der;
+                BcECDsa key;
+                try
+                {
+                    der = Convert.FromBase64String(string.Concat(b64.Where(c => !char.IsWhiteSpace(c))));
+                    key = new BcECDsa(der);
+                }
+                catch (Exception ex) when (ex is FormatException or ArgumentException or CryptographicException or InvalidCastException or IOException)
+                {
+                    throw new InvalidOperationException("bad public key", ex);
+                }
+                if (key.CurveName != "P-256") { key.Dispose(); throw new InvalidOperationException("not a P-256 key"); }
+                _keys.Add((key, Convert.ToHexStringLower(SHA256.HashData(der))));
+            }
+            if (_keys.Count == 0) throw new InvalidOperationException("no public key");
+        }
         /// <summary>
         /// Throws if the PEM gave no key, so Fingerprint fails on an empty key set rather than
         /// returning nothing.

@@ -56,6 +56,14 @@ public static partial class ReloadReminder
         return save > since + Margin && Clear(s);
     }
 
+    /// <summary>Forgets the pending reload; true, so callers can report the settings as changed.</summary>
+    static bool Clear(Settings s)
+    {
+        s.AddonReloadVersion = null;
+        s.AddonReloadSinceUtc = null;
+        return true;
+    }
+
     public static bool Expire(Settings s, DateTime nowUtc)
     {
         // Returns false when nothing is stored, so an idle poll does not mark settings dirty.

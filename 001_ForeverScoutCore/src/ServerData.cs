@@ -90,10 +90,11 @@ public sealed class MeResult
 /// <summary>A failed API call, with as much evidence as the response gave us. <see cref="Rejected"/>
 /// separates "the server answered: N" (actionable help — don't retry as if it were down) from a network
 /// or 5xx failure (transient).</summary>
-public sealed class ApiException : ScoutException
+public sealed class ApiException(string code, System.Net.HttpStatusCode? status = null, string? detail = null, bool transient = false)
+    : ScoutException(code, detail)
 {
     /// <summary>The HTTP status of the failing response, when there was one.</summary>
-    public System.Net.HttpStatusCode? Status { get; }
+    public System.Net.HttpStatusCode? Status { get; } = status;
 
     /// <summary>Set only when the failing response carried a JSON body (the server's own answer, e.g. a
     /// 400 validation error) rather than e.g. an HTML error page from a proxy or an empty body.</summary>
@@ -109,7 +110,7 @@ public sealed class ApiException : ScoutException
     /// <summary>
     /// Set only by code inside this type, so only this type can force Transient to true.
     /// </summary>
-    private readonly bool transient;
+    private readonly bool transient = transient;
     /// <summary>True when retrying later is right — network failure, 5xx, or a rate refusal (429/408) that
     /// says "slow down" rather than "your data or key is wrong".</summary>
     public bool Transient

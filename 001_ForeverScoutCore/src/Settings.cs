@@ -197,7 +197,7 @@ public sealed class Settings
         s.CreatureCacheSha = new(s.CreatureCacheSha ?? new Dictionary<string, string>(), StringComparer.OrdinalIgnoreCase);
         s.UploadedSha = new(s.UploadedSha, StringComparer.OrdinalIgnoreCase);
         // Null shot states from the file are dropped; Shots keys stay case-sensitive.
-        s.Shots = new((s.Shots ?? new()).Where(p => p.Value != null), StringComparer.Ordinal);
+        s.Shots = (s.Shots ?? new()).Where(p => p.Value != null).ToDictionary(p => p.Key, p => p.Value, StringComparer.Ordinal);
         s.AuctionSha = new(s.AuctionSha ?? new Dictionary<string, string>(), StringComparer.OrdinalIgnoreCase);
         s.AuctionDay = new(s.AuctionDay ?? new Dictionary<string, string>(), StringComparer.OrdinalIgnoreCase);
         // FilePath is ignored by JSON, so Save only knows the target after Load sets it.

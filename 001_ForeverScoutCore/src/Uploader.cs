@@ -21,6 +21,9 @@ public sealed class Uploader(ApiClient api, Settings settings)
 
     public int UploadCount { get; private set; }
 
+    // SKELETON: to be written.
+    public Task<SyncReport> SyncAsync(GameDir dir, CancellationToken ct = default) => throw new NotImplementedException();
+
     /// <summary>Time zone used to stamp an auction dump.</summary>
     public TimeZoneInfo AuctionTimeZone { get; set; } = TimeZoneInfo.Local;
 

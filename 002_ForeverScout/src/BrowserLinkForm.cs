@@ -133,8 +133,8 @@ internal sealed class BrowserLinkForm : Form
                 {
                     DeviceLinkOutcome.Denied => Strings.S("link.denied"),
                     DeviceLinkOutcome.Expired => Strings.S("link.expired"),
-                    DeviceLinkOutcome.TooManyAttempts => Strings.S("link.toomany"),
-                    DeviceLinkOutcome.UntrustedUrl => Strings.S("link.badurl"),
+                    DeviceLinkOutcome.TooManyKeys => Strings.S("link.toomany"),
+                    DeviceLinkOutcome.BadUrl => Strings.S("link.badurl"),
                     _ => Strings.Error(res.Error) };
                 SetStatus(msg, Theme.Err); break;
         }

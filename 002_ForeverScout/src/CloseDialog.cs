@@ -23,7 +23,7 @@ internal sealed class CloseDialog : Form
         Choice = d; DialogResult = d == CloseDecision.Cancel ? DialogResult.Cancel : DialogResult.OK; Close();
     }
 
-    private void OnCloseClicked(object sender, EventArgs e) { Done(CloseDecision.Close); }
+    private void OnCloseClicked(object sender, EventArgs e) { Done(CloseDecision.Exit); }
     private void OnTrayClicked(object sender, EventArgs e) { Done(CloseDecision.Tray); }
     private void OnCancelClicked(object sender, EventArgs e) { Done(CloseDecision.Cancel); }
     private void OnHandleCreated(object sender, EventArgs e) { Theme.DarkTitleBar(this); }

@@ -158,7 +158,7 @@ internal sealed class MainForm : Form
         body.RowStyles.Add(new RowStyle(SizeType.AutoSize));                                         // Overview heading
         // The grid row has a fixed height, so the body scrolls rather than the grid stretching or
         // collapsing. The 304 logical units are scaled for DPI.
-        body.RowStyles.Add(new RowStyle(SizeType.Absolute, LogicalToDeviceUnits(304)));              // The grid: fixed
+        body.RowStyles.Add(new RowStyle(SizeType.Absolute, this.LogicalToDeviceUnits(304)));              // The grid: fixed
         body.RowStyles.Add(new RowStyle(SizeType.AutoSize));
 
         var stats = _stats = new TableLayoutPanel
@@ -467,7 +467,7 @@ internal sealed class MainForm : Form
 
         // The breakpoint is in logical units scaled to the current DPI. At 150 % scaling the
         // switch happens below 1140 device pixels.
-        var narrow = ClientSize.Width < LogicalToDeviceUnits(NarrowWidth);
+        var narrow = ClientSize.Width < this.LogicalToDeviceUnits(NarrowWidth);
 
         // The description column is hidden on a narrow window.
         _grid.Columns[4].Visible = !narrow;
@@ -523,7 +523,7 @@ internal sealed class MainForm : Form
         {
             // A data type nothing has been recorded for reads as waiting, not as a failure. File changes have
             // no in-game data to wait for.
-            if (!_app.HasSavedVariables && s.Kind != DataKind.Change) return (Strings.S("st.waiting"), Theme.Muted);
+            if (!_app.HasSavedVariables && s.Kind != DataKind.Hotfix) return (Strings.S("st.waiting"), Theme.Muted);
             return (Strings.S("st.nodata"), Theme.Faint);
         }
         if (uploading && pending) return (Strings.S("st.uploading"), Theme.Gold);
@@ -549,7 +549,7 @@ internal sealed class MainForm : Form
             var kind = Enum.GetValues<DataKind>()[i];
             var kindStats = stats[kind];
             // File changes are listed in the table but are left out of the "collected" total.
-            if (kind != DataKind.Change) collected += kindStats.Count;
+            if (kind != DataKind.Hotfix) collected += kindStats.Count;
 
             var row = _grid.Rows[i];
             row.Cells[1].Value = kindStats.Count.ToString("N0", Strings.Culture);
@@ -745,7 +745,7 @@ internal sealed class MainForm : Form
         // Armed needs every condition at once: running, folder found, add-on installed,
         // saved-variables data present, no error, no pending retry, and auto-upload on. Any single
         // one failing shows the app's status colour instead of green.
-        var armed = _app.State == RunState.Running && dir is not null && version is not null && _app.HasSavedVariables && _app.ErrorText is null && _app.Settings.NextRetryUtc is null && _app.AutoUploadActive;
+        var armed = _app.State == TrayState.Normal && dir is not null && version is not null && _app.HasSavedVariables && _app.ErrorText is null && _app.Settings.NextRetryUtc is null && _app.AutoUploadActive;
         // A flash overrides the status text. The generic "all set" line is used only while
         // everything is armed and nothing has been uploaded yet; after that the app's own status
         // text shows.
@@ -841,7 +841,7 @@ internal sealed class MainForm : Form
     {
         CloseReason.WindowsShutDown => CloseCause.WindowsShutDown,
         CloseReason.TaskManagerClosing => CloseCause.TaskManagerClosing,
-        CloseReason.ApplicationExitCall => CloseCause.ApplicationExitCall,
+        CloseReason.ApplicationExitCall => CloseCause.ApplicationExit,
         CloseReason.UserClosing => CloseCause.UserClosing,
         _ => CloseCause.Other,
     };
@@ -875,7 +875,7 @@ internal sealed class MainForm : Form
                     _app.OnUi(_app.Exit); // Close this window, then let the app end together with it
                 break;
 
-            case CloseDecision.MinimizeToTray:
+            case CloseDecision.Tray:
                 // Cancel the close first, then hide. The form and its state stay alive for the
                 // next ShowFromTray.
                 e.Cancel = true;

@@ -45,7 +45,7 @@ internal static class Program
                 Environment.ProcessPath ?? "");
             switch (Takeover.Request(InstanceId, req, TimeSpan.FromSeconds(3)))
             {
-                case TakeoverOutcome.Granted: // Old exited; its mutex should follow
+                case TakeoverOutcome.TakeOver: // Old exited; its mutex should follow
                     // Granted only means the old instance agreed to exit, so its mutex is waited
                     // for up to 15 seconds instead of assuming it is already free.
                     instance = SingleInstance.TryAcquire(InstanceId,
@@ -56,7 +56,7 @@ internal static class Program
                         return 0;
                     }
                     break;
-                case TakeoverOutcome.Ignored: // Old declined; stay silent
+                case TakeoverOutcome.Shown: // Old declined; stay silent
                     return 0;
                 default: // Old absent or not answering
                     // The running instance is nudged to show its window before this one exits, so
@@ -107,7 +107,7 @@ internal static class Program
             {
                 // Exiting makes Application.Run return, which disposes the mutex and lets the
                 // newer build acquire it.
-                if (decision == TakeoverDecision.Yield) scout.Exit(); // releases the mutex
+                if (decision == TakeoverDecision.Exit) scout.Exit(); // releases the mutex
                 else scout.ShowWindow();
             }));
         string cur = SelfUpdater.CurrentVersion.ToString(3);

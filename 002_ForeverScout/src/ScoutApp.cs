@@ -219,11 +219,11 @@ internal sealed class ScoutApp : ApplicationContext
         WowLocator.StartStep step;
         string? found;
         try { (step, found) = WowLocator.NextStep(Settings, WowLocator.IsUsableGameDir, () => WowLocator.Locate()); }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { step = WowLocator.StartStep.Ask; found = null; }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { step = WowLocator.StartStep.Pick; found = null; }
         switch (step)
         {
             case WowLocator.StartStep.Confirm: ConfirmFoundGameDir(found!); break;
-            case WowLocator.StartStep.Ask:
+            case WowLocator.StartStep.Pick:
                 if (interactive) OnUi(() => OpenSettings(pickDir: true));
                 else Toast("Forever Scout", Strings.S("gamedir.toast"), onlyIfHidden: false);
                 break;
@@ -314,7 +314,7 @@ internal sealed class ScoutApp : ApplicationContext
         Live?.ShowNotice();
     }
 
-    public void RefreshStats(bool force)
+    public void RefreshStats(bool force = false)
     {
         var dir = CurrentDir;
         if (dir is null) { Stats = new(); HasSavedVariables = false; Live?.ShowStats(); return; }
@@ -717,9 +717,9 @@ internal sealed class ScoutApp : ApplicationContext
         var installed = AddonInstaller.InstalledVersion(dir);
         switch (AddonInstaller.Decide(installed, release, alsoBlocked))
         {
-            case AddonInstaller.UpdateAction.UpToDate:
+            case AddonInstaller.UpdateAction.None:
                 return;
-            case AddonInstaller.UpdateAction.Blocked:
+            case AddonInstaller.UpdateAction.BlockedWaiting:
                 var wait = Strings.F("addon.blocked.wait", installed);
                 // The journal line is written only when the blocked message changes, so repeated
                 // checks do not fill the six-entry journal with the same warning.
@@ -774,7 +774,7 @@ internal sealed class ScoutApp : ApplicationContext
 
     DialogResult Dialog(Form f) => Modal(() => DialogOwner is { } o ? f.ShowDialog(o) : f.ShowDialog());
 
-    public void OpenSettings(bool pickDir)
+    public void OpenSettings(bool pickDir = false)
     {
         var prevLanguage = Settings.Language;
         var prevAuction = Settings.ShareAuctionPrices;

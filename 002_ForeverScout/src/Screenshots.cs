@@ -51,7 +51,7 @@ internal static class Screenshots
         await Task.Delay(800);
         MainForm.SaveImage(main, En("dashboard"));
 
-        var sf = new SettingsForm(app.Settings, isFirstRun: false, api: null) { StartPosition = FormStartPosition.CenterScreen };
+        var sf = new SettingsForm(app.Settings) { StartPosition = FormStartPosition.CenterScreen };
         using (sf)
         {
             sf.Show();
