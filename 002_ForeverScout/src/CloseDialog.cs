@@ -49,7 +49,7 @@ internal sealed class CloseDialog : Form
         // RightToLeft puts the first one added on the right: they read Tray, Close, Cancel.
         foreach (var b in new[] { cancel, close, tray }) { b.Margin = new(8, 0, 0, 0); buttons.Controls.Add(b); }
 
-        var root = new TableLayoutPanel { AutoSize = true, ColumnCount = 1, BackColor = Color.Transparent };
+        var root = new TableLayoutPanel { AutoSize = true, ColumnCount = 1, BackColor = Color.Transparent, Dock = DockStyle.Fill };
         root.Controls.Add(col, 0, 0);
         root.Controls.Add(buttons, 0, 1);
         Controls.Add(root);

@@ -62,7 +62,7 @@ internal sealed class FirstRunForm : Form
         // RightToLeft puts the first one added on the right: they read Register, Cancel.
         foreach (var b in new[] { _cancel, _register }) { b.Margin = new(8, 0, 0, 0); buttons.Controls.Add(b); }
 
-        var root = new TableLayoutPanel { AutoSize = true, ColumnCount = 2, BackColor = Color.Transparent };
+        var root = new TableLayoutPanel { AutoSize = true, ColumnCount = 2, BackColor = Color.Transparent, Dock = DockStyle.Fill };
         root.Controls.Add(logo, 0, 0);
         root.Controls.Add(col, 1, 0);
         root.Controls.Add(buttons, 1, 1);
