@@ -44,7 +44,6 @@ internal sealed class FirstRunForm : Form
         intro.Margin = new(0, 0, 0, 12);
         col.Controls.Add(intro);
         col.Controls.Add(Theme.Label(Strings.S("first.name"), 9.5f, Theme.Muted));
-        _name.PlaceholderText = Strings.S("first.name.hint");
         _name.Margin = new(0, 2, 0, 2);
         col.Controls.Add(_name);
         _error = Theme.Label("", 9.5f, Theme.Err);
@@ -89,7 +88,6 @@ internal sealed class FirstRunForm : Form
     public void ShowError(Exception error, bool focusName)
     {
         _error.Text = Strings.Error(error);
-        _register.Text = Strings.S("first.start");
         _name.Enabled = true;
         _register.Enabled = _name.Value.Trim().Length > 0;
         if (!focusName) return;
@@ -102,7 +100,6 @@ internal sealed class FirstRunForm : Form
         var name = _name.Value.Trim();
         if (name.Length == 0) return;
         _register.Enabled = _name.Enabled = false;
-        _register.Text = Strings.S("first.registering");
         _error.Text = "";
         try
         {
