@@ -1,7 +1,21 @@
+using System.Security.Cryptography;
+using System.Text;
+
 namespace ForeverScout.Core;
 
-// SKELETON: to be written.
+/// <summary>Keeps account names out of what the program stores about files.</summary>
 public static class Privacy
 {
-    public static string FileKey(string path) => throw new NotImplementedException();
+    /// <summary>
+    /// The key settings store per file: the file name and a short SHA-256 of the full path, lower
+    /// case, so the files of two accounts stay apart while the key never shows the account name.
+    /// </summary>
+    public static string FileKey(string path)
+    {
+        string full;
+        try { full = SafeFs.Normalize(path); }
+        catch (SafeFsException) { full = path; }
+        var hash = SHA256.HashData(Encoding.UTF8.GetBytes(full.ToLowerInvariant()));
+        return Path.GetFileName(full) + "#" + Convert.ToHexStringLower(hash)[..16];
+    }
 }
