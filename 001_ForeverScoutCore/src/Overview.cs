@@ -31,20 +31,15 @@ public static class Overview
     private static int? Count(JsonElement? obj, string name) =>
         obj is { } o && o.TryGetProperty(name, out var v) ? Count(v) : null;
 
-    /// <summary>The picture counts: published, waiting and rejected; "pics.none" until any is known.</summary>
-    public static string PicturesLine(Settings s)
-    {
-        if (s.MediaPublished is null && s.MediaPending is null && s.MediaRejected is null)
-            return Strings.S("pics.none");
-        return Strings.F("pics.line", s.MediaPublished ?? 0, s.MediaPending ?? 0, s.MediaRejected ?? 0);
-    }
+    /// <summary>The picture counts: published, waiting and rejected, an unknown count as 0.</summary>
+    public static string PicturesLine(Settings s) =>
+        Strings.F("pics.line", s.MediaPublished ?? 0, s.MediaPending ?? 0, s.MediaRejected ?? 0);
 
-    /// <summary>Points still waiting for confirmation, with their finds when known; null when nothing waits.</summary>
+    /// <summary>Points still waiting for confirmation and their finds; null when nothing waits.</summary>
     public static string? PendingLine(Settings s)
     {
         var points = s.PendingPoints ?? 0;
         var finds = s.PendingFinds ?? 0;
-        if (points <= 0 && finds <= 0) return null;
-        return finds > 0 ? Strings.F("pending.line", points, finds) : Strings.F("pending.points", points);
+        return points <= 0 && finds <= 0 ? null : Strings.F("pending.line", points, finds);
     }
 }
