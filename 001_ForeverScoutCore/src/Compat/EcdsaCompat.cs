@@ -38,7 +38,7 @@ namespace System.Security.Cryptography
 
         /// <summary>The name of the key's curve, such as P-256, or null for explicit parameters.</summary>
         public string? CurveName => _key.Parameters is ECNamedDomainParameters named
-            ? Org.BouncyCastle.Asn1.X9.ECNamedCurveTable.GetName(named.Name) : null;
+            ? Org.BouncyCastle.Asn1.Nist.NistNamedCurves.GetName(named.Name) : null;
 
         /// <summary>Checks an r||s signature, each half the curve's size, over a hash.</summary>
         public override bool VerifyHash(byte[] hash, byte[] signature)
