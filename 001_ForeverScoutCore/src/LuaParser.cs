@@ -92,8 +92,8 @@ public static class LuaParser
                     if (depth > MaxDepth) throw Fail("too-deep");
                     return Value(depth + 1) switch
                     {
-                        long l => unchecked(-l),
-                        double d => -d,
+                        long l => (object)unchecked(-l),
+                        double d => (object)(-d),
                         _ => throw Fail("expected-number"),
                     };
             }
