@@ -10,14 +10,14 @@ namespace ForeverScout;
 /// </summary>
 internal static class Links
 {
-    public static string Guide(ApiClient api) => api.Site("/scout").ToString();
-    public static string Pictures(ApiClient api) => api.Site("/scout/mina-bilder").ToString();
-    public static string Faq(ApiClient api) => api.Site("/scout/fragor").ToString();
+    public static string Guide(ApiClient api) => api.Site("/guide").ToString();
+    public static string Pictures(ApiClient api) => api.Site("/bilder").ToString();
+    public static string Faq(ApiClient api) => api.Site("/faq").ToString();
     public static string Terms(ApiClient api) => api.Site("/villkor").ToString();
     public static string Privacy(ApiClient api) => api.Site("/integritet").ToString();
     /// <summary>The bug report form, told which build and version is reporting.</summary>
-    public static string Report(ApiClient api) => api.Site("/scout/felrapport").ToString() + BugLink.Query;
-    public static string Download(ApiClient api) => api.Site("/scout/ladda-ner").ToString();
+    public static string Report(ApiClient api) => api.Site("/rapportera").ToString() + BugLink.Query;
+    public static string Download(ApiClient api) => api.Site("/ladda-ner").ToString();
 
     /// <summary>
     /// Opens a web page in the browser. A relative address is a page on the server's site; anything
