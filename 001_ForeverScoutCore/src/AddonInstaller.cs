@@ -7,8 +7,39 @@ public static class AddonInstaller
 {
     public const string AddonName = "ForeverScout";
 
-    // SKELETON: to be written.
-    public static void Install(GameDir dir, IReadOnlyList<AddonFile> files) => throw new NotImplementedException();
+    /// Writes the files into a staging folder beside the add-on, moves the installed one aside and
+    /// the staging folder into its place; a failed swap puts the old one back.
+    public static void Install(GameDir dir, IReadOnlyList<AddonFile> files)
+    {
+        var target = TargetDir(dir);
+        var staging = target + ".staging";
+        var old = target + ".old";
+        // Leftovers of an interrupted install go first.
+        foreach (var leftover in new[] { staging, old })
+            if (SafeFs.DirectoryExists(leftover)) SafeFs.DeleteDirectory(leftover);
+        foreach (var f in files)
+        {
+            var path = Path.Combine(staging, f.RelativePath);
+            SafeFs.CreateDirectory(Path.GetDirectoryName(path));
+            SafeFs.WriteAllBytes(path, f.Data);
+        }
+        try
+        {
+            if (SafeFs.DirectoryExists(target)) SafeFs.MoveDirectory(target, old);
+            SafeFs.MoveDirectory(staging, target);
+        }
+        catch (Exception e) when (
+            e is IOException or UnauthorizedAccessException or ScoutException)
+        {
+            Rollback(target, old, staging);
+            throw;
+        }
+        UploadLog.Append("addon", 0, "", $"installed {BundledVersion(files)}");
+        // The new add-on is in place; a backup that will not go now goes with the next install.
+        try { if (SafeFs.DirectoryExists(old)) SafeFs.DeleteDirectory(old); }
+        catch (Exception e) when (
+            e is IOException or UnauthorizedAccessException or ScoutException) { }
+    }
 
     public static string TargetDir(GameDir dir) => Path.Combine(dir.AddOnsDir, AddonName);
 

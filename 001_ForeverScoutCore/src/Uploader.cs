@@ -21,8 +21,175 @@ public sealed class Uploader(ApiClient api, Settings settings)
 
     public int UploadCount { get; private set; }
 
-    // SKELETON: to be written.
-    public Task<SyncReport> SyncAsync(GameDir dir, CancellationToken ct = default) => throw new NotImplementedException();
+    /// <summary>
+    /// One upload round: the add-on's SavedVariables, the game's hotfix and creature caches, the
+    /// pictures taken with /scout shot and the auction prices, each when its setting is on. A
+    /// transient failure ends the round and schedules a retry; the report says what happened.
+    /// </summary>
+    public async Task<SyncReport> SyncAsync(GameDir dir, CancellationToken ct = default)
+    {
+        await _gate.WaitAsync(ct);
+        try
+        {
+            var report = new SyncReport();
+            try
+            {
+                await SyncSavedVariablesAsync(dir, report, ct);
+                if (settings.HotfixOn)
+                    await SyncCacheAsync(WowLocator.HotfixFiles(dir), settings.HotfixSha, "hotfix", report, async data =>
+                    {
+                        var r = await api.UploadHotfixAsync(data, ct);
+                        if (r.Stored) report.HotfixStored++;
+                        return $"stored={r.Stored}";
+                    });
+                if (settings.CreatureCacheOn)
+                    await SyncCacheAsync(WowLocator.CreatureCacheFiles(dir), settings.CreatureCacheSha, "varelser", report, async data =>
+                    {
+                        var r = await api.UploadCreatureCacheAsync(data, ct);
+                        if (r.Stored) { report.CreatureCacheStored++; report.CreatureCount += r.Creatures; }
+                        return $"stored={r.Stored} creatures={r.Creatures}";
+                    });
+                if (settings.ShotsOn && ShotEncoder is { } encoder) await SyncShotsAsync(dir, encoder, report, ct);
+                if (settings.AuctionsOn) await SyncAuctionsAsync(dir, report, ct);
+            }
+            // The failure that ends the round replaces a rejection kept earlier, so WillRetry
+            // always speaks of the error shown.
+            catch (Exception ex) when (ex is ScoutException or IOException or UnauthorizedAccessException) { report.Error = ex; }
+
+            if (report.Error is { } e && IsTransient(e)) Schedule(report);
+            else ClearRetry();
+            if (report.FilesUploaded + report.HotfixStored + report.CreatureCacheStored + report.ShotsUploaded + report.AuctionRows > 0)
+            {
+                settings.LastUploadUtc = DateTime.UtcNow;
+                UploadCount++;
+            }
+            // The newest confirmations lead the tray list, which keeps as many as the overview fills.
+            if (report.NewConfirmed.Count > 0) settings.LastConfirmed = [.. report.NewConfirmed.Concat(settings.LastConfirmed).Take(5)];
+            try { settings.Save(); }
+            catch (Exception ex) when (ex is ScoutException or IOException or UnauthorizedAccessException) { report.Error ??= ex; }
+            return report;
+        }
+        finally { _gate.Release(); }
+    }
+
+    /// <summary>Writes the upload log line of a failed call; always true, for use in a filter.</summary>
+    static bool Logged(string kind, long bytes, string sha, ApiException ex)
+    {
+        UploadLog.Append(kind, bytes, sha, $"error:{ex.Code}{(ex.Status is { } s ? ":" + (int)s : "")}" + (ex.ServerDetail != null ? " " + ex.ServerDetail : ""));
+        return true;
+    }
+
+    async Task SyncSavedVariablesAsync(GameDir dir, SyncReport report, CancellationToken ct)
+    {
+        foreach (var file in WowLocator.SavedVariableFiles(dir))
+        {
+            var key = Privacy.FileKey(file);
+            var bytes = ScoutStats.ReadShared(file);
+            var sha = ApiClient.Sha256Hex(bytes);
+            if (settings.UploadedSha.TryGetValue(key, out var recorded) && recorded == sha)
+            {
+                report.FilesUnchanged++;
+                continue;
+            }
+
+            var peek = Peek(bytes);
+            // A half-written save is left for the next round, once the game has finished it.
+            if (!peek.Complete) { report.FilesIncomplete++; continue; }
+            // A file holding anything besides the add-on's own table is never sent.
+            if (!peek.OnlyOurs)
+            {
+                report.FilesRefused++;
+                UploadLog.Append("fil", bytes.Length, sha, "refused not-only-ForeverScoutDB");
+                continue;
+            }
+            Shots.Queue(settings, peek.Shots, peek.Addon);
+
+            try
+            {
+                var r = await api.UploadAsync(bytes, ct);
+                var accepted = r.Accepted?.Values.Sum() ?? 0;
+                UploadLog.Append("fil", bytes.Length, sha, $"ok accepted={accepted}");
+                report.FilesUploaded++;
+                report.RecordsAccepted += accepted;
+                if (r.NewConfirmed is { } confirmed) report.NewConfirmed.AddRange(confirmed);
+                settings.UploadedSha[key] = sha;
+                if ((r.LastSeq ?? peek.Seq) is { } seq) settings.UploadedSeq[key] = seq;
+                settings.Points = r.Points ?? settings.Points;
+                settings.Rank = r.Rank ?? settings.Rank;
+                if (peek.Addon is { } addon) ReloadReminder.OnUploaded(settings, addon);
+            }
+            // A rejected file is not recorded, so it is sent again once it changes or the round
+            // repeats; any other failure ends the round.
+            catch (ApiException ex) when (Logged("fil", bytes.Length, sha, ex) && ex.Rejected)
+            {
+                if (ex.Code == "addon-blocked") { report.AddonBlocked = true; report.FilesBlocked++; }
+                else { report.FilesRejected++; report.Error ??= ex; }
+            }
+        }
+    }
+
+    /// <summary>
+    /// Sends each of the game's own cache files whose content differs from the hash recorded for
+    /// it, and records the hash once the server has the file.
+    /// </summary>
+    async Task SyncCacheAsync(List<string> files, Dictionary<string, string> recorded, string kind, SyncReport report, Func<byte[], Task<string>> send)
+    {
+        foreach (var file in files)
+        {
+            var key = Privacy.FileKey(file);
+            var data = ScoutStats.ReadShared(file);
+            var sha = ApiClient.Sha256Hex(data);
+            if (recorded.TryGetValue(key, out var last) && last == sha) continue;
+            try
+            {
+                UploadLog.Append(kind, data.Length, sha, "ok " + await send(data));
+                recorded[key] = sha;
+            }
+            catch (ApiException ex) when (Logged(kind, data.Length, sha, ex) && ex.Rejected) { report.Error ??= ex; }
+        }
+    }
+
+    /// <summary>
+    /// Pairs the pending shot rows with their screenshots, uploads each picture and finishes its
+    /// row with the answer; a row that waited too long finishes without a file.
+    /// </summary>
+    async Task SyncShotsAsync(GameDir dir, IShotEncoder encoder, SyncReport report, CancellationToken ct)
+    {
+        var now = ShotNow?.Invoke() ?? DateTimeOffset.UtcNow;
+        foreach (var state in settings.Shots.Values.Where(s => s.Pending && ShotMatcher.Expired(s.T, now)))
+            state.Finish("expired", null);
+
+        // A screenshot already used for a row is never offered to another one.
+        var taken = settings.Shots.Values.Where(s => s.File != null).Select(s => s.File!).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var pending = settings.Shots.Where(p => p.Value.Pending).Select(p => (p.Key, p.Value.T));
+        foreach (var (code, path) in ShotMatcher.Match(pending, WowLocator.ScreenshotFiles(dir), ShotTimeZone, taken.AsReadOnlySet()))
+        {
+            var state = settings.Shots[code];
+            var name = Path.GetFileName(path);
+            var prepared = await Shots.RunLowPriority(() => Shots.Prepare(path, encoder));
+            if (prepared.Jpeg is not { } jpeg)
+            {
+                // No quality makes this screenshot readable or small enough; it is not tried again.
+                UploadLog.Append("bild", prepared.SourceBytes, prepared.Sha, $"unreadable {code}");
+                state.Finish("unreadable", name);
+                continue;
+            }
+            try
+            {
+                var r = await api.UploadShotAsync(state.MetaJson(code, prepared.Sha), jpeg, ct);
+                var status = r.Status ?? (r.Ok ? "ok" : "error");
+                UploadLog.Append("bild", jpeg.Length, prepared.Sha, $"{status} {code}");
+                state.Finish(status, name);
+                if (r.Ok) report.ShotsUploaded++;
+                if (ShotCleaner.ShouldClean(settings, status) && ShotCleaner.Clean(path, code)) report.ShotsCleaned++;
+            }
+            catch (ApiException ex) when (Logged("bild", jpeg.Length, prepared.Sha, ex) && ex.Rejected)
+            {
+                state.Finish(ex.Code, name);
+                report.Error ??= ex;
+            }
+        }
+    }
 
     /// <summary>Time zone used to stamp an auction dump.</summary>
     public TimeZoneInfo AuctionTimeZone { get; set; } = TimeZoneInfo.Local;
