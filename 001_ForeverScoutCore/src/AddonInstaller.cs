@@ -18,11 +18,7 @@ public static class AddonInstaller
         foreach (var leftover in new[] { staging, old })
             if (SafeFs.DirectoryExists(leftover)) SafeFs.DeleteDirectory(leftover);
         foreach (var f in files)
-        {
-            var path = Path.Combine(staging, f.RelativePath);
-            SafeFs.CreateDirectory(Path.GetDirectoryName(path));
-            SafeFs.WriteAllBytes(path, f.Data);
-        }
+            SafeFs.WriteAllBytes(Path.Combine(staging, f.RelativePath), f.Data);
         try
         {
             if (SafeFs.DirectoryExists(target)) SafeFs.MoveDirectory(target, old);

@@ -40,7 +40,7 @@ public sealed class AddonInstallerTests : IDisposable
     public void FailedSwapPutsTheOldAddonBack()
     {
         // Nothing staged: the old add-on has moved aside when moving the new one in fails.
-        Assert.ThrowsAny<Exception>(() => AddonInstaller.Install(_dir, []));
+        Assert.ThrowsAny<IOException>(() => AddonInstaller.Install(_dir, []));
 
         Assert.Equal("1.0.0", AddonInstaller.InstalledVersion(_dir));
         Assert.True(File.Exists(Path.Combine(_target, "Old.lua")));
