@@ -79,7 +79,11 @@ internal sealed class GdiShotEncoder : IShotEncoder
     {
         try
         {
-            return new Bitmap(ms);
+            var bmp = new Bitmap(ms);
+            // libgdiplus (Mono) takes an uncompressed TGA's header for a cursor's and only fails
+            // once the image is used, so the size is read here to reach the TGA path.
+            _ = bmp.Width;
+            return bmp;
         }
         catch (ArgumentException)
         {
