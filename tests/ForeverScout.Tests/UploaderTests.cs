@@ -16,7 +16,7 @@ public sealed class UploaderTests : IDisposable
     readonly Server _server = new();
     readonly Uploader _uploader;
 
-    const string Save = "ForeverScoutDB = {\n [\"addon\"] = \"1.2.0\",\n [\"seq\"] = 7,\n [\"npcs\"] = { [123] = { [\"q\"] = 7 } },\n}\n";
+    const string Save = "ForeverScoutDB = { addon = \"1.2.0\", seq = 7, npcs = { [123] = { q = 7 } } }\n";
 
     public UploaderTests()
     {
@@ -47,6 +47,7 @@ public sealed class UploaderTests : IDisposable
         WriteSave("FOREIGN", Save + "OtherAddonDB = {}\n");
         Write("Cache/ADB/enUS/DBCache.bin", [1, 2, 3]);
         Write("Cache/WDB/enUS/creaturecache.wdb", [4, 5, 6]);
+        _settings.AddonReloadVersion = "1.2.0";   // the upload proves the game runs it
         _server.Answer = path => path switch
         {
             "/api/bidrag/ladda-upp" => Json("""{"accepted":{"npcs":1,"loot":2},"lastSeq":9,"points":10,"rank":3,"newConfirmed":[{"kind":"npc","id":"123","name":"Hogger"}]}"""),
@@ -65,6 +66,7 @@ public sealed class UploaderTests : IDisposable
         Assert.Equal(9, saved.UploadedSeq[Privacy.FileKey(good)]);
         Assert.Equal((10, 3, "Hogger"), (saved.Points, saved.Rank, saved.LastConfirmed[0].Name));
         Assert.NotNull(saved.LastUploadUtc);
+        Assert.Null(saved.AddonReloadVersion);
         Assert.Single(saved.HotfixSha);
         Assert.Single(saved.CreatureCacheSha);
 
