@@ -1,9 +1,20 @@
+using ForeverScout.Core;
+
 namespace ForeverScout;
 
-// SKELETON: to be written.
+/// <summary>
+/// "Start with Windows". The Run entry itself is written and read by SafeFs, the one
+/// implementation; this is the program's view of it.
+/// </summary>
 internal static class Autostart
 {
-    public static bool LaunchedAtLogin() => throw new NotImplementedException();
-    public static bool IsEnabled => throw new NotImplementedException();
-    public static void Set(bool on) => throw new NotImplementedException();
+    /// <summary>The argument the Run entry passes after the exe path (see SafeFs.SetAutostart).</summary>
+    private const string Flag = "--autostart";
+
+    /// <summary>True when this process was started by the Run entry at login.</summary>
+    public static bool LaunchedAtLogin() => Environment.GetCommandLineArgs().Skip(1).Contains(Flag);
+
+    public static bool IsEnabled => SafeFs.AutostartEnabled;
+
+    public static void Set(bool on) => SafeFs.SetAutostart(on);
 }

@@ -899,7 +899,8 @@ internal sealed class MainForm : Form
             // Flag 2 is PW_RENDERFULLCONTENT, which also captures content drawn by composition.
             // The device context must be released before the Graphics is disposed or drawn on
             // again.
-            ok = PrintWindow(c.Handle, hdc, 2);
+            // Mono has no PrintWindow and throws instead of returning false.
+            try { ok = PrintWindow(c.Handle, hdc, 2); } catch (EntryPointNotFoundException) { ok = false; }
             g.ReleaseHdc(hdc);
         }
         // DrawToBitmap is used only when PrintWindow reports failure, and it draws over the same
