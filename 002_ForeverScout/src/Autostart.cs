@@ -8,8 +8,9 @@ namespace ForeverScout;
 /// </summary>
 internal static class Autostart
 {
-    /// <summary>The argument the Run entry passes after the exe path (see SafeFs.SetAutostart).</summary>
-    private const string Flag = "--autostart";
+    /// <summary>The argument SafeFs.SetAutostart writes after the exe path in the Run entry (and the
+    /// XDG autostart entry elsewhere).</summary>
+    private const string Flag = "--tray";
 
     /// <summary>True when this process was started by the Run entry at login.</summary>
     public static bool LaunchedAtLogin() => Environment.GetCommandLineArgs().Skip(1).Contains(Flag);
