@@ -1,27 +1,39 @@
+using ForeverScout.Core;
+
 namespace ForeverScout.Tests;
 
+[Collection("Process")]
 public class SyncCoordinatorTests
 {
     [Fact]
     public async Task NotifySyncsNowAndAChangedFileSyncsOnceItSettles()
     {
-        var account = Path.Combine(Path.GetTempPath(), "fs-sync-" + Guid.NewGuid().ToString("N"));
-        var file = Path.Combine(account, "ACCOUNT", "SavedVariables", "ForeverScout.lua");
+        var game = new GameDir(Path.Combine(Path.GetTempPath(), "fs-sync-" + Guid.NewGuid().ToString("N")), "_retail_");
+        var file = Path.Combine(game.AccountDir, "ACCOUNT", "SavedVariables", "ForeverScout.lua");
         Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        SafeFs.SetGameDir(game.Path);
         var synced = new SemaphoreSlim(0);
         try
         {
-            using var sync = new SyncCoordinator(() => [file], _ => { synced.Release(); return Task.CompletedTask; });
+            using var sync = new SyncCoordinator(() => WowLocator.SavedVariableFiles(game),
+                _ => { synced.Release(); return Task.CompletedTask; });
             sync.Notify();
             Assert.True(await synced.WaitAsync(1000));
 
-            sync.Watch(account);
-            var written = DateTime.UtcNow;
+            sync.Watch(game.AccountDir);
+            File.WriteAllText(file, "ForeverScoutDB = {");
+            await Task.Delay(1000);
+            Assert.Equal(0, synced.CurrentCount);                                 // still being written
             File.WriteAllText(file, "ForeverScoutDB = {}");
+            var last = DateTime.UtcNow;
             Assert.True(await synced.WaitAsync(15000));
-            Assert.True(DateTime.UtcNow - written >= TimeSpan.FromSeconds(2));   // waited for the file to settle
-            Assert.False(await synced.WaitAsync(1000));                           // the write's events make one sync
+            Assert.True(DateTime.UtcNow - last >= TimeSpan.FromSeconds(2));      // quiet since the last write
+            Assert.False(await synced.WaitAsync(1000));                           // both writes made one sync
         }
-        finally { Directory.Delete(account, true); }
+        finally
+        {
+            SafeFs.SetGameDir(null);
+            Directory.Delete(game.Path, true);
+        }
     }
 }
