@@ -17,7 +17,7 @@ var dataDir = Path.GetFullPath(Opt("--data") ?? throw new ArgumentException("--d
 var pfx = Opt("--pfx") ?? throw new ArgumentException("--pfx FILE is required");
 var blocked = (opts.GetValueOrDefault("--blocked") ?? []).SelectMany(v => v.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)).ToHashSet();
 var msgText = Opt("--message");
-var msgId = Opt("--message-id") ?? (msgText is null ? null : Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(msgText)))[..8]);
+var msgId = Opt("--message-id") ?? (msgText is null ? null : BitConverter.ToUInt32(SHA256.HashData(Encoding.UTF8.GetBytes(msgText)), 0).ToString());
 var releases = Opt("--releases") is { } r ? Path.GetFullPath(r) : null;
 Directory.CreateDirectory(dataDir);
 var store = new Store(dataDir);
