@@ -20,12 +20,12 @@ public static class CloseBehavior
 
     /// <summary>
     /// Persists what the window's checkbox asked for. Only an explicit decision may be remembered:
-    /// 'Ask' in combination with the box set must not write an action that was never chosen.
+    /// 'Ask' or 'Cancel' in combination with the box set must not write an action that was never chosen.
     /// </summary>
     public static void Remember(Settings settings, CloseDecision choice, bool dontAskAgain)
     {
         // Nothing is written when the box is unchecked, so an earlier choice stays in force.
-        if (!dontAskAgain || choice == CloseDecision.Ask) return;
+        if (!dontAskAgain || choice is CloseDecision.Ask or CloseDecision.Cancel) return;
         settings.DontAskOnClose = true;
         settings.CloseAction = choice == CloseDecision.Exit ? "exit" : "tray";
     }

@@ -117,12 +117,15 @@ public class FormsTests : IDisposable
     }
 
     [Fact]
-    public void ClosingTheCloseDialogByItsFrameCancels()
+    public void ClosingTheCloseDialogByItsFrameCancelsAndIsNotRemembered()
     {
+        var s = new Settings();
         using var dlg = new CloseDialog();
-        dlg.Shown += (_, _) => dlg.Close();
+        dlg.Shown += (_, _) => { Find<CheckBox>(dlg).Single().Checked = true; dlg.Close(); };
         Assert.Equal(DialogResult.Cancel, Modal(dlg));
         Assert.Equal(CloseDecision.Cancel, dlg.Choice);
+        CloseBehavior.Remember(s, dlg.Choice, dlg.DontAskAgain);
+        Assert.Equal(CloseDecision.Ask, CloseBehavior.Decide(CloseCause.UserClosing, false, s));
     }
 
     /// <summary>ShowDialog, closed after 20 seconds should the test's clicks not close it.</summary>
