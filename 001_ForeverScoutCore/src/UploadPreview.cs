@@ -33,6 +33,9 @@ public static class UploadPreview
         var files = WowLocator.SavedVariableFiles(dir);
         if (files.Count == 0) L(sv ? "Ingen ForeverScout.lua hittades än – spela en stund (eller skriv /scout sync)." : "No ForeverScout.lua found yet – play for a while (or type /scout sync).");
 
+        // The shot rows as the next round sees them: the remembered ones plus those it queues from
+        // the files it sends, kept in a copy so the preview changes nothing.
+        var shots = new Settings { Shots = new(settings.Shots, StringComparer.Ordinal) };
         int n = 0;
         foreach (var path in files)
         {
@@ -51,6 +54,7 @@ public static class UploadPreview
             // current hash; a file never uploaded always shows as to be sent.
             var unchanged = settings.UploadedSha.TryGetValue(key, out var last) && last == sha;
             var peek = Uploader.Peek(bytes);
+            if (!unchanged && peek.Complete && peek.OnlyOurs) Shots.Queue(shots, peek.Shots, peek.Addon);
             L(new string('=', 78));
             L(sv ? $"Fil {n} (konto {n} – kontots namn skickas inte): POST {api.BaseUri.Host}/api/bidrag/ladda-upp"
                  : $"File {n} (account {n} – the account name is not sent): POST {api.BaseUri.Host}/api/bidrag/ladda-upp");
@@ -127,7 +131,7 @@ public static class UploadPreview
         {
             // Only pending shots are shown, oldest first, and at most 20 entries are printed after
             // the count.
-            var pending = settings.Shots.Where(p => p.Value.Pending).OrderBy(p => p.Value.T).ToList();
+            var pending = shots.Shots.Where(p => p.Value.Pending).OrderBy(p => p.Value.T).ToList();
             L(sv ? $"Bilder tagna med /scout bild: POST {api.BaseUri.Host}/api/bidrag/bild – {pending.Count:N0} väntar. Bara den skärmbild (Screenshots\\WoWScrnShot_…) vars tid stämmer med en post i addonens fil läses; den förminskas (högst {1600} px, JPEG, utan metadata) och skickas med postens uppgifter och originalfilens sha256. Övriga skärmbilder öppnas aldrig."
                  : $"Pictures taken with /scout shot: POST {api.BaseUri.Host}/api/bidrag/bild – {pending.Count:N0} waiting. Only the screenshot (Screenshots\\WoWScrnShot_…) whose time matches an entry in the addon's file is read; it is scaled down (at most {1600} px, JPEG, no metadata) and sent with the entry's details and the sha256 of the original file. Other screenshots are never opened.");
             // The placeholder replaces the real hash, which would need the screenshot to be read.
@@ -159,7 +163,9 @@ public static class UploadPreview
                         SafeFs.Stat(path)?.Item2 ?? DateTime.UtcNow, TimeZoneInfo.Local);
                     DateOnly? done = settings.AuctionDay.TryGetValue(key, out var d)
                         && DateOnly.TryParse(d, System.Globalization.CultureInfo.InvariantCulture, out var day) ? day : null;
-                    var rows = AuctionData.Select(file.Rows, done, today);
+                    // A dump whose content matches the hash recorded for it is skipped by the upload.
+                    var rows = settings.AuctionSha.TryGetValue(key, out var sent) && sent == ApiClient.Sha256Hex(bytes)
+                        ? [] : AuctionData.Select(file.Rows, done, today);
                     L(sv ? $"Auktionspriser ur {reader.FileName}: POST {api.BaseUri.Host}/api/bidrag/auktioner – {rows.Count:N0} rader skickas (bara föremål, realm, fraktion, dag, lägsta pris per styck i koppar, antal). Filen själv skickas inte."
                          : $"Auction prices from {reader.FileName}: POST {api.BaseUri.Host}/api/bidrag/auktioner – {rows.Count:N0} rows will be sent (only item, realm, faction, day, lowest price per unit in copper, quantity). The file itself is not sent.");
                     if (!file.Complete) L(sv ? "Filen är ofullständig – väntar på att spelet skrivit klart." : "The file is incomplete – waiting for the game to finish writing.");

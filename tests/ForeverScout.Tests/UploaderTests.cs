@@ -27,7 +27,7 @@ public sealed class UploaderTests : IDisposable
         _uploader = new Uploader(new ApiClient("https://elsewhere.example", _server) { Key = "k" }, _settings);
     }
 
-    public void Dispose() { SafeFs.SetGameDir(null); Directory.Delete(_root, true); }
+    public void Dispose() { SafeFs.SetGameDir(null); SafeFs.AuctionFilesAllowed = false; Directory.Delete(_root, true); }
 
     string Write(string rel, byte[] data)
     {
@@ -101,6 +101,28 @@ public sealed class UploaderTests : IDisposable
         Assert.False(File.Exists(shot));
         var state = _settings.Shots["abcd1234"];
         Assert.Equal(("published", "WoWScrnShot_051224_203016.png", null), (state.Status, state.File, state.N));
+    }
+
+    [Fact]
+    public async Task PreviewListsTheShotsTheRoundQueuesAndNoRowsOfAnUnchangedAuctionDump()
+    {
+        var t = DateTimeOffset.UtcNow.AddMinutes(-1).ToUnixTimeSeconds();
+        WriteSave("ACC", $"ForeverScoutDB = {{ addon = \"1.2.0\", shots = {{ {{ k = \"npc\", id = 5, n = \"Hogger\", t = {t}, c = \"abcd1234\" }} }} }}\n");
+        var auctions = Write("WTF/Account/ACC/SavedVariables/Auctionator.lua", Encoding.UTF8.GetBytes(
+            $"AUCTIONATOR_PRICE_DATABASE = {{ __dbversion = 8, [\"Stormrage Alliance\"] = {{ [\"2589\"] = {{ l = {{ [{AuctionatorReader.DayNumber(AuctionData.Today(TimeZoneInfo.Local))}] = 1200 }} }} }} }}\n"));
+        _settings.ShareAuctionPrices = SafeFs.AuctionFilesAllowed = true;
+        _settings.AuctionSha[Privacy.FileKey(auctions)] = ApiClient.Sha256Hex(File.ReadAllBytes(auctions));
+        Strings.Apply("en");
+
+        var preview = UploadPreview.Build(new ApiClient(), _dir, _settings);
+        Assert.Contains("/api/bidrag/bild – 1 waiting", preview);
+        Assert.Contains("\"c\":\"abcd1234\"", preview);
+        Assert.Contains("/api/bidrag/auktioner – 0 rows will be sent", preview);
+        Assert.Empty(_settings.Shots);
+
+        await _uploader.SyncAsync(_dir);
+        Assert.True(_settings.Shots["abcd1234"].Pending);
+        Assert.DoesNotContain("/api/bidrag/auktioner", _server.Paths);
     }
 
     [Fact]
