@@ -36,9 +36,10 @@ namespace System.Security.Cryptography
             KeySizeValue = _key.Parameters.Curve.FieldSize;
         }
 
-        /// <summary>The name of the key's curve, such as P-256, or null for explicit parameters.</summary>
+        /// <summary>The NIST name of the key's curve, such as P-256, or null for explicit parameters
+        /// (ECNamedCurveTable would answer prime256v1, the X9.62 name, first).</summary>
         public string? CurveName => _key.Parameters is ECNamedDomainParameters named
-            ? Org.BouncyCastle.Asn1.X9.ECNamedCurveTable.GetName(named.Name) : null;
+            ? Org.BouncyCastle.Asn1.Nist.NistNamedCurves.GetName(named.Name) : null;
 
         /// <summary>Checks an r||s signature, each half the curve's size, over a hash.</summary>
         public override bool VerifyHash(byte[] hash, byte[] signature)
