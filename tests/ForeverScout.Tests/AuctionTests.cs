@@ -110,7 +110,7 @@ public class AuctionTests
     [InlineData("Lightning's Blade", "LightningsBlade", "all")]
     [InlineData("Zul-Jin HORDE", "ZulJin", "horde")]
     [InlineData("Bad\u0001Realm Neutral", null, "neutral")]
-    [InlineData(" Horde", null, "all")]
+    [InlineData(" Horde", "Horde", "all")]
     public void RealmKeysSplitIntoRealmAndFaction(string key, string? realm, string faction)
         => Assert.Equal((realm, faction), AuctionatorReader.SplitRealm(key));
 

@@ -41,14 +41,15 @@ public sealed class TestKey
     public string FileSig(ReleaseKind kind, string version, byte[] data)
         => Sign(ReleaseVerifier.FileMessage(kind, version, ApiClient.Sha256Hex(data)));
 
-    /// <summary>A manifest with format version 1, signed over all its fields (signatureAll).</summary>
-    public string Manifest(Dictionary<string, object> fields)
+    /// <summary>A manifest with format version 1, signed over all its fields (signatureAll), or else over
+    /// the fixed Windows set (signature2).</summary>
+    public string Manifest(Dictionary<string, object> fields, bool all = true)
     {
-        var all = new SortedDictionary<string, object>(fields, StringComparer.Ordinal) { ["v"] = ReleaseVerifier.FormatVersion };
-        var names = all.Keys.Append("signed").OrderBy(k => k, StringComparer.Ordinal).ToArray();
-        all["signed"] = string.Join(",", names);
-        using (var doc = JsonDocument.Parse(JsonSerializer.Serialize(all)))
-            all["signatureAll"] = Sign(Encoding.UTF8.GetBytes(ReleaseVerifier.Canonical(doc.RootElement, names)));
-        return JsonSerializer.Serialize(all);
+        var m = new SortedDictionary<string, object>(fields, StringComparer.Ordinal) { ["v"] = ReleaseVerifier.FormatVersion };
+        IReadOnlyList<string> names = ReleaseVerifier.SignedFields2;
+        if (all) m["signed"] = string.Join(",", names = m.Keys.Append("signed").OrderBy(k => k, StringComparer.Ordinal).ToArray());
+        using (var doc = JsonDocument.Parse(JsonSerializer.Serialize(m)))
+            m[all ? "signatureAll" : "signature2"] = Sign(Encoding.UTF8.GetBytes(ReleaseVerifier.Canonical(doc.RootElement, names)));
+        return JsonSerializer.Serialize(m);
     }
 }
