@@ -302,7 +302,10 @@ public static partial class SafeFs
     /// runtime, so the entry assembly is the program. Null elsewhere.
     /// </summary>
     public static string? OwnExeOverride =>
-        IsMono && Assembly.GetEntryAssembly()?.Location is { Length: > 0 } location ? location : null;
+        ExeForTests ?? (IsMono && Assembly.GetEntryAssembly()?.Location is { Length: > 0 } location ? location : null);
+
+    /// <summary>Tests put the own exe in a scratch folder (a test host has no entry assembly).</summary>
+    internal static string? ExeForTests { get; set; }
 
     /// <summary>The running exe; never anything but an .exe, so the runtime is never touched.</summary>
     private static string? OwnExe
