@@ -36,8 +36,7 @@ namespace System.Security.Cryptography
             KeySizeValue = _key.Parameters.Curve.FieldSize;
         }
 
-        /// <summary>The NIST name of the key's curve, such as P-256, or null for explicit parameters
-        /// (ECNamedCurveTable would answer prime256v1, the X9.62 name, first).</summary>
+        /// <summary>The name of the key's curve, such as P-256, or null for explicit parameters.</summary>
         public string? CurveName => _key.Parameters is ECNamedDomainParameters named
             ? Org.BouncyCastle.Asn1.Nist.NistNamedCurves.GetName(named.Name) : null;
 
