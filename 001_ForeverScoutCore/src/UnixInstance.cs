@@ -149,6 +149,8 @@ public sealed class UnixInstance : IDisposable
             using var cts = new CancellationTokenSource(timeout);
 
             using var client = new Socket(AddressFamily.Unix, SocketType.Stream, System.Net.Sockets.ProtocolType.IP);
+            // net48's socket calls ignore the token once started; closing the socket ends them.
+            using var expire = cts.Token.Register(client.Dispose);
             // The timeout token covers both connect and read; expiry becomes NoAnswer.
             client.ConnectAsync(new UnixDomainSocketEndPoint(sockPath), cts.Token).AsTask().GetAwaiter().GetResult();
             using var stream = new NetworkStream(client, ownsSocket: false);
@@ -172,7 +174,7 @@ public sealed class UnixInstance : IDisposable
             };
         }
         catch (Exception ex) when (ex is SocketException or IOException or OperationCanceledException
-            or SafeFsException or UnauthorizedAccessException or ArgumentException)
+            or ObjectDisposedException or SafeFsException or UnauthorizedAccessException or ArgumentException)
         {
             return TakeoverOutcome.NoAnswer;
         }
