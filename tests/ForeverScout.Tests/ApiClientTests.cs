@@ -123,17 +123,17 @@ public class ApiClientTests
     }
 
     [Theory]
-    [InlineData("{\"id\":42,\"key\":\"k1\",\"name\":\"Ann\"}", "42", "Ann")]
-    [InlineData("{\"id\":\"c-7\",\"key\":\"k1\"}", "c-7", "")]
-    [InlineData("{\"id\":1,\"name\":\"Ann\"}", null, null)]
-    [InlineData("null", null, null)]
-    public async Task LinkAndRegisterReadTheContributor(string answer, string? id, string? name)
+    [InlineData("{\"id\":42,\"key\":\"k1\",\"name\":\"Ann\"}", "42", "Ann", null)]
+    [InlineData("{\"id\":\"c-7\",\"key\":\"k1\"}", "c-7", "", null)]
+    [InlineData("{\"id\":1,\"name\":\"Ann\"}", null, null, "bad-response")]
+    [InlineData("null", null, null, "empty-response")]
+    public async Task LinkAndRegisterReadTheContributor(string answer, string? id, string? name, string? error)
     {
         var http = new TestHandler(_ => TestHandler.Json(answer));
         using var api = new ApiClient(handler: http);
         foreach (var call in new Func<Task<Contributor>>[] { () => api.LinkAsync("  K4CR-BZEQ "), () => api.RegisterAsync("Ann") })
         {
-            if (id is null) { Assert.Contains((await Assert.ThrowsAsync<ApiException>(call)).Code, new[] { "bad-response", "empty-response" }); continue; }
+            if (error is not null) { Assert.Equal(error, (await Assert.ThrowsAsync<ApiException>(call)).Code); continue; }
             Assert.Equal(new Contributor(id, "k1", name!), await call());
         }
         Assert.Equal("{\"code\":\"K4CR-BZEQ\"}", Encoding.UTF8.GetString(http.Sent[0].Body));

@@ -75,7 +75,7 @@ public class AuctionTests
                 + "[2592,\"Golemagg\",\"alliance\",\"2025-03-09\",70000,2],[2589,\"ArgentDawn\",\"horde\",\"2025-03-10\",120,3]]}",
                 "{\"v\":1,\"source\":\"auctioneer\",\"rows\":[[2589,\"ArgentDawn\",\"horde\",\"2025-03-10\",151,null]]}"], payloads);
         }
-        finally { SafeFs.AuctionFilesAllowed = false; }
+        finally { SafeFs.AuctionFilesAllowed = false; SafeFs.SetGameDir(null); }
     }
 
     [Theory]

@@ -28,6 +28,7 @@ public sealed class SettingsTests : IDisposable
         _tmp.Write("app/settings.json", "{\"GameDir\":\"/games/wow\",\"FromANewerClient\":{\"x\":[1,2]},\"Shots\":{\"a\":null}}");
         var s = Settings.Load(_tmp["app"]);
         Assert.Equal("/games/wow", s.GameDir);
+        Assert.Empty(s.Shots);
         s.Points = 42;
         s.UploadedSha["Acc/ForeverScout.lua"] = "ab";
         s.Save();
