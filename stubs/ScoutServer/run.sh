@@ -42,11 +42,10 @@ installed=/usr/local/share/ca-certificates/foreverscout-stand-in-ca.crt
 if ! cmp -s "$certs/ca.crt" "$installed"; then
     dpkg -s ca-certificates-mono >/dev/null 2>&1 || DEBIAN_FRONTEND=noninteractive apt-get install -y ca-certificates-mono
     cp "$certs/ca.crt" "$installed"
-    out=$(update-ca-certificates 2>&1)
-    echo "$out"
-    # The hook prints this line when it ran cert-sync; if it did not, run cert-sync here.
-    grep -q "Updating Mono key store" <<<"$out" || cert-sync /etc/ssl/certs/ca-certificates.crt
+    update-ca-certificates
 fi
+# Mono keeps two stores; a CA replaced under the same name can drop out of one, so they are synced each run.
+cert-sync --quiet /etc/ssl/certs/ca-certificates.crt
 
 # Both names to this machine, once.
 for n in "${names[@]}"; do
