@@ -39,6 +39,22 @@ internal static class CrashGuard
             // Marking it observed keeps the runtime from escalating it.
             e.SetObserved();
         };
+        // Mono's BeginInvoke keeps a thrown exception in its IAsyncResult instead of raising it as
+        // Windows does, so posted work (async void handlers, awaits on the UI thread) would fail unseen.
+        if (Type.GetType("Mono.Runtime") is not null)
+        {
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+            SynchronizationContext.SetSynchronizationContext(new PostGuard(new WindowsFormsSynchronizationContext()));
+        }
+    }
+
+    /// <summary>The UI thread's context under Mono: posted work that throws goes to ThreadException.</summary>
+    private sealed class PostGuard(SynchronizationContext inner) : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) =>
+            inner.Post(s => { try { d(s); } catch (Exception ex) { Application.OnThreadException(ex); } }, state);
+        public override void Send(SendOrPostCallback d, object? state) => inner.Send(d, state);
+        public override SynchronizationContext CreateCopy() => this;
     }
 
     private static void OnUiException(Exception ex)
@@ -51,6 +67,9 @@ internal static class CrashGuard
         _inHandler = true;
         try
         {
+            // Mono lets go of the mouse only after a click handler returns: one that threw would
+            // keep every later click of the whole display.
+            foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) ReleaseCapture(f);
             var app = _app();
             // Nothing is shown while exiting. The throttle reports a signature once a minute, and
             // two suppressed repeats show as "×3".
@@ -66,6 +85,12 @@ internal static class CrashGuard
             UploadLog.Append("error", 0, "-", "while reporting: " + CrashReport.Describe(e));
         }
         finally { _inHandler = false; }
+    }
+
+    private static void ReleaseCapture(Control c)
+    {
+        if (c.Capture) c.Capture = false;
+        foreach (Control child in c.Controls) ReleaseCapture(child);
     }
 
     private static readonly ErrorThrottle Journal = new(TimeSpan.FromMinutes(1));
