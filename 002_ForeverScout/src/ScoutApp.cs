@@ -421,9 +421,9 @@ internal sealed class ScoutApp : ApplicationContext
         var tip = "Forever Scout";
         if (Settings.Points is { } pts) tip += " · " + Strings.F("tray.tooltip.points", pts.ToString("N0", Strings.Culture));
         tip += "\n" + StatusText;
-        // The tray tooltip is kept within 127 characters: a longer text is cut to 126 characters
-        // and ends with an ellipsis.
-        _tray.Text = tip.Length > 127 ? tip[..126] + "…" : tip;
+        // The tray tooltip is kept within 63 characters (net48's NotifyIcon, Mono's too, throws past
+        // that): a longer text is cut to 62 characters and ends with an ellipsis.
+        _tray.Text = tip.Length > 63 ? tip[..62] + "…" : tip;
 
         Live?.ShowStatus();
     }
