@@ -891,7 +891,10 @@ internal sealed class MainForm : Form
     public static void SaveImage(Control c, string path)
     {
         // PrintWindow first; when it fails, fall back to DrawToBitmap.
-        using var bmp = new Bitmap(c.Width, c.Height);
+        // Mono's DrawToBitmap paints the control alone, none of its children: there the client
+        // area, just painted on the screen, is copied from it.
+        bool mono = Type.GetType("Mono.Runtime") is not null;
+        using var bmp = mono ? new Bitmap(c.ClientSize.Width, c.ClientSize.Height) : new Bitmap(c.Width, c.Height);
         bool ok;
         using (var g = Graphics.FromImage(bmp))
         {
@@ -905,7 +908,14 @@ internal sealed class MainForm : Form
         }
         // DrawToBitmap is used only when PrintWindow reports failure, and it draws over the same
         // bitmap.
-        if (!ok) c.DrawToBitmap(bmp, new Rectangle(0, 0, c.Width, c.Height));
+        if (!ok && mono)
+        {
+            // Only what is on the screen can be copied: the 150% window outgrows a small screen.
+            var r = Rectangle.Intersect(new Rectangle(c.PointToScreen(Point.Empty), bmp.Size), Screen.FromControl(c).Bounds);
+            using var g = Graphics.FromImage(bmp);
+            g.CopyFromScreen(r.Location, Point.Empty, r.Size);
+        }
+        else if (!ok) c.DrawToBitmap(bmp, new Rectangle(0, 0, c.Width, c.Height));
         // The PNG is encoded in memory first, so the file is written in a single call after the
         // folder exists.
         using var ms = new MemoryStream();
