@@ -1,0 +1,68 @@
+using System.Text;
+using ForeverScout.Core;
+
+namespace ForeverScout.Tests;
+
+/// <summary>The tray app's upload as the button, F5 and the tray menu run it, against a scripted server.</summary>
+[Collection("Process")]
+public sealed class ScoutAppTests : IDisposable
+{
+    readonly string _root = Path.Combine(Path.GetTempPath(), "fs-app-" + Guid.NewGuid().ToString("N"));
+
+    public ScoutAppTests() => Strings.Apply("en");
+
+    public void Dispose() { SafeFs.SetGameDir(null); Directory.Delete(_root, true); }
+
+    [Fact]
+    public void UploadNowLogsTheUploadClearsTheErrorAndRefreshesPoints()
+    {
+        var game = Path.Combine(_root, "_forever_");
+        var save = Path.Combine(game, "WTF", "Account", "ACC", "SavedVariables", "ForeverScout.lua");
+        Directory.CreateDirectory(Path.GetDirectoryName(save)!);
+        Directory.CreateDirectory(Path.Combine(game, "Interface", "AddOns"));
+        File.WriteAllText(save, "ForeverScoutDB = { addon = \"1.0.0\", seq = 2, npcs = { [448] = { q = 2 } } }\n");
+        var settings = Settings.Load(Path.Combine(_root, "app"));
+        settings.GameDir = game;
+        settings.ConfirmGameDir();
+        var server = new Server();
+        using var api = new ApiClient(null, server) { Key = "k" };
+        using var app = new ScoutApp(settings, api);
+        app.ApplyGameDir();
+        app.SimulateError("an earlier failure");
+
+        // Run as the program runs it: on the UI thread of a message loop, which the upload's
+        // continuations and the tray icon need; the loop ends with the upload, or after 20 seconds.
+        Exception? failed = null;
+        app.OnUi(async () =>
+        {
+            try { await app.UploadNow(); }
+            catch (Exception e) { failed = e; }
+            finally { app.ExitThread(); }
+        });
+        using var guard = new System.Windows.Forms.Timer { Interval = 20000 };
+        guard.Tick += (_, _) => app.ExitThread();
+        guard.Start();
+        System.Windows.Forms.Application.Run(app);
+        Assert.Null(failed);
+
+        Assert.Equal(["/api/bidrag/ladda-upp", "/api/bidrag/jag"], server.Paths);
+        Assert.Null(app.ErrorText);
+        var line = app.Journal[0];
+        Assert.StartsWith(Strings.F("journal.uploaded", Strings.When(line.When.ToUniversalTime()), 1) + " – ", line.Text);
+        Assert.Equal((12, 3), (settings.Points, settings.Rank));
+    }
+
+    /// <summary>Takes the upload, then answers the account call with the refreshed points.</summary>
+    sealed class Server : HttpMessageHandler
+    {
+        public readonly List<string> Paths = [];
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage req, CancellationToken ct)
+        {
+            var path = req.RequestUri!.AbsolutePath;
+            Paths.Add(path);
+            var json = path == "/api/bidrag/jag" ? """{"points":12,"rank":3}""" : """{"accepted":{"npcs":1},"points":10,"rank":4}""";
+            return Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent(json, Encoding.UTF8, "application/json") });
+        }
+    }
+}
