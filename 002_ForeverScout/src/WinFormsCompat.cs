@@ -43,7 +43,7 @@ internal static class WinFormsCompat
         /// <summary>Mono's folder dialog shows the description in its body either way.</summary>
         public bool UseDescriptionForTitle { get => false; set { } }
 
-        /// <summary>Mono's folder dialog opens at the selected path.</summary>
+        /// <summary>Kept as the dialog's selected path, the nearest Mono has (Mono 6.8 still opens at the desktop).</summary>
         public string InitialDirectory { get => dialog.SelectedPath; set => dialog.SelectedPath = value; }
     }
 
