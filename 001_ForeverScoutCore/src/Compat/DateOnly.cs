@@ -13,7 +13,7 @@ public readonly struct DateOnly(int dayNumber) : IComparable<DateOnly>, IEquatab
     /// <summary>Days since 0001-01-01.</summary>
     public int DayNumber { get; } = dayNumber;
 
-    public DateTime ToDateTime() => new(DayNumber * TimeSpan.TicksPerDay);
+    private DateTime ToDateTime() => new(DayNumber * TimeSpan.TicksPerDay);
 
     public DateOnly AddDays(int days) => new(DayNumber + days);
 
@@ -41,10 +41,6 @@ public readonly struct DateOnly(int dayNumber) : IComparable<DateOnly>, IEquatab
     public override bool Equals(object? obj) => obj is DateOnly d && Equals(d);
     public override int GetHashCode() => DayNumber;
 
-    public static bool operator ==(DateOnly a, DateOnly b) => a.DayNumber == b.DayNumber;
-    public static bool operator !=(DateOnly a, DateOnly b) => a.DayNumber != b.DayNumber;
     public static bool operator <(DateOnly a, DateOnly b) => a.DayNumber < b.DayNumber;
     public static bool operator >(DateOnly a, DateOnly b) => a.DayNumber > b.DayNumber;
-    public static bool operator <=(DateOnly a, DateOnly b) => a.DayNumber <= b.DayNumber;
-    public static bool operator >=(DateOnly a, DateOnly b) => a.DayNumber >= b.DayNumber;
 }
