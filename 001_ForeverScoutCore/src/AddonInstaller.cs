@@ -15,8 +15,8 @@ public static class AddonInstaller
         var staging = target + ".staging";
         var old = target + ".old";
         // Leftovers of an interrupted install go first.
-        foreach (var leftover in new[] { staging, old })
-            if (SafeFs.DirectoryExists(leftover)) SafeFs.DeleteDirectory(leftover);
+        SafeFs.DeleteDirectory(staging);
+        SafeFs.DeleteDirectory(old);
         foreach (var f in files)
             SafeFs.WriteAllBytes(Path.Combine(staging, f.RelativePath), f.Data);
         try
@@ -32,7 +32,7 @@ public static class AddonInstaller
         }
         UploadLog.Append("addon", 0, "", $"installed {BundledVersion(files)}");
         // The new add-on is in place; a backup that will not go now goes with the next install.
-        try { if (SafeFs.DirectoryExists(old)) SafeFs.DeleteDirectory(old); }
+        try { SafeFs.DeleteDirectory(old); }
         catch (Exception e) when (
             e is IOException or UnauthorizedAccessException or ScoutException) { }
     }
