@@ -295,7 +295,7 @@ public static partial class SafeFs
 
     // ---- The program's own files ----
 
-    private static bool IsMono => Type.GetType("Mono.Runtime") is not null;
+    private static readonly bool IsMono = Type.GetType("Mono.Runtime") is not null;
 
     /// <summary>
     /// The own exe where Environment.ProcessPath does not name it: under Mono that names the
