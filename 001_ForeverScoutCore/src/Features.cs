@@ -24,9 +24,5 @@ public static class Features
     }
 
     /// <summary>Takes the release's list over; the caller saves.</summary>
-    public static void Apply(Settings s, SignedRelease release)
-    {
-        if (s.FeaturesOff is { } off && off.SequenceEqual(release.Off)) return;
-        s.FeaturesOff = [.. release.Off];
-    }
+    public static void Apply(Settings s, SignedRelease release) => s.FeaturesOff = [.. release.Off];
 }
