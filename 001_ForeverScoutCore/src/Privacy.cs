@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using System.Text;
 
 namespace ForeverScout.Core;
@@ -15,7 +14,7 @@ public static class Privacy
         string full;
         try { full = SafeFs.Normalize(path); }
         catch (SafeFsException) { full = path; }
-        var hash = SHA256.HashData(Encoding.UTF8.GetBytes(full.ToLowerInvariant()));
-        return Path.GetFileName(full) + "#" + Convert.ToHexStringLower(hash)[..16];
+        var hash = ApiClient.Sha256Hex(Encoding.UTF8.GetBytes(full.ToLowerInvariant()));
+        return Path.GetFileName(full) + "#" + hash[..16];
     }
 }

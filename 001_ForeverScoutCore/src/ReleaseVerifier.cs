@@ -208,7 +208,7 @@ public static partial class ReleaseVerifier
                     throw new InvalidOperationException("bad public key", ex);
                 }
                 if (key.CurveName != "P-256") { key.Dispose(); throw new InvalidOperationException("not a P-256 key"); }
-                _keys.Add((key, Convert.ToHexStringLower(SHA256.HashData(der))));
+                _keys.Add((key, ApiClient.Sha256Hex(der)));
             }
             if (_keys.Count == 0) throw new InvalidOperationException("no public key");
         }
