@@ -16,8 +16,7 @@ namespace System.Security.Cryptography
         {
             if (format != DSASignatureFormat.IeeeP1363FixedFieldConcatenation || hash != HashAlgorithmName.SHA256)
                 throw new NotSupportedException();
-            using var sha = SHA256.Create();
-            return key.VerifyHash(sha.ComputeHash(data), signature);
+            return key.VerifyHash(SHA256.HashData(data), signature);
         }
     }
 
