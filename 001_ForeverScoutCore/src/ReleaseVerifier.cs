@@ -212,6 +212,7 @@ public static partial class ReleaseVerifier
             }
             if (_keys.Count == 0) throw new InvalidOperationException("no public key");
         }
+
         /// <summary>
         /// Throws if the PEM gave no key, so Fingerprint fails on an empty key set rather than
         /// returning nothing.
