@@ -315,7 +315,6 @@ public static class Strings
         ["first.intro"] = ("Välj ett spanarnamn. Det visas i guiden vid det du hittar.", "Pick a scout name. It shows in the guide next to what you find."),
         ["first.name"] = ("Spanarnamn", "Scout name"),
         ["first.start"] = ("Börja spana", "Start scouting"),
-        ["first.link"] = ("Jag har redan ett konto", "I already have an account"),
 
         // ---- Errors: "err." + ScoutException.Code (ErrorCodes, then the server's codes) ----
         ["err.unknown"] = ("Något gick fel.", "Something went wrong."),
