@@ -116,12 +116,9 @@ public static partial class SafeFs
     /// <summary>The readable files matching pattern with their size and last write time.</summary>
     public static IEnumerable<(string Path, long Length, DateTime LastWriteUtc)> ListReadable(string dir, string pattern)
     {
-        var full = Gate(dir, Access.Read, dir: true);
         var list = new List<(string, long, DateTime)>();
-        if (!Directory.Exists(full)) return list;
-        foreach (var f in Directory.GetFiles(full, pattern))
+        foreach (var f in GetFiles(dir, pattern))
         {
-            if (!Allowed(f, Access.Read, dir: false)) continue;
             var fi = new FileInfo(f);
             // A file removed between the listing and the look is left out.
             if (fi.Exists) list.Add((f, fi.Length, fi.LastWriteTimeUtc));
