@@ -16,6 +16,12 @@ public sealed class TestHandler(Func<HttpRequestMessage, HttpResponseMessage> an
         return answer(req);
     }
 
+    /// <summary>The path of each request sent, in order.</summary>
+    public List<string> Paths => Sent.Select(s => s.Req.RequestUri!.AbsolutePath).ToList();
+
+    /// <summary>The body of the last request sent to this path, as text.</summary>
+    public string Body(string path) => Encoding.UTF8.GetString(Sent.Last(s => s.Req.RequestUri!.AbsolutePath == path).Body);
+
     public static HttpResponseMessage Json(string json, HttpStatusCode code = HttpStatusCode.OK)
         => new(code) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
 }

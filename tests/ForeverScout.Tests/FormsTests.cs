@@ -1,5 +1,4 @@
 using System.Net;
-using System.Text;
 using System.Windows.Forms;
 using ForeverScout.Core;
 
@@ -23,7 +22,7 @@ public class FormsTests : IDisposable
     public void FirstRunRegistersTheNameAndProgramStoresKeyAndContributor()
     {
         var s = Settings.Load(Path.Combine(_dir, "app"));
-        var server = new Server(HttpStatusCode.OK, """{"id":7,"key":"key-7","name":"Wanderer42"}""");
+        var server = new TestHandler(_ => TestHandler.Json("""{"id":7,"key":"key-7","name":"Wanderer42"}"""));
         using var api = new ApiClient(null, server);
         using var first = new FirstRunForm(api);
         first.Shown += (_, _) => { first.SetName(" Wanderer42 "); Click(first.AcceptButton); };
@@ -32,7 +31,7 @@ public class FormsTests : IDisposable
         // What Program.Main does with the result.
         ContributorStore.Save(first.Result!, api, s, key => KeyStore.Save(key));
 
-        Assert.Contains("/api/bidrag/registrera {\"name\":\"Wanderer42\"}", server.Seen);
+        Assert.Equal("{\"name\":\"Wanderer42\"}", server.Body("/api/bidrag/registrera"));
         Assert.Equal("key-7", KeyStore.Load());
         var saved = Settings.Load(Path.Combine(_dir, "app"));
         Assert.Equal(("7", "Wanderer42"), (saved.ContributorId, saved.ContributorName));
@@ -42,7 +41,7 @@ public class FormsTests : IDisposable
     public void FirstRunShowsARefusedNameAndStaysOpen()
     {
         Settings.Load(Path.Combine(_dir, "app"));
-        var server = new Server(HttpStatusCode.Conflict, """{"code":"name-taken"}""");
+        var server = new TestHandler(_ => TestHandler.Json("""{"code":"name-taken"}""", HttpStatusCode.Conflict));
         using var api = new ApiClient(null, server);
         using var first = new FirstRunForm(api);
         string? error = null;
@@ -51,7 +50,7 @@ public class FormsTests : IDisposable
         var poll = new System.Windows.Forms.Timer { Interval = 50 };
         poll.Tick += (_, _) =>
         {
-            if (server.Seen.Count == 0 || !((Button)first.AcceptButton).Enabled) return;
+            if (server.Sent.Count == 0 || !((Button)first.AcceptButton).Enabled) return;
             poll.Stop();
             error = Find<Label>(first).First(l => l.ForeColor == Theme.Err).Text;
             Click(first.CancelButton);
@@ -141,16 +140,4 @@ public class FormsTests : IDisposable
 
     static IEnumerable<T> Find<T>(Control root) where T : Control =>
         root.Controls.Cast<Control>().SelectMany(c => Find<T>(c).Prepend(c)).OfType<T>();
-
-    /// <summary>Answers every request with one status and body, and keeps path and body of each.</summary>
-    sealed class Server(HttpStatusCode status, string json) : HttpMessageHandler
-    {
-        public List<string> Seen { get; } = [];
-
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            Seen.Add(request.RequestUri!.AbsolutePath + " " + (request.Content is null ? "" : await request.Content.ReadAsStringAsync()));
-            return new HttpResponseMessage(status) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
-        }
-    }
 }

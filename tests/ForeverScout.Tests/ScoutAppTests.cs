@@ -1,4 +1,3 @@
-using System.Text;
 using ForeverScout.Core;
 
 namespace ForeverScout.Tests;
@@ -24,7 +23,8 @@ public sealed class ScoutAppTests : IDisposable
         var settings = Settings.Load(Path.Combine(_root, "app"));
         settings.GameDir = game;
         settings.ConfirmGameDir();
-        var server = new Server();
+        var server = new TestHandler(r => TestHandler.Json(r.RequestUri!.AbsolutePath == "/api/bidrag/jag"
+            ? """{"points":12,"rank":3}""" : """{"accepted":{"npcs":1},"points":10,"rank":4}"""));
         using var api = new ApiClient(null, server) { Key = "k" };
         using var app = new ScoutApp(settings, api);
         app.ApplyGameDir();
@@ -52,17 +52,4 @@ public sealed class ScoutAppTests : IDisposable
         Assert.Equal((12, 3), (settings.Points, settings.Rank));
     }
 
-    /// <summary>Takes the upload, then answers the account call with the refreshed points.</summary>
-    sealed class Server : HttpMessageHandler
-    {
-        public readonly List<string> Paths = [];
-
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage req, CancellationToken ct)
-        {
-            var path = req.RequestUri!.AbsolutePath;
-            Paths.Add(path);
-            var json = path == "/api/bidrag/jag" ? """{"points":12,"rank":3}""" : """{"accepted":{"npcs":1},"points":10,"rank":4}""";
-            return Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent(json, Encoding.UTF8, "application/json") });
-        }
-    }
 }

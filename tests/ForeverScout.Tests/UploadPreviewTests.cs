@@ -1,4 +1,3 @@
-using System.Text;
 using ForeverScout.Core;
 
 namespace ForeverScout.Tests;
@@ -27,7 +26,7 @@ public sealed class UploadPreviewTests : IDisposable
         Save("B", "ForeverScoutDB = {}\nOtherAddonDB = { secret = 1 }\n");
         SafeFs.SetGameDir(dir.Path);
         var settings = Settings.Load(Path.Combine(_root, "app"));
-        using var api = new ApiClient(null, new Ok()) { Key = "k" };
+        using var api = new ApiClient(null, new TestHandler(_ => TestHandler.Json("{}"))) { Key = "k" };
 
         var before = UploadPreview.Build(api, dir, settings);
         Assert.Equal(2, Count(before, "Status: will be sent at the next upload"));
@@ -43,10 +42,4 @@ public sealed class UploadPreviewTests : IDisposable
     }
 
     static int Count(string text, string line) => text.Split(["\r\n"], StringSplitOptions.None).Count(l => l == line);
-
-    sealed class Ok : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage req, CancellationToken ct) =>
-            Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent("{}", Encoding.UTF8, "application/json") });
-    }
 }

@@ -13,7 +13,8 @@ public sealed class UploaderTests : IDisposable
     readonly string _root = Path.Combine(Path.GetTempPath(), "fs-up-" + Guid.NewGuid().ToString("N"));
     readonly GameDir _dir;
     readonly Settings _settings;
-    readonly Server _server = new();
+    readonly TestHandler _server;
+    Func<string, HttpResponseMessage> _answer = _ => TestHandler.Json("{}");
     readonly Uploader _uploader;
 
     const string Save = "ForeverScoutDB = { addon = \"1.2.0\", seq = 7, npcs = { [123] = { q = 7 } } }\n";
@@ -24,6 +25,7 @@ public sealed class UploaderTests : IDisposable
         Directory.CreateDirectory(Path.Combine(_dir.Path, "Interface", "AddOns"));
         SafeFs.SetGameDir(_dir.Path);
         _settings = Settings.Load(Path.Combine(_root, "app"));
+        _server = new TestHandler(r => _answer(r.RequestUri!.AbsolutePath));
         _uploader = new Uploader(new ApiClient("https://elsewhere.example", _server) { Key = "k" }, _settings);
     }
 
@@ -48,11 +50,11 @@ public sealed class UploaderTests : IDisposable
         Write("Cache/ADB/enUS/DBCache.bin", [1, 2, 3]);
         Write("Cache/WDB/enUS/creaturecache.wdb", [4, 5, 6]);
         _settings.AddonReloadVersion = "1.2.0";   // the upload proves the game runs it
-        _server.Answer = path => path switch
+        _answer = path => path switch
         {
-            "/api/bidrag/ladda-upp" => Json("""{"accepted":{"npcs":1,"loot":2},"lastSeq":9,"points":10,"rank":3,"newConfirmed":[{"kind":"npc","id":"123","name":"Hogger"}]}"""),
-            "/api/bidrag/hotfix" => Json("""{"stored":true}"""),
-            _ => Json("""{"stored":true,"creatures":42}"""),
+            "/api/bidrag/ladda-upp" => TestHandler.Json("""{"accepted":{"npcs":1,"loot":2},"lastSeq":9,"points":10,"rank":3,"newConfirmed":[{"kind":"npc","id":"123","name":"Hogger"}]}"""),
+            "/api/bidrag/hotfix" => TestHandler.Json("""{"stored":true}"""),
+            _ => TestHandler.Json("""{"stored":true,"creatures":42}"""),
         };
 
         var r = await _uploader.SyncAsync(_dir);
@@ -70,7 +72,7 @@ public sealed class UploaderTests : IDisposable
         Assert.Single(saved.HotfixSha);
         Assert.Single(saved.CreatureCacheSha);
 
-        _server.Paths.Clear();
+        _server.Sent.Clear();
         r = await _uploader.SyncAsync(_dir);
         Assert.Empty(_server.Paths);
         Assert.Equal((1, 1, 1), (r.FilesUnchanged, r.FilesIncomplete, r.FilesRefused));
@@ -91,11 +93,11 @@ public sealed class UploaderTests : IDisposable
         _uploader.ShotEncoder = new GdiShotEncoder();
         _uploader.ShotTimeZone = TimeZoneInfo.Utc;
         _uploader.ShotNow = () => at.AddMinutes(5);
-        _server.Answer = path => Json(path == "/api/bidrag/bild" ? """{"ok":true,"status":"published"}""" : "{}");
+        _answer = path => TestHandler.Json(path == "/api/bidrag/bild" ? """{"ok":true,"status":"published"}""" : "{}");
 
         var r = await _uploader.SyncAsync(_dir);
         Assert.Equal((1, 1), (r.ShotsUploaded, r.ShotsCleaned));
-        var body = Encoding.UTF8.GetString(_server.Bodies["/api/bidrag/bild"]);
+        var body = _server.Body("/api/bidrag/bild");
         Assert.Contains("\"sha\":\"" + ApiClient.Sha256Hex(png) + "\"", body);
         Assert.Contains("image/jpeg", body);
         Assert.False(File.Exists(shot));
@@ -129,7 +131,7 @@ public sealed class UploaderTests : IDisposable
     public async Task TransientFailureSchedulesRetryAndSuccessClearsIt()
     {
         WriteSave("ACC", Save);
-        _server.Answer = _ => Json("""{"code":"busy"}""", HttpStatusCode.ServiceUnavailable);
+        _answer = _ => TestHandler.Json("""{"code":"busy"}""", HttpStatusCode.ServiceUnavailable);
         var r = await _uploader.SyncAsync(_dir);
         Assert.True(r.WillRetry);
         Assert.Equal("busy", Assert.IsType<ApiException>(r.Error).Code);
@@ -137,7 +139,7 @@ public sealed class UploaderTests : IDisposable
         Assert.InRange(_settings.NextRetryUtc!.Value - DateTime.UtcNow, TimeSpan.FromSeconds(20), TimeSpan.FromSeconds(30));
         Assert.Empty(_settings.UploadedSha);
 
-        _server.Answer = _ => Json("{}");
+        _answer = _ => TestHandler.Json("{}");
         r = await _uploader.SyncAsync(_dir);
         Assert.Equal((1, false, 0, null), (r.FilesUploaded, r.WillRetry, _settings.RetryAttempts, _settings.NextRetryUtc));
     }
@@ -148,7 +150,7 @@ public sealed class UploaderTests : IDisposable
     public async Task RejectedFileIsNotRecordedAndNotRetried(string code, bool blocked)
     {
         WriteSave("ACC", Save);
-        _server.Answer = _ => Json($$"""{"code":"{{code}}"}""", HttpStatusCode.Forbidden);
+        _answer = _ => TestHandler.Json($$"""{"code":"{{code}}"}""", HttpStatusCode.Forbidden);
         var r = await _uploader.SyncAsync(_dir);
         Assert.Equal((blocked, blocked ? 1 : 0, blocked ? 0 : 1, false), (r.AddonBlocked, r.FilesBlocked, r.FilesRejected, r.WillRetry));
         Assert.Equal(blocked ? null : code, (r.Error as ApiException)?.Code);
@@ -185,24 +187,5 @@ public sealed class UploaderTests : IDisposable
         using var ms = new MemoryStream();
         bmp.Save(ms, ImageFormat.Png);
         return ms.ToArray();
-    }
-
-    static HttpResponseMessage Json(string body, HttpStatusCode status = HttpStatusCode.OK) =>
-        new(status) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
-
-    /// <summary>Answers each request through <see cref="Answer"/> and keeps its path and body.</summary>
-    sealed class Server : HttpMessageHandler
-    {
-        public Func<string, HttpResponseMessage> Answer = _ => Json("{}");
-        public readonly List<string> Paths = [];
-        public readonly Dictionary<string, byte[]> Bodies = [];
-
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage req, CancellationToken ct)
-        {
-            var path = req.RequestUri!.AbsolutePath;
-            Paths.Add(path);
-            Bodies[path] = req.Content is null ? [] : await req.Content.ReadAsByteArrayAsync();
-            return Answer(path);
-        }
     }
 }
