@@ -6,22 +6,20 @@ namespace ForeverScout.Tests;
 [Collection("Process")]
 public sealed class AddonInstallerTests : IDisposable
 {
-    readonly string _root = Path.Combine(Path.GetTempPath(), "fs-addon-" + Guid.NewGuid().ToString("N"));
+    readonly TempDir _tmp = new();
     readonly GameDir _dir;
     readonly string _target;
 
     public AddonInstallerTests()
     {
-        _dir = new GameDir(Path.Combine(_root, "_forever_"), "_forever_");
+        _dir = _tmp.Game(addonVersion: "1.0.0");
         _target = AddonInstaller.TargetDir(_dir);
-        Directory.CreateDirectory(_target);
-        File.WriteAllText(Path.Combine(_target, "ForeverScout.toc"), "## Title: Forever Scout\n## Version: 1.0.0\n");
         File.WriteAllText(Path.Combine(_target, "Old.lua"), "-- gone after the update");
-        SafeFs.UseAppDataDir(Path.Combine(_root, "app"));
+        SafeFs.UseAppDataDir(_tmp["app"]);
         SafeFs.SetGameDir(_dir.Path);
     }
 
-    public void Dispose() { SafeFs.SetGameDir(null); Directory.Delete(_root, true); }
+    public void Dispose() { SafeFs.SetGameDir(null); _tmp.Dispose(); }
 
     static AddonInstaller.AddonFile F(string path, string text) => new(path, Encoding.UTF8.GetBytes(text));
 

@@ -8,20 +8,16 @@ namespace ForeverScout.Tests;
 [Collection("Process")]
 public class FormsTests : IDisposable
 {
-    readonly string _dir = Path.Combine(Path.GetTempPath(), "fs-forms-" + Guid.NewGuid().ToString("N"));
+    readonly TempDir _tmp = new();
 
-    public FormsTests()
-    {
-        Directory.CreateDirectory(_dir);
-        Strings.Apply("en");
-    }
+    public FormsTests() => Strings.Apply("en");
 
-    public void Dispose() => Directory.Delete(_dir, true);
+    public void Dispose() => _tmp.Dispose();
 
     [Fact]
     public void FirstRunRegistersTheNameAndProgramStoresKeyAndContributor()
     {
-        var s = Settings.Load(Path.Combine(_dir, "app"));
+        var s = Settings.Load(_tmp["app"]);
         var server = new TestHandler(_ => TestHandler.Json("""{"id":7,"key":"key-7","name":"Wanderer42"}"""));
         using var api = new ApiClient(null, server);
         using var first = new FirstRunForm(api);
@@ -33,14 +29,14 @@ public class FormsTests : IDisposable
 
         Assert.Equal("{\"name\":\"Wanderer42\"}", server.Body("/api/bidrag/registrera"));
         Assert.Equal("key-7", KeyStore.Load());
-        var saved = Settings.Load(Path.Combine(_dir, "app"));
+        var saved = Settings.Load(_tmp["app"]);
         Assert.Equal(("7", "Wanderer42"), (saved.ContributorId, saved.ContributorName));
     }
 
     [Fact]
     public void FirstRunShowsARefusedNameAndStaysOpen()
     {
-        Settings.Load(Path.Combine(_dir, "app"));
+        Settings.Load(_tmp["app"]);
         var server = new TestHandler(_ => TestHandler.Json("""{"code":"name-taken"}""", HttpStatusCode.Conflict));
         using var api = new ApiClient(null, server);
         using var first = new FirstRunForm(api);
@@ -67,9 +63,9 @@ public class FormsTests : IDisposable
     [Fact]
     public void SettingsSaveRefusesAnUnusableFolderThenStoresFolderAndSwitches()
     {
-        var s = Settings.Load(Path.Combine(_dir, "app"));
-        var game = Directory.CreateDirectory(Path.Combine(_dir, "Game", "_forever_")).FullName;
-        Directory.CreateDirectory(Path.Combine(game, "Interface"));
+        var s = Settings.Load(_tmp["app"]);
+        _tmp.Dir("Game/_forever_/Interface");
+        var game = _tmp["Game/_forever_"];
         using var form = new SettingsForm(s);
         var dir = Find<ComboBox>(form).First(c => c.DropDownStyle == ComboBoxStyle.DropDown);
         var hotfix = Find<CheckBox>(form).First(c => c.Text == Strings.S("set.hotfix"));
@@ -77,7 +73,7 @@ public class FormsTests : IDisposable
         string? refused = null;
         form.Shown += (_, _) =>
         {
-            dir.Text = Path.Combine(_dir, "nothing-here");
+            dir.Text = _tmp["nothing-here"];
             Click(form.AcceptButton);
             refused = Find<Label>(form).First(l => l.ForeColor == Theme.Err).Text;
             dir.Text = game;
@@ -88,7 +84,7 @@ public class FormsTests : IDisposable
 
         Assert.Equal(DialogResult.OK, Modal(form));
         Assert.Equal(Strings.S("pick.invalid"), refused);
-        var saved = Settings.Load(Path.Combine(_dir, "app"));
+        var saved = Settings.Load(_tmp["app"]);
         Assert.Equal(SafeFs.Normalize(game), saved.GameDir);
         Assert.True(saved.IsGameDirConfirmed());
         Assert.Equal((false, true), (saved.UploadHotfix, saved.ShareAuctionPrices));

@@ -5,13 +5,13 @@ namespace ForeverScout.Tests;
 [Collection("Process")]
 public sealed class SafeFsTests : IDisposable
 {
-    readonly string _root = Path.Combine(Path.GetTempPath(), "fs-safefs-" + Guid.NewGuid().ToString("N"));
+    readonly TempDir _tmp = new();
     readonly string _app, _game;
 
     public SafeFsTests()
     {
-        _app = Path.Combine(_root, "app");
-        _game = Path.Combine(_root, "wow", "_forever_");
+        _app = _tmp["app"];
+        _game = _tmp["wow/_forever_"];
         SafeFs.UseAppDataDir(_app);
         SafeFs.SetGameDir(null);
     }
@@ -20,27 +20,19 @@ public sealed class SafeFsTests : IDisposable
     {
         SafeFs.SetGameDir(null);
         SafeFs.AuctionFilesAllowed = false;
-        Directory.Delete(_root, true);
-    }
-
-    string Put(string rel, string text = "x")
-    {
-        var p = Path.Combine(_root, rel);
-        Directory.CreateDirectory(Path.GetDirectoryName(p)!);
-        File.WriteAllText(p, text);
-        return p;
+        _tmp.Dispose();
     }
 
     [Fact]
     public void RefusesReadAndWriteOutsideWhatItAllows()
     {
-        var outside = Put("elsewhere/secret.txt");
+        var outside = _tmp.Write("elsewhere/secret.txt", "x");
         var e = Assert.Throws<SafeFsException>(() => SafeFs.ReadAllBytes(outside, 100));
         Assert.Equal("access-denied", e.Code);
-        Assert.Throws<SafeFsException>(() => SafeFs.WriteAllBytes(Path.Combine(_root, "elsewhere", "new.txt"), [1]));
+        Assert.Throws<SafeFsException>(() => SafeFs.WriteAllBytes(_tmp["elsewhere/new.txt"], [1]));
         Assert.Throws<SafeFsException>(() => SafeFs.DeleteFile(outside));
         Assert.True(File.Exists(outside));
-        Assert.False(File.Exists(Path.Combine(_root, "elsewhere", "new.txt")));
+        Assert.False(File.Exists(_tmp["elsewhere/new.txt"]));
     }
 
     [Fact]
@@ -58,9 +50,9 @@ public sealed class SafeFsTests : IDisposable
     [Fact]
     public void GameFolderAllowsOnlyWhatTheProgramNeeds()
     {
-        var lua = Put("wow/_forever_/WTF/Account/ACC/SavedVariables/ForeverScout.lua", "ForeverScoutDB = {}");
-        var auc = Put("wow/_forever_/WTF/Account/ACC/SavedVariables/Auctionator.lua");
-        var other = Put("wow/_forever_/WTF/Config.wtf");
+        var lua = _tmp.Write("wow/_forever_/WTF/Account/ACC/SavedVariables/ForeverScout.lua", "ForeverScoutDB = {}");
+        var auc = _tmp.Write("wow/_forever_/WTF/Account/ACC/SavedVariables/Auctionator.lua", "x");
+        var other = _tmp.Write("wow/_forever_/WTF/Config.wtf", "x");
         Assert.Equal(SafeFs.Normalize(_game), SafeFs.SetGameDir(_game + Path.DirectorySeparatorChar));
 
         Assert.Equal(19, SafeFs.ReadAllBytes(lua, 100).Length);

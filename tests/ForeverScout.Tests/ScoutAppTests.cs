@@ -6,22 +6,19 @@ namespace ForeverScout.Tests;
 [Collection("Process")]
 public sealed class ScoutAppTests : IDisposable
 {
-    readonly string _root = Path.Combine(Path.GetTempPath(), "fs-app-" + Guid.NewGuid().ToString("N"));
+    readonly TempDir _tmp = new();
 
     public ScoutAppTests() => Strings.Apply("en");
 
-    public void Dispose() { SafeFs.SetGameDir(null); Directory.Delete(_root, true); }
+    public void Dispose() { SafeFs.SetGameDir(null); _tmp.Dispose(); }
 
     [Fact]
     public void UploadNowLogsTheUploadClearsTheErrorAndRefreshesPoints()
     {
-        var game = Path.Combine(_root, "_forever_");
-        var save = Path.Combine(game, "WTF", "Account", "ACC", "SavedVariables", "ForeverScout.lua");
-        Directory.CreateDirectory(Path.GetDirectoryName(save)!);
-        Directory.CreateDirectory(Path.Combine(game, "Interface", "AddOns"));
-        File.WriteAllText(save, "ForeverScoutDB = { addon = \"1.0.0\", seq = 2, npcs = { [448] = { q = 2 } } }\n");
-        var settings = Settings.Load(Path.Combine(_root, "app"));
-        settings.GameDir = game;
+        var game = _tmp.Game();
+        _tmp.Write("_forever_/WTF/Account/ACC/SavedVariables/ForeverScout.lua", "ForeverScoutDB = { addon = \"1.0.0\", seq = 2, npcs = { [448] = { q = 2 } } }\n");
+        var settings = Settings.Load(_tmp["app"]);
+        settings.GameDir = game.Path;
         settings.ConfirmGameDir();
         var server = new TestHandler(r => TestHandler.Json(r.RequestUri!.AbsolutePath == "/api/bidrag/jag"
             ? """{"points":12,"rank":3}""" : """{"accepted":{"npcs":1},"points":10,"rank":4}"""));

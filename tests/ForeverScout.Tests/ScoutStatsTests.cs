@@ -6,21 +6,21 @@ namespace ForeverScout.Tests;
 [Collection("Process")]
 public sealed class ScoutStatsTests : IDisposable
 {
-    readonly string _root = Path.Combine(Path.GetTempPath(), "fs-stats-" + Guid.NewGuid().ToString("N"));
+    readonly TempDir _tmp = new();
     readonly string _file;
 
     public ScoutStatsTests()
     {
-        _file = Path.Combine(_root, "WTF", "Account", "ACC", "SavedVariables", "ForeverScout.lua");
-        Directory.CreateDirectory(Path.GetDirectoryName(_file)!);
-        SafeFs.UseAppDataDir(Path.Combine(_root, "app"));
-        SafeFs.SetGameDir(_root);
+        _tmp.Dir("WTF/Account/ACC/SavedVariables");
+        _file = _tmp["WTF/Account/ACC/SavedVariables/ForeverScout.lua"];
+        SafeFs.UseAppDataDir(_tmp["app"]);
+        SafeFs.SetGameDir(_tmp.Path);
     }
 
     public void Dispose()
     {
         SafeFs.SetGameDir(null);
-        Directory.Delete(_root, true);
+        _tmp.Dispose();
     }
 
     const string Npcs = "{\n\t\t[448] = { [\"q\"] = 3, [\"n\"] = \"Höggër\" },\n\t\t[449] = { [\"q\"] = 10 },\n\t\t[\"junk\"] = 5,\n\t}";

@@ -8,18 +8,18 @@ namespace ForeverScout.Tests;
 [Collection("Process")]
 public sealed class ScreenshotsTests : IDisposable
 {
-    readonly string _dir = Path.Combine(Path.GetTempPath(), "fs-shots-" + Guid.NewGuid().ToString("N"));
+    readonly TempDir _tmp = new();
 
     public ScreenshotsTests() => Strings.Apply("en");
 
-    public void Dispose() => Directory.Delete(_dir, true);
+    public void Dispose() => _tmp.Dispose();
 
     [Fact]
     public void RunWritesEachPictureIntoTheAppDataFolderAndEndsTheApp()
     {
         // No key: nothing is asked of the server.
         using var api = new ApiClient();
-        using var app = new ScoutApp(Settings.Load(_dir), api);
+        using var app = new ScoutApp(Settings.Load(_tmp.Path), api);
         Exception? error = null;
         app.OnUi(async () => { try { await Screenshots.Run(app); } catch (Exception e) { error = e; app.Exit(); } });
         using var guard = new System.Windows.Forms.Timer { Interval = 60000 };
@@ -28,7 +28,7 @@ public sealed class ScreenshotsTests : IDisposable
         Application.Run(app);
 
         Assert.Null(error);
-        var shots = Path.Combine(_dir, "screenshots");
+        var shots = _tmp["screenshots"];
         Assert.Equal(["close-dialog", "dashboard", "dpi150", "empty", "error", "onboarding", "onboarding-name-taken",
             "settings", "small", "tray-menu", "uploading"],
             Directory.GetFiles(shots, "scout-v1-*.png").Select(f => Path.GetFileNameWithoutExtension(f)["scout-v1-".Length..]).OrderBy(n => n, StringComparer.Ordinal));

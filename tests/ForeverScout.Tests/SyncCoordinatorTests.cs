@@ -8,9 +8,10 @@ public class SyncCoordinatorTests
     [Fact]
     public async Task NotifySyncsNowAndAChangedFileSyncsOnceItSettles()
     {
-        var game = new GameDir(Path.Combine(Path.GetTempPath(), "fs-sync-" + Guid.NewGuid().ToString("N")), "_retail_");
-        var file = Path.Combine(game.AccountDir, "ACCOUNT", "SavedVariables", "ForeverScout.lua");
-        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        using var tmp = new TempDir();
+        var game = tmp.Game("_retail_");
+        tmp.Dir("_retail_/WTF/Account/ACCOUNT/SavedVariables");
+        var file = tmp["_retail_/WTF/Account/ACCOUNT/SavedVariables/ForeverScout.lua"];
         SafeFs.SetGameDir(game.Path);
         var synced = new SemaphoreSlim(0);
         try
@@ -30,10 +31,6 @@ public class SyncCoordinatorTests
             Assert.True(DateTime.UtcNow - last >= TimeSpan.FromSeconds(2));      // quiet since the last write
             Assert.False(await synced.WaitAsync(1000));                           // both writes made one sync
         }
-        finally
-        {
-            SafeFs.SetGameDir(null);
-            Directory.Delete(game.Path, true);
-        }
+        finally { SafeFs.SetGameDir(null); }
     }
 }

@@ -6,26 +6,20 @@ namespace ForeverScout.Tests;
 [Collection("Process")]
 public sealed class UploadPreviewTests : IDisposable
 {
-    readonly string _root = Path.Combine(Path.GetTempPath(), "fs-prev-" + Guid.NewGuid().ToString("N"));
+    readonly TempDir _tmp = new();
 
     public UploadPreviewTests() => Strings.Apply("en");
 
-    public void Dispose() { SafeFs.SetGameDir(null); Directory.Delete(_root, true); }
+    public void Dispose() { SafeFs.SetGameDir(null); _tmp.Dispose(); }
 
     [Fact]
     public async Task FileIsToBeSentThenUnchangedAfterAnUploadAndAForeignFileIsRefused()
     {
-        var dir = new GameDir(Path.Combine(_root, "_forever_"), "_forever_");
-        void Save(string account, string text)
-        {
-            var path = Path.Combine(dir.AccountDir, account, "SavedVariables", "ForeverScout.lua");
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            File.WriteAllText(path, text);
-        }
-        Save("A", "ForeverScoutDB = { seq = 1, npcs = { [1] = { q = 1 } } }\n");
-        Save("B", "ForeverScoutDB = {}\nOtherAddonDB = { secret = 1 }\n");
+        var dir = new GameDir(_tmp["_forever_"], "_forever_");
+        _tmp.Write("_forever_/WTF/Account/A/SavedVariables/ForeverScout.lua", "ForeverScoutDB = { seq = 1, npcs = { [1] = { q = 1 } } }\n");
+        _tmp.Write("_forever_/WTF/Account/B/SavedVariables/ForeverScout.lua", "ForeverScoutDB = {}\nOtherAddonDB = { secret = 1 }\n");
         SafeFs.SetGameDir(dir.Path);
-        var settings = Settings.Load(Path.Combine(_root, "app"));
+        var settings = Settings.Load(_tmp["app"]);
         using var api = new ApiClient(null, new TestHandler(_ => TestHandler.Json("{}"))) { Key = "k" };
 
         var before = UploadPreview.Build(api, dir, settings);

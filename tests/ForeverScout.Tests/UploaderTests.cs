@@ -10,7 +10,7 @@ namespace ForeverScout.Tests;
 [Collection("Process")]
 public sealed class UploaderTests : IDisposable
 {
-    readonly string _root = Path.Combine(Path.GetTempPath(), "fs-up-" + Guid.NewGuid().ToString("N"));
+    readonly TempDir _tmp = new();
     readonly GameDir _dir;
     readonly Settings _settings;
     readonly TestHandler _server;
@@ -21,23 +21,16 @@ public sealed class UploaderTests : IDisposable
 
     public UploaderTests()
     {
-        _dir = new GameDir(Path.Combine(_root, "_forever_"), "_forever_");
-        Directory.CreateDirectory(Path.Combine(_dir.Path, "Interface", "AddOns"));
+        _dir = _tmp.Game();
         SafeFs.SetGameDir(_dir.Path);
-        _settings = Settings.Load(Path.Combine(_root, "app"));
+        _settings = Settings.Load(_tmp["app"]);
         _server = new TestHandler(r => _answer(r.RequestUri!.AbsolutePath));
         _uploader = new Uploader(new ApiClient("https://elsewhere.example", _server) { Key = "k" }, _settings);
     }
 
-    public void Dispose() { SafeFs.SetGameDir(null); SafeFs.AuctionFilesAllowed = false; Directory.Delete(_root, true); }
+    public void Dispose() { SafeFs.SetGameDir(null); SafeFs.AuctionFilesAllowed = false; _tmp.Dispose(); }
 
-    string Write(string rel, byte[] data)
-    {
-        var path = Path.Combine(_dir.Path, rel);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllBytes(path, data);
-        return path;
-    }
+    string Write(string rel, byte[] data) => _tmp.Write("_forever_/" + rel, data);
 
     string WriteSave(string account, string text) => Write($"WTF/Account/{account}/SavedVariables/ForeverScout.lua", Encoding.UTF8.GetBytes(text));
 
@@ -64,7 +57,7 @@ public sealed class UploaderTests : IDisposable
         Assert.Null(r.Error);
 
         // What the round recorded survives a reload, so the next round sends nothing.
-        var saved = Settings.Load(Path.Combine(_root, "app"));
+        var saved = Settings.Load(_tmp["app"]);
         Assert.Equal(9, saved.UploadedSeq[Privacy.FileKey(good)]);
         Assert.Equal((10, 3, "Hogger"), (saved.Points, saved.Rank, saved.LastConfirmed[0].Name));
         Assert.NotNull(saved.LastUploadUtc);
