@@ -12,11 +12,10 @@ public sealed class AddonInstallerTests : IDisposable
 
     public AddonInstallerTests()
     {
-        _dir = _tmp.Game(addonVersion: "1.0.0");
+        _dir = _tmp.UseGame(addonVersion: "1.0.0");
         _target = AddonInstaller.TargetDir(_dir);
         File.WriteAllText(Path.Combine(_target, "Old.lua"), "-- gone after the update");
         SafeFs.UseAppDataDir(_tmp["app"]);
-        SafeFs.SetGameDir(_dir.Path);
     }
 
     public void Dispose() { SafeFs.SetGameDir(null); _tmp.Dispose(); }

@@ -12,17 +12,10 @@ public sealed class AddonReceiptTests : IDisposable
 
     public void Dispose() { SafeFs.SetGameDir(null); _tmp.Dispose(); }
 
-    private GameDir Game(string? addon)
-    {
-        var g = _tmp.Game(addonVersion: addon);
-        SafeFs.SetGameDir(g.Path);
-        return g;
-    }
-
     [Fact]
     public void ReceiptIsWrittenAfterAnUploadIntoTheIntactAddon()
     {
-        var game = Game("1.4.0");
+        var game = _tmp.UseGame(addonVersion: "1.4.0");
         var s = new Settings { PendingPoints = 40, PendingFinds = 3 };
         var report = new SyncReport { FilesUploaded = 1, RecordsAccepted = 17, ShotsUploaded = 2 };
 
@@ -39,12 +32,12 @@ public sealed class AddonReceiptTests : IDisposable
     {
         var report = new SyncReport { FilesUploaded = 1 };
         Assert.False(AddonReceipt.AfterUpload(null, new Settings(), report, _now));
-        var game = Game(null);
+        var game = _tmp.UseGame();
         _tmp.Dir("_forever_/Interface/AddOns/ForeverScout");   // the folder without its .toc
         Assert.False(AddonReceipt.AfterUpload(game, new Settings(), report, _now));
         Assert.False(File.Exists(AddonReceipt.PathFor(game)));
 
-        game = Game("1.4.0");
+        game = _tmp.UseGame(addonVersion: "1.4.0");
         Assert.False(AddonReceipt.AfterUpload(game, new Settings(), new SyncReport { HotfixStored = 1 }, _now));
         Assert.False(File.Exists(AddonReceipt.PathFor(game)));
     }

@@ -50,8 +50,7 @@ public class AuctionTests
     {
         using var tmp = new TempDir();
         SafeFs.UseAppDataDir(tmp.Dir("app"));
-        var game = tmp.Game();
-        SafeFs.SetGameDir(game.Path);
+        var game = tmp.UseGame();
         SafeFs.AuctionFilesAllowed = true;
         var entry = new Dictionary<object, object> { ["l"] = new Dictionary<object, object> { [D - 1] = 70_000 }, ["a"] = new Dictionary<object, object> { [D - 1] = 2 } };
         var realm = new Dictionary<object, object> { ["2592"] = entry };

@@ -19,13 +19,6 @@ public sealed class GameWatchTests : IDisposable
 
     public void Dispose() { SafeFs.SetGameDir(null); _tmp.Dispose(); }
 
-    private GameDir Game(string? addon)
-    {
-        var g = _tmp.Game(addonVersion: addon);
-        SafeFs.SetGameDir(g.Path);
-        return g;
-    }
-
     /// <summary>The game saved the account's folder (and the add-on's file, when given) this many minutes after t0.</summary>
     private void Saved(double folder, double? file = null)
     {
@@ -38,7 +31,7 @@ public sealed class GameWatchTests : IDisposable
     [Fact]
     public void SilentSessionWarnsOnceUntilTheAddonSavesAgain()
     {
-        var game = Game("1.4.0");
+        var game = _tmp.UseGame(addonVersion: "1.4.0");
         var s = Settings.Load(_tmp["app"]);
         Assert.Equal(new GameWatch.Result(null!, false), Tick(game, s, 0));   // saves before the first look prove nothing
 
@@ -58,7 +51,7 @@ public sealed class GameWatchTests : IDisposable
     [Fact]
     public void WithoutTheAddonASilentSaveIsOnlyMarkedSeen()
     {
-        var game = Game(null);
+        var game = _tmp.UseGame();
         var s = Settings.Load(_tmp["app"]);
         Tick(game, s, 0);
         Saved(10);
@@ -66,14 +59,14 @@ public sealed class GameWatchTests : IDisposable
         Assert.Equal(_t0.AddMinutes(10), s.SilentSaveUtc);
 
         // Installing the add-on afterwards does not warn about that old save.
-        game = Game("1.4.0");
+        game = _tmp.UseGame(addonVersion: "1.4.0");
         Assert.Equal(new GameWatch.Result(null!, false), Tick(game, s, 14));
     }
 
     [Fact]
     public void ReloadReminderStaysUntilASaveProvesTheReload()
     {
-        var game = Game("1.5.0");
+        var game = _tmp.UseGame(addonVersion: "1.5.0");
         var s = Settings.Load(_tmp["app"]);
         ReloadReminder.OnInstalled(s, "1.4.0", "1.5.0", _t0);
 

@@ -19,19 +19,12 @@ public sealed class ShotListFileTests : IDisposable
 
     public void Dispose() { SafeFs.SetGameDir(null); _tmp.Dispose(); }
 
-    private GameDir Game(string? addon)
-    {
-        var g = _tmp.Game(addonVersion: addon);
-        SafeFs.SetGameDir(g.Path);
-        return g;
-    }
-
     private Task<int?> Refresh(GameDir g, Settings s) => ShotListFile.RefreshAsync(new ApiClient(handler: _http), g, s, _now);
 
     [Fact]
     public async Task DailyListIsWrittenIntoTheInstalledAddon()
     {
-        var game = Game("1.4.0");
+        var game = _tmp.UseGame(addonVersion: "1.4.0");
         var s = Settings.Load(_tmp["app"]);
 
         Assert.Equal(3, await Refresh(game, s));
@@ -49,10 +42,10 @@ public sealed class ShotListFileTests : IDisposable
     public async Task NothingIsWrittenWithoutTheAddonOrOverANewerList()
     {
         var s = Settings.Load(_tmp["app"]);
-        Assert.Null(await Refresh(Game(null), s));
+        Assert.Null(await Refresh(_tmp.UseGame(), s));
         Assert.Empty(_http.Sent);
 
-        var game = Game("1.4.0");
+        var game = _tmp.UseGame(addonVersion: "1.4.0");
         var newer = ShotListFile.Render(new("2025-03-10", [9]));
         File.WriteAllText(ShotListFile.PathFor(game), newer);
         Assert.Null(await Refresh(game, s));

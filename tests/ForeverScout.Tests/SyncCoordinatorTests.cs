@@ -9,10 +9,9 @@ public class SyncCoordinatorTests
     public async Task NotifySyncsNowAndAChangedFileSyncsOnceItSettles()
     {
         using var tmp = new TempDir();
-        var game = tmp.Game("_retail_");
+        var game = tmp.UseGame("_retail_");
         tmp.Dir("_retail_/WTF/Account/ACCOUNT/SavedVariables");
         var file = tmp["_retail_/WTF/Account/ACCOUNT/SavedVariables/ForeverScout.lua"];
-        SafeFs.SetGameDir(game.Path);
         var synced = new SemaphoreSlim(0);
         try
         {

@@ -32,6 +32,14 @@ public sealed class TempDir : IDisposable
         return new(this[flavor], flavor);
     }
 
+    /// <summary>A game folder as <see cref="Game"/> makes it, set as SafeFs's game folder.</summary>
+    public ForeverScout.Core.GameDir UseGame(string flavor = "_forever_", string? addonVersion = null)
+    {
+        var g = Game(flavor, addonVersion);
+        ForeverScout.Core.SafeFs.SetGameDir(g.Path);
+        return g;
+    }
+
     public void Dispose()
     {
         try { Directory.Delete(Path, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }

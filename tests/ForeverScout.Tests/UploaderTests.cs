@@ -21,8 +21,7 @@ public sealed class UploaderTests : IDisposable
 
     public UploaderTests()
     {
-        _dir = _tmp.Game();
-        SafeFs.SetGameDir(_dir.Path);
+        _dir = _tmp.UseGame();
         _settings = Settings.Load(_tmp["app"]);
         _server = new TestHandler(r => _answer(r.RequestUri!.AbsolutePath));
         _uploader = new Uploader(new ApiClient("https://elsewhere.example", _server) { Key = "k" }, _settings);
