@@ -158,7 +158,7 @@ internal sealed class MainForm : Form
         body.RowStyles.Add(new RowStyle(SizeType.AutoSize));                                         // Overview heading
         // The grid row has a fixed height, so the body scrolls rather than the grid stretching or
         // collapsing. The 304 logical units are scaled for DPI.
-        body.RowStyles.Add(new RowStyle(SizeType.Absolute, this.LogicalToDeviceUnits(304)));              // The grid: fixed
+        body.RowStyles.Add(new RowStyle(SizeType.Absolute, this.LogicalToDeviceUnits(304)));         // The grid: fixed
         body.RowStyles.Add(new RowStyle(SizeType.AutoSize));
 
         var stats = _stats = new TableLayoutPanel
