@@ -1,5 +1,4 @@
 using System.Net;
-using System.Text;
 using System.Windows.Forms;
 using ForeverScout.Core;
 
@@ -9,21 +8,17 @@ namespace ForeverScout.Tests;
 [Collection("Process")]
 public class FormsTests : IDisposable
 {
-    readonly string _dir = Path.Combine(Path.GetTempPath(), "fs-forms-" + Guid.NewGuid().ToString("N"));
+    readonly TempDir _tmp = new();
 
-    public FormsTests()
-    {
-        Directory.CreateDirectory(_dir);
-        Strings.Apply("en");
-    }
+    public FormsTests() => Strings.Apply("en");
 
-    public void Dispose() => Directory.Delete(_dir, true);
+    public void Dispose() => _tmp.Dispose();
 
     [Fact]
     public void FirstRunRegistersTheNameAndProgramStoresKeyAndContributor()
     {
-        var s = Settings.Load(Path.Combine(_dir, "app"));
-        var server = new Server(HttpStatusCode.OK, """{"id":7,"key":"key-7","name":"Wanderer42"}""");
+        var s = Settings.Load(_tmp["app"]);
+        var server = new TestHandler(_ => TestHandler.Json("""{"id":7,"key":"key-7","name":"Wanderer42"}"""));
         using var api = new ApiClient(null, server);
         using var first = new FirstRunForm(api);
         first.Shown += (_, _) => { first.SetName(" Wanderer42 "); Click(first.AcceptButton); };
@@ -32,17 +27,17 @@ public class FormsTests : IDisposable
         // What Program.Main does with the result.
         ContributorStore.Save(first.Result!, api, s, key => KeyStore.Save(key));
 
-        Assert.Contains("/api/bidrag/registrera {\"name\":\"Wanderer42\"}", server.Seen);
+        Assert.Equal("{\"name\":\"Wanderer42\"}", server.Body("/api/bidrag/registrera"));
         Assert.Equal("key-7", KeyStore.Load());
-        var saved = Settings.Load(Path.Combine(_dir, "app"));
+        var saved = Settings.Load(_tmp["app"]);
         Assert.Equal(("7", "Wanderer42"), (saved.ContributorId, saved.ContributorName));
     }
 
     [Fact]
     public void FirstRunShowsARefusedNameAndStaysOpen()
     {
-        Settings.Load(Path.Combine(_dir, "app"));
-        var server = new Server(HttpStatusCode.Conflict, """{"code":"name-taken"}""");
+        Settings.Load(_tmp["app"]);
+        var server = new TestHandler(_ => TestHandler.Json("""{"code":"name-taken"}""", HttpStatusCode.Conflict));
         using var api = new ApiClient(null, server);
         using var first = new FirstRunForm(api);
         string? error = null;
@@ -51,7 +46,7 @@ public class FormsTests : IDisposable
         var poll = new System.Windows.Forms.Timer { Interval = 50 };
         poll.Tick += (_, _) =>
         {
-            if (server.Seen.Count == 0 || !((Button)first.AcceptButton).Enabled) return;
+            if (server.Sent.Count == 0 || !((Button)first.AcceptButton).Enabled) return;
             poll.Stop();
             error = Find<Label>(first).First(l => l.ForeColor == Theme.Err).Text;
             Click(first.CancelButton);
@@ -68,9 +63,9 @@ public class FormsTests : IDisposable
     [Fact]
     public void SettingsSaveRefusesAnUnusableFolderThenStoresFolderAndSwitches()
     {
-        var s = Settings.Load(Path.Combine(_dir, "app"));
-        var game = Directory.CreateDirectory(Path.Combine(_dir, "Game", "_forever_")).FullName;
-        Directory.CreateDirectory(Path.Combine(game, "Interface"));
+        var s = Settings.Load(_tmp["app"]);
+        _tmp.Dir("Game/_forever_/Interface");
+        var game = _tmp["Game/_forever_"];
         using var form = new SettingsForm(s);
         var dir = Find<ComboBox>(form).First(c => c.DropDownStyle == ComboBoxStyle.DropDown);
         var hotfix = Find<CheckBox>(form).First(c => c.Text == Strings.S("set.hotfix"));
@@ -78,7 +73,7 @@ public class FormsTests : IDisposable
         string? refused = null;
         form.Shown += (_, _) =>
         {
-            dir.Text = Path.Combine(_dir, "nothing-here");
+            dir.Text = _tmp["nothing-here"];
             Click(form.AcceptButton);
             refused = Find<Label>(form).First(l => l.ForeColor == Theme.Err).Text;
             dir.Text = game;
@@ -89,7 +84,7 @@ public class FormsTests : IDisposable
 
         Assert.Equal(DialogResult.OK, Modal(form));
         Assert.Equal(Strings.S("pick.invalid"), refused);
-        var saved = Settings.Load(Path.Combine(_dir, "app"));
+        var saved = Settings.Load(_tmp["app"]);
         Assert.Equal(SafeFs.Normalize(game), saved.GameDir);
         Assert.True(saved.IsGameDirConfirmed());
         Assert.Equal((false, true), (saved.UploadHotfix, saved.ShareAuctionPrices));
@@ -141,16 +136,4 @@ public class FormsTests : IDisposable
 
     static IEnumerable<T> Find<T>(Control root) where T : Control =>
         root.Controls.Cast<Control>().SelectMany(c => Find<T>(c).Prepend(c)).OfType<T>();
-
-    /// <summary>Answers every request with one status and body, and keeps path and body of each.</summary>
-    sealed class Server(HttpStatusCode status, string json) : HttpMessageHandler
-    {
-        public List<string> Seen { get; } = [];
-
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            Seen.Add(request.RequestUri!.AbsolutePath + " " + (request.Content is null ? "" : await request.Content.ReadAsStringAsync()));
-            return new HttpResponseMessage(status) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
-        }
-    }
 }

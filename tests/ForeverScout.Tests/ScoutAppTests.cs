@@ -1,4 +1,3 @@
-using System.Text;
 using ForeverScout.Core;
 
 namespace ForeverScout.Tests;
@@ -7,24 +6,22 @@ namespace ForeverScout.Tests;
 [Collection("Process")]
 public sealed class ScoutAppTests : IDisposable
 {
-    readonly string _root = Path.Combine(Path.GetTempPath(), "fs-app-" + Guid.NewGuid().ToString("N"));
+    readonly TempDir _tmp = new();
 
     public ScoutAppTests() => Strings.Apply("en");
 
-    public void Dispose() { SafeFs.SetGameDir(null); Directory.Delete(_root, true); }
+    public void Dispose() { SafeFs.SetGameDir(null); _tmp.Dispose(); }
 
     [Fact]
     public void UploadNowLogsTheUploadClearsTheErrorAndRefreshesPoints()
     {
-        var game = Path.Combine(_root, "_forever_");
-        var save = Path.Combine(game, "WTF", "Account", "ACC", "SavedVariables", "ForeverScout.lua");
-        Directory.CreateDirectory(Path.GetDirectoryName(save)!);
-        Directory.CreateDirectory(Path.Combine(game, "Interface", "AddOns"));
-        File.WriteAllText(save, "ForeverScoutDB = { addon = \"1.0.0\", seq = 2, npcs = { [448] = { q = 2 } } }\n");
-        var settings = Settings.Load(Path.Combine(_root, "app"));
-        settings.GameDir = game;
+        var game = _tmp.Game();
+        _tmp.Write("_forever_/WTF/Account/ACC/SavedVariables/ForeverScout.lua", "ForeverScoutDB = { addon = \"1.0.0\", seq = 2, npcs = { [448] = { q = 2 } } }\n");
+        var settings = Settings.Load(_tmp["app"]);
+        settings.GameDir = game.Path;
         settings.ConfirmGameDir();
-        var server = new Server();
+        var server = new TestHandler(r => TestHandler.Json(r.RequestUri!.AbsolutePath == "/api/bidrag/jag"
+            ? """{"points":12,"rank":3}""" : """{"accepted":{"npcs":1},"points":10,"rank":4}"""));
         using var api = new ApiClient(null, server) { Key = "k" };
         using var app = new ScoutApp(settings, api);
         app.ApplyGameDir();
@@ -52,17 +49,4 @@ public sealed class ScoutAppTests : IDisposable
         Assert.Equal((12, 3), (settings.Points, settings.Rank));
     }
 
-    /// <summary>Takes the upload, then answers the account call with the refreshed points.</summary>
-    sealed class Server : HttpMessageHandler
-    {
-        public readonly List<string> Paths = [];
-
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage req, CancellationToken ct)
-        {
-            var path = req.RequestUri!.AbsolutePath;
-            Paths.Add(path);
-            var json = path == "/api/bidrag/jag" ? """{"points":12,"rank":3}""" : """{"accepted":{"npcs":1},"points":10,"rank":4}""";
-            return Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent(json, Encoding.UTF8, "application/json") });
-        }
-    }
 }

@@ -1,4 +1,3 @@
-using System.Text;
 using ForeverScout.Core;
 
 namespace ForeverScout.Tests;
@@ -7,27 +6,21 @@ namespace ForeverScout.Tests;
 [Collection("Process")]
 public sealed class UploadPreviewTests : IDisposable
 {
-    readonly string _root = Path.Combine(Path.GetTempPath(), "fs-prev-" + Guid.NewGuid().ToString("N"));
+    readonly TempDir _tmp = new();
 
     public UploadPreviewTests() => Strings.Apply("en");
 
-    public void Dispose() { SafeFs.SetGameDir(null); Directory.Delete(_root, true); }
+    public void Dispose() { SafeFs.SetGameDir(null); _tmp.Dispose(); }
 
     [Fact]
     public async Task FileIsToBeSentThenUnchangedAfterAnUploadAndAForeignFileIsRefused()
     {
-        var dir = new GameDir(Path.Combine(_root, "_forever_"), "_forever_");
-        void Save(string account, string text)
-        {
-            var path = Path.Combine(dir.AccountDir, account, "SavedVariables", "ForeverScout.lua");
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            File.WriteAllText(path, text);
-        }
-        Save("A", "ForeverScoutDB = { seq = 1, npcs = { [1] = { q = 1 } } }\n");
-        Save("B", "ForeverScoutDB = {}\nOtherAddonDB = { secret = 1 }\n");
+        var dir = new GameDir(_tmp["_forever_"], "_forever_");
+        _tmp.Write("_forever_/WTF/Account/A/SavedVariables/ForeverScout.lua", "ForeverScoutDB = { seq = 1, npcs = { [1] = { q = 1 } } }\n");
+        _tmp.Write("_forever_/WTF/Account/B/SavedVariables/ForeverScout.lua", "ForeverScoutDB = {}\nOtherAddonDB = { secret = 1 }\n");
         SafeFs.SetGameDir(dir.Path);
-        var settings = Settings.Load(Path.Combine(_root, "app"));
-        using var api = new ApiClient(null, new Ok()) { Key = "k" };
+        var settings = Settings.Load(_tmp["app"]);
+        using var api = new ApiClient(null, new TestHandler(_ => TestHandler.Json("{}"))) { Key = "k" };
 
         var before = UploadPreview.Build(api, dir, settings);
         Assert.Equal(2, Count(before, "Status: will be sent at the next upload"));
@@ -43,10 +36,4 @@ public sealed class UploadPreviewTests : IDisposable
     }
 
     static int Count(string text, string line) => text.Split(["\r\n"], StringSplitOptions.None).Count(l => l == line);
-
-    sealed class Ok : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage req, CancellationToken ct) =>
-            Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent("{}", Encoding.UTF8, "application/json") });
-    }
 }
