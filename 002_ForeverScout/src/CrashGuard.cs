@@ -41,18 +41,26 @@ internal static class CrashGuard
         };
         // Mono's BeginInvoke keeps a thrown exception in its IAsyncResult instead of raising it as
         // Windows does, so posted work (async void handlers, awaits on the UI thread) would fail unseen.
-        if (Type.GetType("Mono.Runtime") is not null)
+        if (OnMono)
         {
             WindowsFormsSynchronizationContext.AutoInstall = false;
             SynchronizationContext.SetSynchronizationContext(new PostGuard(new WindowsFormsSynchronizationContext()));
         }
     }
 
+    private static readonly bool OnMono = Type.GetType("Mono.Runtime") is not null;
+
+    /// <summary>Work for Control.BeginInvoke: Mono keeps what it throws in the IAsyncResult, so there a
+    /// throw is handed to ThreadException here, as Windows' message loop does.</summary>
+    public static Action Guard(Action a) => !OnMono ? a : () =>
+    {
+        try { a(); } catch (Exception ex) { Application.OnThreadException(ex); }
+    };
+
     /// <summary>The UI thread's context under Mono: posted work that throws goes to ThreadException.</summary>
     private sealed class PostGuard(SynchronizationContext inner) : SynchronizationContext
     {
-        public override void Post(SendOrPostCallback d, object? state) =>
-            inner.Post(s => { try { d(s); } catch (Exception ex) { Application.OnThreadException(ex); } }, state);
+        public override void Post(SendOrPostCallback d, object? state) => inner.Post(s => Guard(() => d(s))(), state);
         public override void Send(SendOrPostCallback d, object? state) => inner.Send(d, state);
         public override SynchronizationContext CreateCopy() => this;
     }

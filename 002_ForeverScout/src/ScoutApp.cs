@@ -132,7 +132,7 @@ internal sealed class ScoutApp : ApplicationContext
 
     public void OnUi(Action a)
     {
-        try { if (!_ui.IsDisposed) _ui.BeginInvoke(a); }
+        try { if (!_ui.IsDisposed) _ui.BeginInvoke(CrashGuard.Guard(a)); }
         catch (InvalidOperationException) { }            // kontrollen hann stängas först
     }
 
