@@ -20,7 +20,7 @@ internal static class Program
         bool userStarted = !restarted
             && !args.Contains("--tray") && !args.Contains("--minimized") && !shots
             && !Autostart.LaunchedAtLogin();
-        var instance = SingleInstance.TryAcquire(InstanceId,
+        var instance = Acquire(
             () => { app?.OnUi(() => app.ShowWindow()); },
             // A self-update restart spawns this process while the old one is
             // still shutting down; wait a bounded time for the mutex instead
@@ -43,12 +43,13 @@ internal static class Program
             // should replace it before anything shows.
             var req = new TakeoverRequest(BuildInfo.Version.ToString(3),
                 Environment.ProcessPath ?? "");
-            switch (Takeover.Request(InstanceId, req, TimeSpan.FromSeconds(3)))
+            switch (OperatingSystem.IsWindows() ? Takeover.Request(InstanceId, req, TimeSpan.FromSeconds(3))
+                : UnixInstance.Request(req, TimeSpan.FromSeconds(3)))
             {
                 case TakeoverOutcome.TakeOver: // Old exited; its mutex should follow
                     // Granted only means the old instance agreed to exit, so its mutex is waited
                     // for up to 15 seconds instead of assuming it is already free.
-                    instance = SingleInstance.TryAcquire(InstanceId,
+                    instance = Acquire(
                         () => app?.OnUi(() => app.ShowWindow()), TimeSpan.FromSeconds(15));
                     if (instance is null) // Old instance still holds the mutex
                     {
@@ -61,7 +62,7 @@ internal static class Program
                 default: // Old absent or not answering
                     // The running instance is nudged to show its window before this one exits, so
                     // the launch still has a visible result.
-                    SingleInstance.SignalExisting(InstanceId);
+                    if (OperatingSystem.IsWindows()) SingleInstance.SignalExisting(InstanceId);
                     MessageBox.Show(Strings.S("takeover.old"), "Forever Scout", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     return 0;
             }
@@ -101,7 +102,7 @@ internal static class Program
         app = scout;
         // Another launch may ask this instance to yield to a newer build
         // or to bring its window to the front.
-        using var takeover = Takeover.Listen(InstanceId,
+        using var takeover = Listen(instance,
             req => Takeover.Decide(BuildInfo.Version, Environment.ProcessPath ?? "", req),
             decision => scout.OnUi(() =>
             {
@@ -139,5 +140,20 @@ internal static class Program
         Application.Run(scout);
         // The app keeps running in the tray after its window closes.
         return 0;
+    }
+
+    // Windows guards with a named mutex and answers later starts on a named pipe. Mono keeps a
+    // named Mutex per process and a pipe name per machine, so elsewhere UnixInstance does both:
+    // a file lock and a socket in this user's app data folder.
+    static IDisposable? Acquire(Action onActivate, TimeSpan? waitForPrevious)
+        => OperatingSystem.IsWindows() ? SingleInstance.TryAcquire(InstanceId, onActivate, waitForPrevious)
+            : UnixInstance.TryAcquire(waitForPrevious);
+
+    // The held UnixInstance stops listening when it is disposed with the instance.
+    static IDisposable? Listen(IDisposable instance, Func<TakeoverRequest, TakeoverDecision> decide, Action<TakeoverDecision> act)
+    {
+        if (instance is not UnixInstance unix) return Takeover.Listen(InstanceId, decide, act);
+        unix.Listen(decide, act);
+        return null;
     }
 }
