@@ -728,7 +728,7 @@ internal sealed class ScoutApp : ApplicationContext
                 if (interactive) Message(wait, Strings.S("app"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
         }
-        var data = await Api.DownloadReleaseFileAsync(release, ReleaseKind.Client, Settings.TrustedKeys,
+        var data = await Api.DownloadReleaseFileAsync(release, ReleaseKind.Addon, Settings.TrustedKeys,
             20L * 1024 * 1024);
         AddonInstaller.Install(dir, AddonInstaller.FromZip(data));
         // A successful add-on install clears both the general and the add-on error, since either
