@@ -81,9 +81,9 @@ public static partial class ReleaseVerifier
 
     /// <summary>
     /// A JSON object of the given signed fields, in list order, with compact separators —
-    /// absent or null fields appear literally as <c>null</c>. Only string and integer
-    /// fields are signed, so only those are handled; anything else is refused rather than
-    /// guessed at.
+    /// absent or null fields appear literally as <c>null</c>. Only string, integer and
+    /// string-list fields are signed, so only those are handled; anything else is refused
+    /// rather than guessed at.
     /// </summary>
     public static string Canonical(JsonElement root) => Canonical(root, SignedFields);
 
@@ -114,6 +114,16 @@ public static partial class ReleaseVerifier
                 // produced.
                 case JsonValueKind.Number when v.TryGetInt64(out var n):
                     sb.Append(n.ToString(CultureInfo.InvariantCulture));
+                    break;
+                // A list of strings, such as blockedAddons, as JSON.stringify writes it.
+                case JsonValueKind.Array when v.EnumerateArray().All(e => e.ValueKind == JsonValueKind.String):
+                    sb.Append('[');
+                    foreach (var e in v.EnumerateArray())
+                    {
+                        if (sb[sb.Length - 1] != '[') sb.Append(',');
+                        AppendString(sb, e.GetString()!);
+                    }
+                    sb.Append(']');
                     break;
                 default:
                     throw new ApiException("signature-invalid", null, name);
@@ -324,7 +334,9 @@ public static partial class ReleaseVerifier
             throw new ApiException("bad-response", null, "v");
 
         var blocked = new List<string>();
-        if (verifyRoot.TryGetProperty("blockedAddons", out var ba) && ba.ValueKind == JsonValueKind.Array)
+        // Only a manifest whose declared list signs blockedAddons can block add-on versions.
+        if (covered?.Contains("blockedAddons") == true
+            && verifyRoot.TryGetProperty("blockedAddons", out var ba) && ba.ValueKind == JsonValueKind.Array)
             foreach (var e in ba.EnumerateArray())
                 if (e.ValueKind == JsonValueKind.String && VersionRx().IsMatch(e.GetString()!))
                     blocked.Add(e.GetString()!);

@@ -391,11 +391,11 @@ string Manifest(bool beta)
         if (file.LastWriteTimeUtc > newest) newest = file.LastWriteTimeUtc;
     }
     f["issued"] = newest.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
+    f["blockedAddons"] = blocked.Order().ToArray();
     f["signed"] = string.Join(",", f.Keys.Append("signed").Order(StringComparer.Ordinal));
-    var canonical = "{" + string.Join(",", f.Select(p => Json(p.Key) + ":" + (p.Value is long n ? n.ToString(CultureInfo.InvariantCulture) : Json((string)p.Value)))) + "}";
+    var canonical = "{" + string.Join(",", f.Select(p => Json(p.Key) + ":" + (p.Value switch { long n => n.ToString(CultureInfo.InvariantCulture), string[] a => "[" + string.Join(",", a.Select(Json)) + "]", _ => Json((string)p.Value) }))) + "}";
     var doc = f.ToDictionary(p => p.Key, p => p.Value);
     doc["signatureAll"] = Sign(canonical);
-    doc["blockedAddons"] = blocked.Order().ToArray();
     return JsonSerializer.Serialize(doc);
 }
 

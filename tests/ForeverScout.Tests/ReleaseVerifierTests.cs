@@ -41,4 +41,15 @@ public class ReleaseVerifierTests
         Assert.Equal("signature-invalid", Assert.Throws<ApiException>(() => ReleaseVerifier.Verify(changed, key.Pem)).Code);
         Assert.Equal("signature-invalid", Assert.Throws<ApiException>(() => ReleaseVerifier.Verify(json, new TestKey().Pem)).Code);
     }
+
+    [Fact]
+    public void OnlyASignedBlockedListBlocksAddons()
+    {
+        var key = new TestKey();
+        var added = Manifest(key).TrimEnd('}') + ",\"blockedAddons\":[\"1.0.0\"]}";
+        Assert.Empty(ReleaseVerifier.Verify(added, key.Pem).BlockedAddons);
+        var signed = key.Manifest(new() { ["blockedAddons"] = new[] { "1.0.0", "1.0.1" }, ["issued"] = "2025-01-02T03:04:05Z" });
+        Assert.Equal(["1.0.0", "1.0.1"], ReleaseVerifier.Verify(signed, key.Pem).BlockedAddons);
+        Assert.Equal("signature-invalid", Assert.Throws<ApiException>(() => ReleaseVerifier.Verify(signed.Replace("1.0.1", "1.0.2"), key.Pem)).Code);
+    }
 }
