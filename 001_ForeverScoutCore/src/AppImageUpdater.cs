@@ -24,6 +24,8 @@ public static class AppImageUpdater
         try
         {
             if (Target is not { } path || !SafeFs.FileExists(path)) return false;
+            // A staged image already proves the folder is writable, and must stay for the swap.
+            if (HasStaged) return true;
             // An empty file at the staging path proves the folder is writable; Cleanup then
             // removes it along with any ".new.tmp".
             SafeFs.WriteAllBytes(path + ".new", new byte[0]);

@@ -86,6 +86,8 @@ public sealed class SelfUpdaterTests : IDisposable
         Assert.False(AppImageUpdater.HasStaged);
         AppImageUpdater.Stage(fresh);
         Assert.Equal(File.GetUnixFileMode(image), File.GetUnixFileMode(image + ".new"));
+        Assert.True(AppImageUpdater.CanUpdate());
+        Assert.Equal(fresh, File.ReadAllBytes(image + ".new"));
 
         // Bytes changed since the check: nothing is replaced and the staged copy is dropped.
         var e = Assert.Throws<UpdateStepException>(() => AppImageUpdater.Swap(ApiClient.Sha256Hex(Encoding.ASCII.GetBytes("other"))));
