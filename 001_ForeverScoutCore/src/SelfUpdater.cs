@@ -88,7 +88,7 @@ public static class SelfUpdater
     /// <summary>True only if the remote Major.Minor.Build is strictly newer than this process.
     /// Revision is ignored on purpose: 1.0.7.0 vs 1.0.7.1 is the same release to us.</summary>
     public static bool IsNewer(string remote) =>
-        Version.TryParse(remote, out var r) && r > new Version(CurrentVersion.Major, CurrentVersion.Minor, Math.Max(0, CurrentVersion.Build));
+        Version.TryParse(remote, out var r) && new Version(r.Major, r.Minor, Math.Max(0, r.Build)) > new Version(CurrentVersion.Major, CurrentVersion.Minor, Math.Max(0, CurrentVersion.Build));
 
     /// <summary>Best-effort removal of the previous exe after its own process has exited.</summary>
     public static void CleanupOld()

@@ -72,6 +72,15 @@ public sealed class SelfUpdaterTests : IDisposable
         => Assert.Equal((updated, from), SelfUpdater.DetectUpdate(justFrom, lastRun, "1.0.7", restarted));
 
     [Fact]
+    public void ARemoteVersionIsNewerOnlyByItsFirstThreeParts()
+    {
+        var v = SelfUpdater.CurrentVersion;
+        var build = $"{v.Major}.{v.Minor}.{Math.Max(0, v.Build)}";
+        Assert.False(SelfUpdater.IsNewer(build + ".5"));
+        Assert.True(SelfUpdater.IsNewer($"{v.Major}.{v.Minor}.{Math.Max(0, v.Build) + 1}"));
+    }
+
+    [Fact]
     public void AppImageIsStagedWithItsModeAndSwappedAfterTheByteCheck()
     {
         var image = _tmp.Write("apps/Scout.AppImage", "old image");
