@@ -56,7 +56,7 @@ public static class AuctionData
         {
             if (char.IsWhiteSpace(c) || c is '\'' or '’' or '-') continue;
             if (!char.IsLetterOrDigit(c)) return null;   // reject control chars, don't coerce them
-            sb.Append(c);
+            sb.Append(char.ToLowerInvariant(c));
         }
         // Length is counted after stripping, so "Lightning's Blade" counts 15 chars; a result over
         // 32 chars is rejected, never truncated.

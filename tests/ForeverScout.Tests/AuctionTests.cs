@@ -70,9 +70,9 @@ public class AuctionTests
             }).ToList();
 
             Assert.Equal([
-                "{\"v\":1,\"source\":\"auctionator\",\"rows\":[[2592,\"ArgentDawn\",\"horde\",\"2025-03-09\",70000,2],"
-                + "[2592,\"Golemagg\",\"alliance\",\"2025-03-09\",70000,2],[2589,\"ArgentDawn\",\"horde\",\"2025-03-10\",120,3]]}",
-                "{\"v\":1,\"source\":\"auctioneer\",\"rows\":[[2589,\"ArgentDawn\",\"horde\",\"2025-03-10\",151,null]]}"], payloads);
+                "{\"v\":1,\"source\":\"auctionator\",\"rows\":[[2592,\"argentdawn\",\"horde\",\"2025-03-09\",70000,2],"
+                + "[2592,\"golemagg\",\"alliance\",\"2025-03-09\",70000,2],[2589,\"argentdawn\",\"horde\",\"2025-03-10\",120,3]]}",
+                "{\"v\":1,\"source\":\"auctioneer\",\"rows\":[[2589,\"argentdawn\",\"horde\",\"2025-03-10\",151,null]]}"], payloads);
         }
         finally { SafeFs.AuctionFilesAllowed = false; SafeFs.SetGameDir(null); }
     }
@@ -93,7 +93,7 @@ public class AuctionTests
     {
         var whole = Auctionator(8, $"  [\"Golemagg\"] = {{ [2589] = {{ [\"l\"] = {{ [{D}] = 5 }} }} }},\n");
         var ok = new AuctionatorReader().Read(Encoding.UTF8.GetBytes(whole), DateTime.UtcNow, TimeZoneInfo.Utc);
-        Assert.Equal(new AuctionRow(2589, "Golemagg", "all", Today, 5, null), Assert.Single(ok.Rows));
+        Assert.Equal(new AuctionRow(2589, "golemagg", "all", Today, 5, null), Assert.Single(ok.Rows));
 
         var cut = new AuctionatorReader().Read(Encoding.UTF8.GetBytes(whole[..^8]), DateTime.UtcNow, TimeZoneInfo.Utc);
         Assert.Equal((false, "incomplete"), (cut.Complete, cut.Problem));
@@ -101,15 +101,15 @@ public class AuctionTests
         Assert.Equal((true, "unknown-version"), (old.Complete, old.Problem));
         // A damaged blob costs its own realm only.
         var bad = Auctionator(7, $"  [\"Golemagg Horde\"] = \"\\255\\001\",\n  [\"Mograine Horde\"] = {LuaBytes(Cbor(new Dictionary<object, object> { [2589] = new Dictionary<object, object> { ["h"] = new Dictionary<object, object> { [D] = 9 } } }))},\n");
-        Assert.Equal("Mograine", Assert.Single(new AuctionatorReader().Read(Encoding.UTF8.GetBytes(bad), DateTime.UtcNow, TimeZoneInfo.Utc).Rows).Realm);
+        Assert.Equal("mograine", Assert.Single(new AuctionatorReader().Read(Encoding.UTF8.GetBytes(bad), DateTime.UtcNow, TimeZoneInfo.Utc).Rows).Realm);
     }
 
     [Theory]
-    [InlineData("Sulfuras Hand of Ragnaros Alliance", "SulfurasHandofRagnaros", "alliance")]
-    [InlineData("Lightning's Blade", "LightningsBlade", "all")]
-    [InlineData("Zul-Jin HORDE", "ZulJin", "horde")]
+    [InlineData("Sulfuras Hand of Ragnaros Alliance", "sulfurashandofragnaros", "alliance")]
+    [InlineData("Lightning's Blade", "lightningsblade", "all")]
+    [InlineData("Zul-Jin HORDE", "zuljin", "horde")]
     [InlineData("Bad\u0001Realm Neutral", null, "neutral")]
-    [InlineData(" Horde", "Horde", "all")]
+    [InlineData(" Horde", "horde", "all")]
     public void RealmKeysSplitIntoRealmAndFaction(string key, string? realm, string faction)
         => Assert.Equal((realm, faction), AuctionatorReader.SplitRealm(key));
 
