@@ -77,8 +77,8 @@ public static class WowLocator
         {
             var folder = SafeFs.Normalize(dir);
             // The folder and its parent are both passed to AllowProbeRoot before any existence
-            // check; a SafeFsException from any step makes the result false.
-            SafeFs.AllowProbeRoot(folder);
+            // check; a folder it refuses, or a SafeFsException from any step, makes the result false.
+            if (SafeFs.AllowProbeRoot(folder) is null) return false;
             if (Path.GetDirectoryName(folder) is { } parent)
                 SafeFs.AllowProbeRoot(parent);
             return SafeFs.DirectoryExists(folder) && LooksLikeGameDir(folder);
