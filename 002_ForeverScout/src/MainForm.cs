@@ -624,9 +624,11 @@ internal sealed class MainForm : Form
 
         // The list of the most recently confirmed items.
         _mineDetail.SuspendLayout();
-        // Old lines are removed and rebuilt on every call. Suspending layout avoids one layout
-        // pass per added label.
+        // Old lines are removed, released and rebuilt on every call. Suspending layout avoids one
+        // layout pass per added label.
+        var oldLines = _mineDetail.Controls.Cast<Control>().ToList();
         _mineDetail.Controls.Clear();
+        foreach (var old in oldLines) old.Dispose();
         if (s.LastConfirmed.Count == 0)
         {
             // Null points count as zero here, so a signed-out or brand-new account gets the
@@ -702,7 +704,10 @@ internal sealed class MainForm : Form
     public void ShowJournal()
     {
         _journal.SuspendLayout();
+        // The old lines and their own fonts are released, not only taken off the card.
+        var old = _journal.Controls.Cast<Control>().ToList();
         _journal.Controls.Clear();
+        foreach (var line in old) { var font = line.Font; line.Dispose(); font.Dispose(); }
         // At most five recent entries are shown, so the card holds six lines at most, counting the
         // waiting line.
         foreach (var (_, text, color) in _app.Journal.Take(5).ToList())

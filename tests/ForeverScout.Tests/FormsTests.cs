@@ -123,6 +123,19 @@ public class FormsTests : IDisposable
         Assert.Equal(CloseDecision.Ask, CloseBehavior.Decide(CloseCause.UserClosing, false, s));
     }
 
+    [Fact]
+    public void ANewJournalLineReleasesTheCardsOldLines()
+    {
+        using var api = new ApiClient();
+        using var app = new ScoutApp(Settings.Load(_tmp["app"]), api);
+        app.ShowWindow();
+        using var main = app.Window!;
+        var waiting = Find<Label>(main).Single(l => l.Text == "● " + Strings.S("journal.waiting"));
+        app.Log("one more", Theme.Ok);
+        Assert.True(waiting.IsDisposed);
+        Assert.Contains(Find<Label>(main), l => l.Text == "● one more");
+    }
+
     /// <summary>ShowDialog, closed after 20 seconds should the test's clicks not close it.</summary>
     static DialogResult Modal(Form form)
     {
