@@ -121,6 +121,9 @@ internal static class Screenshots
 
     private static void ScaleFonts(Control c, float f)
     {
+        // Children first: one without a font of its own still reads the parent's unscaled font,
+        // so no font is scaled twice.
+        foreach (Control child in c.Controls) ScaleFonts(child, f);
         c.Font = new Font(c.Font.FontFamily, c.Font.Size * f, c.Font.Style);
         if (c is DataGridView g)
         {
@@ -133,6 +136,5 @@ internal static class Screenshots
             g.ColumnHeadersHeight = (int)(g.ColumnHeadersHeight * f);
             foreach (DataGridViewRow row in g.Rows) row.Height = (int)(row.Height * f);
         }
-        foreach (Control child in c.Controls) ScaleFonts(child, f);
     }
 }

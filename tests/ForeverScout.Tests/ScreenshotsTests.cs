@@ -36,4 +36,17 @@ public sealed class ScreenshotsTests : IDisposable
         using var dashboard = new Bitmap(Path.Combine(shots, "scout-v1-dashboard.png"));
         Assert.True(Enumerable.Range(0, 60).Select(i => dashboard.GetPixel(i * dashboard.Width / 60, dashboard.Height / 5)).Distinct().Count() > 3);
     }
+
+    [Fact]
+    public void The150PercentCaptureScalesEachFontOnceAtEveryDepth()
+    {
+        using var outer = new Panel { Font = new Font(FontFamily.GenericSansSerif, 10) };
+        var inner = new Panel();
+        var label = new Label();
+        inner.Controls.Add(label);
+        outer.Controls.Add(inner);
+        typeof(Screenshots).GetMethod("ScaleFonts", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!
+            .Invoke(null, [outer, 1.5f]);
+        Assert.Equal((15f, 15f), (inner.Font.Size, label.Font.Size));
+    }
 }
