@@ -121,8 +121,8 @@ internal sealed class SettingsForm : Form
                 var lbl = Theme.Label(
                     account is null ? "" : Strings.F("set.account", account),
                     9.5f, Theme.Muted);
-                lbl.Margin = new Padding(0, 8, 10, 0);
                 var row = Row(lbl);
+                lbl.Margin = new Padding(0, 8, 10, 0);
                 if (linkWithBrowser is not null)
                 {
                     var link = Theme.QuietButton(Strings.S("link.browser"));
@@ -253,6 +253,10 @@ internal sealed class SettingsForm : Form
             _error.Text = Strings.S("pick.invalid");
             return;
         }
+        // Autostart is applied before any setting changes, so a failure leaves them as they were.
+        try { if (_autostart.Checked != Autostart.IsEnabled) Autostart.Set(_autostart.Checked); }
+        catch (Exception ex) when (ex is UnauthorizedAccessException or System.Security.SecurityException or IOException)
+        { _error.Text = Strings.S("err.io"); return; }
         _settings.GameDir = typed.Length > 0 ? SafeFs.Normalize(typed) : null;
         // Called even when the folder is cleared, so any folder choice counts as confirmed once
         // the dialog is accepted.
@@ -268,10 +272,6 @@ internal sealed class SettingsForm : Form
         _settings.ShareAuctionPrices = _auction.Checked;
         _settings.DontAskOnClose = !_askClose.Checked;
         _settings.Beta = _beta.Checked;
-        // Autostart is applied before saving, so the settings are only saved if it succeeded.
-        try { if (_autostart.Checked != Autostart.IsEnabled) Autostart.Set(_autostart.Checked); }
-        catch (Exception ex) when (ex is UnauthorizedAccessException or System.Security.SecurityException or IOException)
-        { _error.Text = Strings.S("err.io"); return; }
         _settings.Save();
         DialogResult = DialogResult.OK;
         Close();
