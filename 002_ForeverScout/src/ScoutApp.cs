@@ -862,8 +862,7 @@ internal sealed class ScoutApp : ApplicationContext
 
     public void Restart()
     {
-        StartNewInstance();
-        Exit();
+        if (StartNewInstance()) Exit();
     }
 
     static async Task<bool> StartNewInstanceVerifiedAsync()
