@@ -20,7 +20,7 @@ public class StringsTests : IDisposable
             new Regex(@"Strings\.[SF]\([^;""]*?\?\s*""([^""]+)""\s*:\s*""([^""]+)"""),     // S(cond ? "a" : "b")
             new Regex(@"NewCol\(""([^""]+)"""),                                            // grid column headers
         };
-        foreach (var dir in new[] { "001_ForeverScoutCore/src", "002_ForeverScout/src" })
+        foreach (var dir in new[] { "ForeverScoutCore/src", "ForeverScout/src" })
             foreach (var file in Directory.EnumerateFiles(Path.Combine(root.FullName, dir), "*.cs", SearchOption.AllDirectories))
             {
                 var text = File.ReadAllText(file);
