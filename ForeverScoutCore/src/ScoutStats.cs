@@ -89,8 +89,8 @@ public sealed class ScoutStats
             var st = SafeFs.Stat(path); if (st == null) return;
             if (st.Value.Length > maxBytes) { Errors.Add("file-too-large"); return; }
             // Only the ForeverScoutDB global is read; other globals in the save are ignored.
-            var tables = LuaParser.ParseGlobals(ReadShared(path));
-            if (tables.TryGetValue("ForeverScoutDB", out var db) && db is LuaTable tbl) Add(tbl, uploadedSeq);
+            var globals = LuaParser.ParseGlobals(ReadShared(path));
+            if (globals.TryGetValue("ForeverScoutDB", out var db) && db is LuaTable tbl) Add(tbl, uploadedSeq);
         }
         catch (LuaParseException ex) { Errors.Add($"lua-parse:{ex.Line}:{ex.Reason}"); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or SafeFsException)
