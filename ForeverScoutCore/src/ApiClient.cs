@@ -133,9 +133,8 @@ public sealed class ApiClient : IDisposable
         {
             using var json = JsonDocument.Parse(await resp.Content.ReadAsStringAsync(ct));
             // Only a literal true counts; a "retry" of "yes" or 1 leaves RetryLater false.
-            var later2 = json.RootElement.ValueKind == JsonValueKind.Object &&
+            later = json.RootElement.ValueKind == JsonValueKind.Object &&
                 json.RootElement.TryGetProperty("retry", out var r) && r.ValueKind == JsonValueKind.True;
-            later = later2;
             // A code must be 1 to 63 characters; anything else falls back to the generic "http"
             // error, still carrying the retry hints.
             if (json.RootElement.TryGetProperty("code", out var c) && c.ValueKind == JsonValueKind.String &&

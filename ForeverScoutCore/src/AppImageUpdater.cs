@@ -79,10 +79,10 @@ public static class AppImageUpdater
         if (!HasStaged) throw Fail("swap-move2", new FileNotFoundException(), path);
         if (expectedSha256 is { })
         {
-            string now;
+            string actual;
             // Read with a 600 MiB limit; a larger staged file fails as a read error and is cleaned
             // up.
-            try { now = ApiClient.Sha256Hex(SafeFs.ReadAllBytes(Staged!, 600L * 1024 * 1024)); }
+            try { actual = ApiClient.Sha256Hex(SafeFs.ReadAllBytes(Staged!, 600L * 1024 * 1024)); }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException or ScoutException)
             {
                 Cleanup();
@@ -90,7 +90,7 @@ public static class AppImageUpdater
             }
             // Hex case is ignored, so an upper-case expected digest still matches the lower-case
             // one computed here.
-            if (!string.Equals(now, expectedSha256, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(actual, expectedSha256, StringComparison.OrdinalIgnoreCase))
             {
                 Cleanup();
                 throw Fail("swap-move2", new InvalidDataException("staged-changed"), path);

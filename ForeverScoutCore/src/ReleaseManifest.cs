@@ -51,7 +51,7 @@ public sealed class SignedRelease
     /// </summary>
     public string Signer { get; init; }
     public string RevokedKey { get; init; }
-    // Kinds for which an update is withdrawn.
+    // Feature switches the release turns off (see Features).
     public IReadOnlyList<string> Off { get; init; } = Array.Empty<string>();
 
     /// <summary>

@@ -40,27 +40,27 @@ public static partial class ReleaseVerifier
     {
         if (!root.TryGetProperty("signed", out var ss) || ss.ValueKind == JsonValueKind.Null) return null;
         if (ss.ValueKind != JsonValueKind.String) throw new ApiException("signature-invalid", null, "signed");
-        var fs = (ss.GetString() ?? "").Split(',');
+        var fields = (ss.GetString() ?? "").Split(',');
         // At least three names, since issued, signed and v are required further down; the cap
         // bounds the work done on untrusted input.
-        if (fs.Length is < 3 or > MaxSignedFields) throw new ApiException("signature-invalid", null, "signed");
-        for (var i = 0; i < fs.Length; i++)
+        if (fields.Length is < 3 or > MaxSignedFields) throw new ApiException("signature-invalid", null, "signed");
+        for (var i = 0; i < fields.Length; i++)
         {
-            var k = fs[i];
+            var k = fields[i];
             // A field named signature... would have to sign itself, so the list may not include
             // one.
             if (!FieldName().IsMatch(k) || k.StartsWith("signature", StringComparison.Ordinal))
                 throw new ApiException("signature-invalid", null, "signed");
             // Strictly ascending ordinal order rejects duplicates and gives each set exactly one
             // spelling. For example "a,b,b" and "b,a" both fail.
-            if (i > 0 && string.CompareOrdinal(fs[i - 1], k) >= 0)
+            if (i > 0 && string.CompareOrdinal(fields[i - 1], k) >= 0)
                 throw new ApiException("signature-invalid", null, "signed");
         }
         // issued, signed and v must be inside the signature: otherwise the field list itself, the
         // release time or the format version could be altered without breaking it.
-        foreach (var money in new[] { "issued", "signed", "v" })
-            if (Array.IndexOf(fs, money) < 0) throw new ApiException("signature-invalid", null, "signed");
-        return fs;
+        foreach (var required in new[] { "issued", "signed", "v" })
+            if (Array.IndexOf(fields, required) < 0) throw new ApiException("signature-invalid", null, "signed");
+        return fields;
     }
 
     /// <summary>The wire form of <c>^[A-Za-z0-9][A-Za-z0-9._-]{0,80}$</c>.</summary>
@@ -285,82 +285,78 @@ public static partial class ReleaseVerifier
         // Parse happens before the using statement so that a JsonException gets its own mapping;
         // the document is still disposed on every path after that.
         using var doc = parsed;
-        var verifyRoot = doc.RootElement;
-        if (verifyRoot.ValueKind != JsonValueKind.Object)
+        var root = doc.RootElement;
+        if (root.ValueKind != JsonValueKind.Object)
             throw new ApiException("bad-response", null);
 
         HashSet<string>? covered = null;
-        var allBytes = NonBlankString(verifyRoot, "signatureAll");
+        var allSig = NonBlankString(root, "signatureAll");
         string signer;
 
         // A manifest carrying signatureAll is checked against the field list it declares.
-        if (allBytes != null)
+        if (allSig != null)
         {
-            var fields = SignedListOf(verifyRoot)
+            var fields = SignedListOf(root)
                 ?? throw new ApiException("signature-invalid", null, "signed");
-            // Any trusted key may match; the matching key's fingerprint is kept as the signer. A
-            // declared list lacking v still passes SignedListOf only if it names v, so the format
-            // version is always signed on this path.
-            var f = keys.Verify(Encoding.UTF8.GetBytes(Canonical(verifyRoot, fields)), allBytes)
+            // Any trusted key may match; the matching key's fingerprint is kept as the signer.
+            // SignedListOf refuses a declared list that does not name v, so the format version is
+            // always signed on this path.
+            signer = keys.Verify(Encoding.UTF8.GetBytes(Canonical(root, fields)), allSig)
                 ?? throw new ApiException("signature-invalid", null);
-            signer = f;
             covered = new HashSet<string>(fields, StringComparer.Ordinal);
         }
         else if (linux)
         {
-            var b = NonBlankString(verifyRoot, "signature5") ?? throw new ApiException("signature-missing", null);
-            var f = keys.Verify(Encoding.UTF8.GetBytes(Canonical(verifyRoot, SignedFields5)), b)
+            var b = NonBlankString(root, "signature5") ?? throw new ApiException("signature-missing", null);
+            signer = keys.Verify(Encoding.UTF8.GetBytes(Canonical(root, SignedFields5)), b)
                 ?? throw new ApiException("signature-invalid", null);
-            signer = f;
         }
         else if (mac)
         {
-            var b = NonBlankString(verifyRoot, "signature3") ?? throw new ApiException("signature-missing", null);
-            var f = keys.Verify(Encoding.UTF8.GetBytes(Canonical(verifyRoot, SignedFields3)), b)
+            var b = NonBlankString(root, "signature3") ?? throw new ApiException("signature-missing", null);
+            signer = keys.Verify(Encoding.UTF8.GetBytes(Canonical(root, SignedFields3)), b)
                 ?? throw new ApiException("signature-invalid", null);
-            signer = f;
         }
         else
         {
-            var b = NonBlankString(verifyRoot, "signature2") ?? throw new ApiException("signature-missing", null);
-            var f = keys.Verify(Encoding.UTF8.GetBytes(Canonical(verifyRoot, SignedFields2)), b)
+            var b = NonBlankString(root, "signature2") ?? throw new ApiException("signature-missing", null);
+            signer = keys.Verify(Encoding.UTF8.GetBytes(Canonical(root, SignedFields2)), b)
                 ?? throw new ApiException("signature-invalid", null);
-            signer = f;
         }
 
         // Checked only after the signature, so the version compared is the one the signer
         // committed to.
-        if (!verifyRoot.TryGetProperty("v", out var vEl) || vEl.ValueKind != JsonValueKind.Number || !vEl.TryGetInt32(out var v) || v != FormatVersion)
+        if (!root.TryGetProperty("v", out var vEl) || vEl.ValueKind != JsonValueKind.Number || !vEl.TryGetInt32(out var v) || v != FormatVersion)
             throw new ApiException("bad-response", null, "v");
 
         var blocked = new List<string>();
         // Only a manifest whose declared list signs blockedAddons can block add-on versions.
         if (covered?.Contains("blockedAddons") == true
-            && verifyRoot.TryGetProperty("blockedAddons", out var ba) && ba.ValueKind == JsonValueKind.Array)
+            && root.TryGetProperty("blockedAddons", out var ba) && ba.ValueKind == JsonValueKind.Array)
             foreach (var e in ba.EnumerateArray())
                 if (e.ValueKind == JsonValueKind.String && VersionRx().IsMatch(e.GetString()!))
                     blocked.Add(e.GetString()!);
 
-        string? Field(string field) => CoveredString(verifyRoot, covered, field);
+        string? Field(string field) => CoveredString(root, covered, field);
 
         return new SignedRelease
         {
             Client = Field("client"),
             Addon = Field("addon"),
-            ClientFile = ReleaseFileOf(ReleaseKind.Client, verifyRoot, "client", "clientFile", "sha256", "clientSig", covered),
-            AddonFile = ReleaseFileOf(ReleaseKind.Addon, verifyRoot, "addon", "addonFile", "addonSha256", "addonSig", covered),
+            ClientFile = ReleaseFileOf(ReleaseKind.Client, root, "client", "clientFile", "sha256", "clientSig", covered),
+            AddonFile = ReleaseFileOf(ReleaseKind.Addon, root, "addon", "addonFile", "addonSha256", "addonSig", covered),
             Lite = Field("lite"),
-            LiteFile = ReleaseFileOf(ReleaseKind.Lite, verifyRoot, "lite", "liteFile", "liteSha256", "liteSig", covered),
+            LiteFile = ReleaseFileOf(ReleaseKind.Lite, root, "lite", "liteFile", "liteSha256", "liteSig", covered),
             Mac = mac || covered != null ? Field("mac") : null,
-            MacFile = mac || covered != null ? ReleaseFileOf(ReleaseKind.Mac, verifyRoot, "mac", "macFile", "macSha256", "macSig", covered) : null,
+            MacFile = mac || covered != null ? ReleaseFileOf(ReleaseKind.Mac, root, "mac", "macFile", "macSha256", "macSig", covered) : null,
             Linux = linux || covered != null ? Field("linux") : null,
             LinuxFile = linux || covered != null
-                ? ReleaseFileOf(ReleaseKind.Linux, verifyRoot, "linux", "linuxFile", "linuxSha256", "linuxSig", covered)
+                ? ReleaseFileOf(ReleaseKind.Linux, root, "linux", "linuxFile", "linuxSha256", "linuxSig", covered)
                 : null,
             Issued = Field("issued"),
             BlockedAddons = blocked,
-            Notice = Notice(verifyRoot, "notice", covered),
-            NoticeEn = Notice(verifyRoot, "noticeEn", covered),
+            Notice = Notice(root, "notice", covered),
+            NoticeEn = Notice(root, "noticeEn", covered),
             // Only a manifest signed over its declared list can switch features off.
             Off = covered == null ? Array.Empty<string>() : Features.Parse(Field("off")),
             Signer = signer,
@@ -385,18 +381,18 @@ public static partial class ReleaseVerifier
     {
         // Under a declared list, an uncovered field reads as absent, so values the server adds
         // unsigned are ignored.
-        string? G(string n)
+        string? Field(string n)
             => (covered == null || covered.Contains(n)) && root.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 
-        var ver = G(verField);
-        var name = G(fileField);
+        var ver = Field(verField);
+        var name = Field(fileField);
         // Without a version or file name this kind simply isn't offered; once both are present, a
         // missing hash or signature is an error.
         if (ver == null || name == null) return null;
         // Lowered before the check, so uppercase hex is accepted and stored in lowercase, the form
         // FileMessage signs.
-        var shaHex = G(shaField)?.ToLowerInvariant();
-        var sig = G(sigField);
+        var shaHex = Field(shaField)?.ToLowerInvariant();
+        var sig = Field(sigField);
         if (!VersionRx().IsMatch(ver) || !SafeFileName(name)) throw new ApiException("bad-response", null, fileField);
         if (shaHex == null || !Sha256Rx().IsMatch(shaHex)) throw new ApiException("sha-missing", null);
         if (string.IsNullOrWhiteSpace(sig)) throw new ApiException("signature-missing", null);
@@ -410,8 +406,7 @@ public static partial class ReleaseVerifier
     private static string? Notice(JsonElement root, string field, HashSet<string>? covered)
     {
         if (covered == null) return null;
-        var value = CoveredString(root, covered, field);
-        return CleanNotice(field, value);
+        return CleanNotice(field, CoveredString(root, covered, field));
     }
 
     private static string? CleanNotice(string field, string? value)
@@ -433,7 +428,7 @@ public static partial class ReleaseVerifier
 
     internal static string? NonBlankString(JsonElement r, string n) => r.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(v.GetString()) ? v.GetString() : null;
 
-    /// <summary>Parses the server's ISO-8601 qualification time, including fractional seconds and Z/±hh:mm offsets.</summary>
+    /// <summary>Parses the server's ISO-8601 issue time, including fractional seconds and Z/±hh:mm offsets.</summary>
     public static bool TryParseIssued(string? issued, out DateTimeOffset at)
     {
         at = default;
@@ -447,7 +442,7 @@ public static partial class ReleaseVerifier
     }
 
     /// <summary>
-    /// Accepts a manifest only if its qualification time has not gone backwards —
+    /// Accepts a manifest only if its issue time has not gone backwards —
     /// otherwise one signed release would be valid forever, including every version
     /// the signer has since found to be compromised. Returns the value to store: an
     /// equal time keeps the value it was first stored as, so the same release does
@@ -456,12 +451,12 @@ public static partial class ReleaseVerifier
     public static string AcceptIssued(string? issued, string? highestSeen)
     {
         if (!TryParseIssued(issued, out var at)) throw new ApiException("bad-response", null, "issued");
+        // An unparseable stored value is treated as no history, and the new time is accepted.
         if (TryParseIssued(highestSeen, out var high))
         {
             // Times are compared as instants, so the same moment written with different offsets
             // counts as equal.
             if (at < high) throw new ApiException("release-stale", null);
-            // An unparseable stored value is treated as no history, and the new time is accepted.
             if (at == high) return highestSeen!;
         }
         return issued!;

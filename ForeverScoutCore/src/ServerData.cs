@@ -108,7 +108,7 @@ public sealed class ApiException(string code, System.Net.HttpStatusCode? status 
     public bool Rejected => FromServer && Status is { } s && (int)s >= 400 && (int)s < 500 && !Transient;
 
     /// <summary>
-    /// Set only by code inside this type, so only this type can force Transient to true.
+    /// The constructor's transient flag; when true, Transient is true whatever the status.
     /// </summary>
     private readonly bool transient = transient;
     /// <summary>True when retrying later is right — network failure, 5xx, or a rate refusal (429/408) that
@@ -128,7 +128,7 @@ public sealed class ApiException(string code, System.Net.HttpStatusCode? status 
     public TimeSpan? RetryAfter { get; init; }
 }
 
-/// <summary>POST /api/auth/device/start response.</summary>
+/// <summary>POST /api/bidrag/enhet response.</summary>
 public sealed class DeviceStartResult
 {
     [JsonPropertyName("userCode")] public string? UserCode { get; set; }
@@ -141,7 +141,7 @@ public sealed class DeviceStartResult
     [JsonPropertyName("interval")] public int? Interval { get; set; }
 }
 
-/// <summary>GET /api/auth/device/status response. On approval it carries the device's contributor
+/// <summary>POST /api/bidrag/enhet/status response. On approval it carries the device's contributor
 /// id, key and name.</summary>
 public sealed class DeviceStatusResult
 {
