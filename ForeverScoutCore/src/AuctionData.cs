@@ -5,7 +5,7 @@ using System.Text.Json;
 
 namespace ForeverScout.Core;
 
-/// <summary>One normalized observation (REQUIREMENTS s5.1.5). A null Qty means unknown.</summary>
+/// <summary>One normalized observation. A null Qty means unknown.</summary>
 public sealed record AuctionRow(int ItemId, string Realm, string Faction,
     DateOnly Day, long MinPrice, int? Qty);
 
@@ -13,7 +13,7 @@ public sealed record AuctionRow(int ItemId, string Realm, string Faction,
 /// and none of it must be trusted.</summary>
 public sealed record AuctionReadResult(bool Complete, List<AuctionRow> Rows, string? Problem = null);
 
-/// <summary>The source boundary (s5.7.1): resolve files and hand normalized observations to the
+/// <summary>The source boundary: resolve files and hand normalized observations to the
 /// pipeline. Only the two addon formats this client supports appear here.</summary>
 public static class AuctionData
 {
@@ -29,7 +29,7 @@ public static class AuctionData
     /// </summary>
     public static readonly string[] Factions = ["alliance", "horde", "neutral"];
 
-    /// <summary>Hard bounds at the boundary (s5.7.3): nothing that fails these reaches the server.</summary>
+    /// <summary>Hard bounds at the boundary: nothing that fails these reaches the server.</summary>
     public const long MaxPrice = 500_000_000;
     /// <summary>
     /// Quantities above this become unknown (null) rather than being clamped.
@@ -43,7 +43,7 @@ public static class AuctionData
     public const int ChunkRows = 20_000;
 
     /// <summary>The realm, ignoring case, internal whitespace, hyphens and apostrophes, so that rows
-    /// for the same realm are counted as one (s7.6).</summary>
+    /// for the same realm are counted as one.</summary>
     public static string? CompactRealm(string? raw)
     {
         // Null, empty or all-whitespace input yields null, so such a row is dropped instead of
@@ -71,7 +71,7 @@ public static class AuctionData
         return Array.IndexOf(Factions, f) >= 0 ? f : null;
     }
 
-    /// <summary>A count the game itself would accept, for integer fields: 1..max (s5.7.3).</summary>
+    /// <summary>A count the game itself would accept, for integer fields: 1..max.</summary>
     internal static long? PositiveInt(object? v, long max) => v switch
     {
         long g => g is >= 1 && g <= max ? g : null,
@@ -94,7 +94,7 @@ public static class AuctionData
         _ => null,
     };
 
-    /// <summary>The exact bounded selection rule (s5.7.3): rows no older than 30 days back from
+    /// <summary>The exact bounded selection rule: rows no older than 30 days back from
     /// today, nor newer than tomorrow. When a watermark exists, anything before it is dropped.
     /// Duplicates keep the cheapest.</summary>
     public static List<AuctionRow> Select(IEnumerable<AuctionRow> rows, DateOnly? watermark, DateOnly today)
@@ -122,7 +122,7 @@ public static class AuctionData
                               .ThenBy(r => r.Faction, StringComparer.Ordinal).ThenBy(r => r.ItemId)];
     }
 
-    /// <summary>One bounded JSON document for one upload (v1, s5.7.4).</summary>
+    /// <summary>One bounded JSON document for one upload (format v1).</summary>
     public static byte[] Payload(string source, IReadOnlyList<AuctionRow> rows)
     {
         using var stream = new MemoryStream();

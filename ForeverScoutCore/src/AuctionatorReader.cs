@@ -51,7 +51,7 @@ public sealed class AuctionatorReader : IAuctionReader
 
             var blob = kv.Value switch
             {
-                LuaTable cbor => cbor,
+                LuaTable t => t,
                 string raw => DecodeCbor(raw),
                 _ => null,
             };

@@ -30,7 +30,7 @@ public sealed class AuctioneerReader : IAuctionReader
             return new(true, [], "no-price-database");
 
         var rows = new List<AuctionRow>();
-        string? empty = null;
+        string? problem = null;
         // The last write time is forced to UTC kind, since ConvertTimeFromUtc rejects a Local
         // kind.
         var written = TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(lastWriteUtc, DateTimeKind.Utc), tz);
@@ -49,28 +49,28 @@ public sealed class AuctioneerReader : IAuctionReader
             var faction = AuctionData.Faction(key[(cut + 1)..]);
             if (realm is null || faction is null) continue;
 
-            if (realmData.Num("dailypush") is not { } lastRaw) continue;
+            if (realmData.Num("dailypush") is not { } dailyPush) continue;
             var daily = realmData.Table("daily");
             // Realms with no daily entries are skipped without setting a window problem.
             if (daily is not { Count: > 0 }) continue;
 
             // 253,402,300,799 seconds after the Unix epoch is the last moment DateTime can hold.
-            var lastDate = lastRaw - PushTime;
+            var shifted = dailyPush - PushTime;
             // Out-of-range stamps would make AddSeconds throw; they are recorded as a window
             // problem rather than failing the file.
-            if (!double.IsFinite(lastDate) || lastDate < 0 || lastDate > 253_402_300_799d)
+            if (!double.IsFinite(shifted) || shifted < 0 || shifted > 253_402_300_799d)
             {
-                empty = "auctioneer-window";
+                problem = "auctioneer-window";
                 continue;
             }
 
             DateOnly day;
             {
-                var displayed = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UnixEpoch.AddSeconds(lastDate), tz);
+                var displayed = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UnixEpoch.AddSeconds(shifted), tz);
                 // The stamp must be on the write's local date and not more than an hour after it.
                 if (displayed > written.AddHours(1) || displayed.Date != written.Date)
                 {
-                    empty = "auctioneer-window";   // a different day: wrong account or game date
+                    problem = "auctioneer-window";   // a different day: wrong account or game date
                     continue;
                 }
                 // Every row in this realm is dated by the file's write date, not the stamp.
@@ -89,7 +89,7 @@ public sealed class AuctioneerReader : IAuctionReader
             }
         }
         // A window reason is reported only when no realm produced a row.
-        return new(true, rows, rows.Count == 0 ? empty : null);
+        return new(true, rows, rows.Count == 0 ? problem : null);
     }
 
     /// <summary>The buyout of the first base-level (priceLevel 0) listing in the packed daily value,

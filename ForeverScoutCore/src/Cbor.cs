@@ -130,7 +130,7 @@ public static class Cbor
             {
                 if (AtBreak()) break;
                 byte b = Byte();
-                // Every chunk must have the same major type as its parent string, and line 118
+                // Every chunk must have the same major type as its parent string, and the check below
                 // rejects an indefinite chunk, so chunks can never nest.
                 if (b >> 5 != major) throw new CborException("bad-chunk");
                 long cl = Arg(b & 0x1F);

@@ -132,8 +132,8 @@ public static class UploadPreview
             // Only pending shots are shown, oldest first, and at most 20 entries are printed after
             // the count.
             var pending = shots.Shots.Where(p => p.Value.Pending).OrderBy(p => p.Value.T).ToList();
-            L(sv ? $"Bilder tagna med /scout bild: POST {api.BaseUri.Host}/api/bidrag/bild – {pending.Count:N0} väntar. Bara den skärmbild (Screenshots\\WoWScrnShot_…) vars tid stämmer med en post i addonens fil läses; den förminskas (högst {1600} px, JPEG, utan metadata) och skickas med postens uppgifter och originalfilens sha256. Övriga skärmbilder öppnas aldrig."
-                 : $"Pictures taken with /scout shot: POST {api.BaseUri.Host}/api/bidrag/bild – {pending.Count:N0} waiting. Only the screenshot (Screenshots\\WoWScrnShot_…) whose time matches an entry in the addon's file is read; it is scaled down (at most {1600} px, JPEG, no metadata) and sent with the entry's details and the sha256 of the original file. Other screenshots are never opened.");
+            L(sv ? $"Bilder tagna med /scout bild: POST {api.BaseUri.Host}/api/bidrag/bild – {pending.Count:N0} väntar. Bara den skärmbild (Screenshots\\WoWScrnShot_…) vars tid stämmer med en post i addonens fil läses; den förminskas (högst {Shots.MaxWidth} px, JPEG, utan metadata) och skickas med postens uppgifter och originalfilens sha256. Övriga skärmbilder öppnas aldrig."
+                 : $"Pictures taken with /scout shot: POST {api.BaseUri.Host}/api/bidrag/bild – {pending.Count:N0} waiting. Only the screenshot (Screenshots\\WoWScrnShot_…) whose time matches an entry in the addon's file is read; it is scaled down (at most {Shots.MaxWidth} px, JPEG, no metadata) and sent with the entry's details and the sha256 of the original file. Other screenshots are never opened.");
             // The placeholder replaces the real hash, which would need the screenshot to be read.
             foreach (var (id, state) in pending.Take(20))
                 L("  " + state.MetaJson(id, sv ? "<sha256 av originalfilen>" : "<sha256 of the original file>"));
@@ -159,16 +159,16 @@ public static class UploadPreview
                 {
                     var bytes = SafeFs.ReadAllBytes(path, 64L * 1024 * 1024);
                     var key = Privacy.FileKey(path);
-                    var file = reader.Read(bytes,
-                        SafeFs.Stat(path)?.Item2 ?? DateTime.UtcNow, TimeZoneInfo.Local);
+                    var read = reader.Read(bytes,
+                        SafeFs.Stat(path)?.Mtime ?? DateTime.UtcNow, TimeZoneInfo.Local);
                     DateOnly? done = settings.AuctionDay.TryGetValue(key, out var d)
                         && DateOnly.TryParse(d, System.Globalization.CultureInfo.InvariantCulture, out var day) ? day : null;
                     // A dump whose content matches the hash recorded for it is skipped by the upload.
                     var rows = settings.AuctionSha.TryGetValue(key, out var sent) && sent == ApiClient.Sha256Hex(bytes)
-                        ? [] : AuctionData.Select(file.Rows, done, today);
+                        ? [] : AuctionData.Select(read.Rows, done, today);
                     L(sv ? $"Auktionspriser ur {reader.FileName}: POST {api.BaseUri.Host}/api/bidrag/auktioner – {rows.Count:N0} rader skickas (bara föremål, realm, fraktion, dag, lägsta pris per styck i koppar, antal). Filen själv skickas inte."
                          : $"Auction prices from {reader.FileName}: POST {api.BaseUri.Host}/api/bidrag/auktioner – {rows.Count:N0} rows will be sent (only item, realm, faction, day, lowest price per unit in copper, quantity). The file itself is not sent.");
-                    if (!file.Complete) L(sv ? "Filen är ofullständig – väntar på att spelet skrivit klart." : "The file is incomplete – waiting for the game to finish writing.");
+                    if (!read.Complete) L(sv ? "Filen är ofullständig – väntar på att spelet skrivit klart." : "The file is incomplete – waiting for the game to finish writing.");
                     // Only the first 20 rows are encoded for display; the count line above still
                     // reports the full number.
                     var preview = AuctionData.Payload(reader.Source, rows.Take(20).ToList());

@@ -12,7 +12,6 @@ public sealed class Uploader(ApiClient api, Settings settings)
     readonly ApiClient api = api;
     readonly Settings settings = settings;
     readonly SemaphoreSlim _gate = new(1, 1);
-    private const int AuctionBatch = 20000;
 
     /// <summary>
     /// True while a sync holds the gate, since the semaphore allows a single holder.
@@ -235,7 +234,7 @@ public sealed class Uploader(ApiClient api, Settings settings)
             var mtime = stat?.Mtime ?? DateTime.UtcNow;
 
             // Skip a dump whose content still matches the recorded hash.
-            if (settings.AuctionSha.TryGetValue(key, out var recorded) && recorded == SafeFs.Sha256Hex(file, 67108864L))
+            if (settings.AuctionSha.TryGetValue(key, out var recorded) && recorded == SafeFs.Sha256Hex(file, 64L << 20))
                 continue;
 
             var bytes = ScoutStats.ReadShared(file);
@@ -283,9 +282,9 @@ public sealed class Uploader(ApiClient api, Settings settings)
             var accepted = 0;
             // The loop stops after the first rejected chunk; earlier accepted chunks stay counted,
             // and the whole file is sent again on the next scan.
-            for (var i = 0; i < rows.Count && !rejected; i += AuctionBatch)
+            for (var i = 0; i < rows.Count && !rejected; i += AuctionData.ChunkRows)
             {
-                var chunk = rows.GetRange(i, Math.Min(AuctionBatch, rows.Count - i));
+                var chunk = rows.GetRange(i, Math.Min(AuctionData.ChunkRows, rows.Count - i));
                 var serialised = AuctionData.Payload(reader.Source, chunk);
                 var payloadSha = ApiClient.Sha256Hex(serialised);
                 try
