@@ -641,7 +641,7 @@ internal sealed class MainForm : Form
         else
         {
             _mineDetail.Controls.Add(new Label { Text = Strings.S("confirmed"), AutoSize = true, ForeColor = Theme.Muted, Font = Theme.Ui(9.75f), BackColor = Color.Transparent, Margin = new Padding(0, 0, 0, 2) });
-            foreach (var item in ConfirmedItem.ForDisplay(s.LastConfirmed, 2))
+            foreach (var item in ConfirmedItem.ForDisplay(s.LastConfirmed, ConfirmedItem.Shown))
             {
                 // The URL is copied to a local variable so each link's click handler opens its own
                 // item's address.

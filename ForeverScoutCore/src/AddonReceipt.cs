@@ -143,8 +143,7 @@ public static partial class AddonReceipt
         {
             if (AddonInstaller.InstalledVersion(dir) == null)
                 return false;
-            var path = PathFor(dir);
-            SafeFs.WriteAllBytes(path, System.Text.Encoding.ASCII.GetBytes(Render(d)));
+            SafeFs.WriteAllBytes(PathFor(dir), System.Text.Encoding.ASCII.GetBytes(Render(d)));
             return true;
         }
         catch (Exception ex) when (ex is ScoutException || ex is IOException || ex is System.UnauthorizedAccessException)

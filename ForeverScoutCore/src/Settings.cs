@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 
 namespace ForeverScout.Core;
 
-/// <summary>One confirmed item for the tray "Confirmed on this character" list.
+/// <summary>One confirmed item for the "Recently confirmed" list.
 /// URL is the wowhead page - only used while the row is a clickable link.</summary>
 public sealed class ConfirmedItem
 {
@@ -13,7 +13,7 @@ public sealed class ConfirmedItem
     public string Id { get; set; } = "";
     public string Name { get; set; } = "";
     public string? Url { get; set; }
-    /// <summary>One list per block: the same sword on twenty mages is ONE line, not twenty.</summary>
+    /// <summary>The rows to show, one per name: the same sword on twenty mages is ONE line, not twenty.</summary>
     public static List<ConfirmedItem> ForDisplay(IEnumerable<ConfirmedItem> items, int max = Shown)
     {
         // Duplicates are matched by trimmed name, case-insensitively; the first item with a name
@@ -115,9 +115,9 @@ public sealed class Settings
     /// <summary>The newest scout message the user has already seen.</summary>
     public long? MessageSeen { get; set; }
     public bool CleanUploadedShots { get; set; }
-    /// <summary>Whether the contributor wanted the shared images; null = we cannot tell.</summary>
+    /// <summary>Whether the contributor wants the picture list for the map; null = we cannot tell.</summary>
     public bool? ShotListWanted { get; set; }
-    /// <summary>Timestamp of the last overview reply.</summary>
+    /// <summary>When the picture list was last fetched, set just before the fetch.</summary>
     public DateTime? ShotListAtUtc { get; set; }
     public bool ShowInDock { get; set; } = true;
 

@@ -72,7 +72,7 @@ public static class ShotMatcher
         // "_MMddyy_HHmmss" is 13 characters; dropping the underscore leaves 12 digits for the
         // exact format, e.g. "051224_203015" becomes 12 May 2024 20:30:15.
         return DateTime.TryParseExact(
-            fileName.Substring("WoWScrnShot_".Length, 13).Replace("_", ""),
+            fileName.Substring(WowLocator.ScreenshotPrefix.Length, 13).Replace("_", ""),
             "MMddyyHHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out var at)
             ? at
             : null;
@@ -81,7 +81,7 @@ public static class ShotMatcher
     /// <summary>Pairs each pending kill with its screenshot. The baked-in time wins because
     /// WoW names the file when it saves; the write time is only a fallback.</summary>
     public static Dictionary<string, string> Match(
-        IEnumerable<(string Code, long Time)> posts,
+        IEnumerable<(string Code, long Time)> pending,
         IEnumerable<ShotFile> files,
         TimeZoneInfo tz,
         IReadOnlySet<string>? taken = null)
@@ -91,7 +91,7 @@ public static class ShotMatcher
         var shots = files.Where(f => WowLocator.IsScreenshotName(f.Name) && taken?.Contains(f.Name) != true).ToList();
         var candidates = new List<(int Tier, double Gap, long Time, string Code, ShotFile File)>();
 
-        foreach (var (code, time) in posts)
+        foreach (var (code, time) in pending)
         {
             DateTime at;
             // Seconds outside the range DateTimeOffset accepts are skipped rather than aborting
@@ -251,7 +251,7 @@ public static class Shots
             // A null from the encoder means it cannot encode this source, so lower qualities are
             // not tried.
             if (jpeg == null) break;
-            if (jpeg.Length <= 1_500_000L)
+            if (jpeg.Length <= ApiClient.MaxShotBytes)
                 return new Prepared(sha, source.Length, jpeg);
         }
         return new Prepared(sha, source.Length, null);

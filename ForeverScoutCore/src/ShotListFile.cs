@@ -146,8 +146,7 @@ public static partial class ShotListFile
             var p = PathFor(dir);
             if (!SafeFs.FileExists(p)) return null;
             const int cap = 2_000_000;
-            var raw = SafeFs.ReadAllBytes(p, cap);
-            var text = Encoding.UTF8.GetString(raw).TrimStart('\uFEFF');
+            var text = Encoding.UTF8.GetString(SafeFs.ReadAllBytes(p, cap)).TrimStart('\uFEFF');
             return ParseOwn(text);
         }
         catch (Exception e) when (e is ScoutException or IOException or UnauthorizedAccessException) { return null; }

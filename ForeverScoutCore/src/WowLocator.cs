@@ -186,17 +186,17 @@ public static class WowLocator
 
     public static bool IsScreenshotName(string name)
     {
-        var stem = ScreenshotPrefix.Length;
+        var prefixLength = ScreenshotPrefix.Length;
         // The name needs the prefix, 13 stamp characters and an extension of at least four, e.g.
         // WoWScrnShot_123456_789012.jpg.
-        if (name.Length < stem + 13 + 4 || !name.StartsWith(ScreenshotPrefix, StringComparison.OrdinalIgnoreCase)) return false;
+        if (name.Length < prefixLength + 13 + 4 || !name.StartsWith(ScreenshotPrefix, StringComparison.OrdinalIgnoreCase)) return false;
         for (var i = 0; i < 13; i++)
         {
-            var ch = name[stem + i];
+            var ch = name[prefixLength + i];
             // The stamp is six digits, an underscore at position 6, then six more digits.
             if (i == 6 ? ch != '_' : !char.IsAsciiDigit(ch)) return false;
         }
-        var ext = name[(stem + 13)..].ToLowerInvariant();
+        var ext = name[(prefixLength + 13)..].ToLowerInvariant();
         return ext is ".jpg" or ".jpeg" or ".png" or ".tga";
     }
 
