@@ -81,14 +81,14 @@ public static class CrashReport
     /// </summary>
     public static List<string> Frames(Exception ex, int max)
     {
-        var outPath = new List<string>();
+        var names = new List<string>();
         StackFrame[] frames;
         // Without file info the stack trace never reads symbol files, so a report can be built
         // even when the PDBs are missing.
         try { frames = new StackTrace(ex, fNeedFileInfo: false).GetFrames(); }
-        catch (Exception) { return outPath; } // trimmed assemblies throw here
+        catch (Exception) { return names; } // trimmed assemblies throw here
 
-        for (int k = 0; k < frames.Length && outPath.Count < max; k++)
+        for (int k = 0; k < frames.Length && names.Count < max; k++)
         {
             var mb = frames[k].GetMethod();
             // A frame can have no method, for example when it is native or trimmed; it is skipped
@@ -116,8 +116,8 @@ public static class CrashReport
                 if (name == "MoveNext")
                 {
                     // The real name is in the state machine's own name.
-                    var asm = Generated(t.Name);
-                    if (asm != null) name = asm;
+                    var recovered = Generated(t.Name);
+                    if (recovered != null) name = recovered;
                 }
                 // Walks outward until the type is a real, non-generated type, so the printed type
                 // name is the class a reader can find in source.
@@ -135,10 +135,10 @@ public static class CrashReport
             // Only an entry equal to the one just added is dropped, so recursion or a lambda that
             // collapses to its enclosing method appears once, and a frame that shows up again
             // later is kept.
-            if (outPath.Count == 0 || outPath[^1] != frame)
-                outPath.Add(frame);
+            if (names.Count == 0 || names[^1] != frame)
+                names.Add(frame);
         }
-        return outPath;
+        return names;
     }
 
     /// <summary>

@@ -18,7 +18,7 @@ public sealed class ErrorThrottle(TimeSpan window)
 {
     // One tuple, not two dictionaries, so the timestamp and the suppression
     // count for a signature can never drift apart.
-    private readonly Dictionary<string, (DateTime Until, int Suppressed)> _seen = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, (DateTime Reported, int Suppressed)> _seen = new(StringComparer.Ordinal);
 
     /// <summary>
     /// <paramref name="suppressed"/> is how many reports this signature
@@ -29,11 +29,11 @@ public sealed class ErrorThrottle(TimeSpan window)
         // Returning the swallowed count lets the next report that DOES go
         // through say "and N more happened", so suppression hides volume but
         // never hides that the problem persists.
-        if (_seen.TryGetValue(signature, out var last) && now - last.Until < window)
+        if (_seen.TryGetValue(signature, out var last) && now - last.Reported < window)
         {
             // The window runs from the last report that went through, not from the latest attempt;
             // a failure that keeps repeating is still reported once every window.
-            _seen[signature] = (last.Until, last.Suppressed + 1);
+            _seen[signature] = (last.Reported, last.Suppressed + 1);
             suppressed = 0;
             return false;
         }

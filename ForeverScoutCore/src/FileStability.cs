@@ -41,12 +41,12 @@ public static class FileStability
         {
             await Task.Delay(step, ct);
 
-            var now = Snapshot(files);
+            var current = Snapshot(files);
             // The comparison is on the joined string, so a change in any one file, or a file
             // appearing or disappearing, restarts the quiet period.
-            if (now != last)
+            if (current != last)
             {
-                last = now;
+                last = current;
                 stableSince = DateTime.UtcNow;
             }
             else if (DateTime.UtcNow - stableSince >= quiet)

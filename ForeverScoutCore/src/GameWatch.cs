@@ -4,7 +4,7 @@ using System.IO;
 
 namespace ForeverScout.Core;
 
-/// One poll: decide what the birds should say, record anything new, persist it once.
+/// One poll: decide which notice to show, record anything new, persist it once.
 public static class GameWatch
 {
     public readonly record struct Result(Notice Notice, bool NewSilentWarning);
@@ -41,8 +41,8 @@ public static class GameWatch
                 // to keep it from being counted later.
                 if (AddonInstaller.InstalledVersion(dir) != null)
                 {
-                    newSilent = SilentSession.Evaluate(accounts, s, nowUtc, out var c);
-                    dirty |= c;
+                    newSilent = SilentSession.Evaluate(accounts, s, nowUtc, out var changed);
+                    dirty |= changed;
                 }
                 else
                 {

@@ -12,7 +12,7 @@ public sealed class SafeFsException : ScoutException
     /// need to tell refusals apart.
     /// </summary>
     public SafeFsException(string reason, string path)
-        : base("access-denied", reason, null)
+        : base(ErrorCodes.AccessDenied, reason, null)
     {
         Reason = reason;
         DeniedPath = path;

@@ -7,11 +7,11 @@ namespace ForeverScout.Core;
 /// to produce: the UI (status bar, tray balloon, log file) needs ONE thing to
 /// catch so that "something went wrong" is always a localized, user-readable
 /// message and never a raw stack trace. Callers catch ScoutException, read
-/// `Code`, and look the message up in the current language's Lang table.
+/// `Code`, and look the message up in the current language's Strings table.
 /// </summary>
 public class ScoutException(string code, string? detail = null, Exception? inner = null) : Exception(detail ?? code, inner)
 {
-    /// <summary>Machine-readable failure code matching Lang keys
+    /// <summary>Machine-readable failure code matching Strings keys
     /// (e.g. "network", "timeout", "http", "upload-too-large").</summary>
     public string Code { get; } = code;
 

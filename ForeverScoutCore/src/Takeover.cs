@@ -106,10 +106,10 @@ public static class Takeover
     /// and under Mono both sides name the runtime.
     /// </summary>
     public static TakeoverDecision Decide(Version current, string exePath, TakeoverRequest request)
-        => Version.TryParse(request.Version, out var v) && Three(v) > Three(current) ? TakeoverDecision.Exit : TakeoverDecision.Show;
+        => Version.TryParse(request.Version, out var v) && ThreeParts(v) > ThreeParts(current) ? TakeoverDecision.Exit : TakeoverDecision.Show;
 
     /// <summary>Major.minor.build, a missing build as 0: the request carries three parts.</summary>
-    private static Version Three(Version v) => new(v.Major, v.Minor, Math.Max(0, v.Build));
+    private static Version ThreeParts(Version v) => new(v.Major, v.Minor, Math.Max(0, v.Build));
 
     private sealed class Listener : IDisposable
     {
