@@ -88,8 +88,7 @@ internal static class Program
             using (var first = new FirstRunForm(api))
             {
                 if (first.ShowDialog() != DialogResult.OK || first.Result is null) return 0;
-                Contributor p = first.Result;
-                ContributorStore.Save(p, api, s, key => KeyStore.Save(key));
+                ContributorStore.Save(first.Result, api, s, key => KeyStore.Save(key));
                 firstRun = true;
                 s.AutostartAsked = true; // The user was just asked; don't ask again
                 // Settable from the very first launch, before it is ever remembered.

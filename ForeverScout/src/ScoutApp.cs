@@ -103,8 +103,8 @@ internal sealed class ScoutApp : ApplicationContext
 
         _sync = new SyncCoordinator(
             () => CurrentDir is { } d
-                ? [.. WowLocator.SavedVariableFiles(d), .. WowLocator.AuctionFiles(d).Select(a => a.Item1)]
-                : (IReadOnlyList<string>)[],
+                ? [.. WowLocator.SavedVariableFiles(d), .. WowLocator.AuctionFiles(d).Select(a => a.Path)]
+                : [],
             async ct =>
             {
                 if (!AutoUploadActive || string.IsNullOrEmpty(Api.Key)) return;
@@ -253,19 +253,19 @@ internal sealed class ScoutApp : ApplicationContext
         if (CurrentDir is null) return;
         try
         {
-            var installed = AddonBundle.Version;
+            var bundled = AddonBundle.Version;
             // A bundled add-on whose version the release lists as blocked is never installed; a
             // null version is looked up as the empty string.
-            if (Settings.BlockedAddons.Contains(installed ?? ""))
+            if (Settings.BlockedAddons.Contains(bundled ?? ""))
                 return;
             if (AddonInstaller.NeedsInstall(CurrentDir, AddonBundle.Files))
             {
                 var before = AddonInstaller.InstalledVersion(CurrentDir);
                 AddonInstaller.Install(CurrentDir, AddonBundle.Files);
-                if (!RemindReload(before, installed, null))
+                if (!RemindReload(before, bundled, null))
                 {
-                    Toast("Forever Scout", Strings.F("addon.installed", installed), onlyIfHidden: false);
-                    Log(Strings.F("journal.addon", installed), Theme.Ok);
+                    Toast("Forever Scout", Strings.F("addon.installed", bundled), onlyIfHidden: false);
+                    Log(Strings.F("journal.addon", bundled), Theme.Ok);
                 }
             }
         }
@@ -286,13 +286,13 @@ internal sealed class ScoutApp : ApplicationContext
         UpdateStatus();
     }
 
-    bool RemindReload(string? previous, string installed, string? before)
+    bool RemindReload(string? previous, string installed, string? intro)
     {
         if (!ReloadReminder.OnInstalled(Settings, previous, installed, DateTime.UtcNow)) return false;
         try { Settings.Save(); } catch (Exception e) when (e is IOException or UnauthorizedAccessException or SafeFsException) { }
         Log(Strings.F("journal.reload", Strings.When(DateTime.UtcNow), installed), Theme.Gold);
-        Toast("Forever Scout", (before is null ? "" : before + "\n\n") + Strings.F("reload.notice", installed)
-            + (before is null ? "\n" + Strings.S("reload.notice.body") : ""), false);
+        Toast("Forever Scout", (intro is null ? "" : intro + "\n\n") + Strings.F("reload.notice", installed)
+            + (intro is null ? "\n" + Strings.S("reload.notice.body") : ""), false);
         WatchGame();
         return true;
     }
@@ -324,10 +324,10 @@ internal sealed class ScoutApp : ApplicationContext
         // The stamp joins the file snapshot with the uploaded sequence numbers and hotfix hashes,
         // so statistics are rebuilt when a file changes or when an upload records new progress,
         // and otherwise skipped unless force is set.
-        var before = FileStability.Snapshot(files.Concat(hotfix).ToList()) + "|"
+        var stamp = FileStability.Snapshot(files.Concat(hotfix).ToList()) + "|"
                    + string.Join(",", Settings.UploadedSeq.Values) + "|" + string.Join(",", Settings.HotfixSha.Values);
-        if (!force && before == _statsStamp) return;
-        _statsStamp = before;
+        if (!force && stamp == _statsStamp) return;
+        _statsStamp = stamp;
 
         var s = new ScoutStats();
         foreach (var f in files)
@@ -340,7 +340,7 @@ internal sealed class ScoutApp : ApplicationContext
         foreach (var h in hotfix)
             try
             {
-                var size = SafeFs.Stat(h) is { } st ? st.Item1 : 0L;
+                var size = SafeFs.Stat(h) is { } st ? st.Length : 0L;
                 // A hotfix file counts as sent only when its current SHA-256 matches the hash
                 // saved for its key, so an edited file shows as unsent again.
                 var sent = Settings.HotfixSha.TryGetValue(Privacy.FileKey(h), out var sha) && sha == ApiClient.Sha256Hex(h);
@@ -570,8 +570,7 @@ internal sealed class ScoutApp : ApplicationContext
     {
         try
         {
-            var s = Settings;
-            var release = s.AcceptRelease(await Api.VersionAsync(Settings.TrustedKeys, beta: Settings.Beta), Settings.Beta);
+            var release = Settings.AcceptRelease(await Api.VersionAsync(Settings.TrustedKeys, beta: Settings.Beta), Settings.Beta);
             Settings.BlockedAddons = [.. release.BlockedAddons];
             Features.Apply(Settings, release);
             Settings.Save();
