@@ -5,13 +5,12 @@ using ForeverScout.Core;
 
 namespace ForeverScout;
 
-/// <summary>単行入力欄をフチ付きの丸角パネルで包む。</summary>
+/// <summary>A single-line text box wrapped in a rounded panel with a rim.</summary>
 internal sealed class InputBox : RoundedPanel
 {
     /// <summary>
-    /// 入力欄の左右の余白（論理 px）。
-    /// TextBox の TextBoxFlags.UsePaddingAndBorder はテキストを自前余白まで詰め付ける（幅が足りない時は右側を食い切る）ため、
-    /// 余白を残すには UsePaddingAndBorder が無い WinForms の公式経路（EM_SETMARGINS、Win32 専用のため #pragma 済）で設定する。
+    /// The gap between the text and the left and right edges of the text box, in logical pixels.
+    /// TextBox ignores Padding, so the gap is set with the Win32 message EM_SETMARGINS.
     /// </summary>
     public const int TextMarginLogical = 6;
     private const int EM_SETMARGINS = 0xD3;
@@ -20,7 +19,7 @@ internal sealed class InputBox : RoundedPanel
     private const int EC_RIGHTMARGIN = 0x0002;
 
     [DllImport("user32.dll")]
-    private static extern nint SendMessage(nint h, int msg, nint w, nint l);
+    private static extern nint SendMessage(nint hWnd, int msg, nint wParam, nint lParam);
 
     public TextBox Box { get; }
 
@@ -38,12 +37,12 @@ internal sealed class InputBox : RoundedPanel
         Radius = 6;
         Width = width;
         Height = Box.PreferredHeight + 20;
-        // 左右は内部 TextBox の EM_SETMARGINS（=テキストから 6 のすき間）と形をそろえる。
-        // 上下はフチとテキストの余白の取り分（=わく枠分が 20 の中に入るのは従来どおり）。
+        // Left and right, 8 between the rim and the text box, whose own EM_SETMARGINS gap then
+        // comes before the text. Top and bottom, 10 and 8, which fit within the 20 added to the height.
         Padding = new Padding(8, 10, 8, 8);
 
         Box.Dock = DockStyle.Fill;
-        // ハンドルができたとき・倍率が変わったときのたびに再設定する（OS の箱は作り直されても設定が引き継がれない）。
+        // Set again whenever the handle is created or the scaling changes: a recreated native box does not keep it.
         Box.HandleCreated += (_, _) => ApplyTextMargins();
         // The margin is in logical pixels, so it has to be converted again whenever the DPI
         // changes.
@@ -57,7 +56,7 @@ internal sealed class InputBox : RoundedPanel
         Click += (_, _) => Box.Focus();
     }
 
-    /// <summary>プレースホルダー文字。</summary>
+    /// <summary>The placeholder text.</summary>
     public string PlaceholderText
     {
         get => Box.PlaceholderText;
@@ -87,7 +86,7 @@ internal sealed class InputBox : RoundedPanel
         SendMessage(Box.Handle, EM_SETMARGINS, EC_LEFTMARGIN | EC_RIGHTMARGIN, (m & 0xFFFF) | (m << 16));
     }
 
-    /// <summary>入力欄の左右余白（デバイス px）の現在値。</summary>
+    /// <summary>The text box's current left and right margins, in device pixels.</summary>
     public (int Left, int Right) TextMargins
     {
         get
@@ -100,7 +99,7 @@ internal sealed class InputBox : RoundedPanel
     }
 }
 
-/// <summary>状態バッジ（丸く角取った色付きラベル）。</summary>
+/// <summary>A status badge: a coloured label with rounded corners.</summary>
 internal sealed class Pill : RoundedPanel
 {
     private readonly Label _label = new()
@@ -123,7 +122,7 @@ internal sealed class Pill : RoundedPanel
 
     private void Fit()
     {
-        // テキスト幅ぶんの横長にして、左内側に置く。
+        // As wide as the text, with the label placed inside the left padding.
         var ps = _label.PreferredSize;
         _label.Location = new Point(Padding.Left, Padding.Top);
         // The badge size comes from the label's preferred size plus padding, so it has to be
@@ -145,10 +144,10 @@ internal sealed class Pill : RoundedPanel
     }
 }
 
-/// <summary>セクション見出し（金色の大文字表記）。</summary>
+/// <summary>A section heading, in gold capitals.</summary>
 internal sealed class SmallTitle : Label
 {
-    // culture は明示する。トルコ語等の culture 感度問題（CA1308 系）を回避。
+    // The culture is given explicitly, so the thread's culture (Turkish, say) cannot change the capitals (CA1308).
     public SmallTitle(string text)
     {
         Text = text.ToUpper(Strings.Culture);

@@ -4,10 +4,10 @@ using System.Windows.Forms;
 namespace ForeverScout;
 
 /// <summary>
-/// Tray-only viewing/copying window for a clipboard payload (e.g. a share link).
-/// The text sits in a read-only TextBox that is scrolled to the left edge and
-/// NOT selected on open, so the visible start of the string (the useful part of
-/// a URL) is never shadowed by a pre-highlighted selection.
+/// Viewing/copying window for what the next upload sends (the upload preview), opened from the
+/// tray and gear menus. The text sits in a read-only TextBox that is scrolled to the left edge and
+/// NOT selected on open, so the visible start of the text is never shadowed by a
+/// pre-highlighted selection.
 /// </summary>
 internal sealed class PayloadForm : Form
 {

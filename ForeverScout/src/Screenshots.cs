@@ -19,7 +19,7 @@ internal static class Screenshots
         SafeFs.CreateDirectory(dir);
         // Every capture lands in the screenshots folder as scout-v1-<name>.png, so "dashboard"
         // becomes scout-v1-dashboard.png.
-        string En(string name) => Path.Combine(dir, "scout-v1-" + name + ".png");
+        string ShotPath(string name) => Path.Combine(dir, "scout-v1-" + name + ".png");
 
         var first = new FirstRunForm(app.Api) { StartPosition = FormStartPosition.CenterScreen };
         using (first)
@@ -28,11 +28,11 @@ internal static class Screenshots
             first.SetName("Wanderer42");
             // The delays give each window time to lay out and paint before it is captured.
             await Task.Delay(700);
-            MainForm.SaveImage(first, En("onboarding"));
+            MainForm.SaveImage(first, ShotPath("onboarding"));
             // The error shown when the server refuses a name that is already taken.
             first.ShowError(new ApiException("name-taken", System.Net.HttpStatusCode.Conflict) { FromServer = true }, false);
             await Task.Delay(400);
-            MainForm.SaveImage(first, En("onboarding-name-taken"));
+            MainForm.SaveImage(first, ShotPath("onboarding-name-taken"));
             first.Hide();
         }
         // The app is given game data, stats, the user and journal lines before the dashboard is
@@ -49,30 +49,30 @@ internal static class Screenshots
         // The design size.
         main.ClientSize = new Size(main.LogicalToDeviceUnits(940), main.LogicalToDeviceUnits(852));
         await Task.Delay(800);
-        MainForm.SaveImage(main, En("dashboard"));
+        MainForm.SaveImage(main, ShotPath("dashboard"));
 
         var sf = new SettingsForm(app.Settings) { StartPosition = FormStartPosition.CenterScreen };
         using (sf)
         {
             sf.Show();
             await Task.Delay(600);
-            MainForm.SaveImage(sf, En("settings"));
+            MainForm.SaveImage(sf, ShotPath("settings"));
             sf.Hide();
         }
 
         // The uploading state, a network error and the small window size.
         app.SimulateUploading(true);
         await Task.Delay(400);
-        MainForm.SaveImage(main, En("uploading"));
+        MainForm.SaveImage(main, ShotPath("uploading"));
         app.SimulateUploading(false);
         app.SimulateError(Strings.Error(new ApiException("network")));
         await Task.Delay(400);
-        MainForm.SaveImage(main, En("error"));
+        MainForm.SaveImage(main, ShotPath("error"));
         // Clear the error so the small-size capture shows the normal state.
         app.SimulateError(null);
         main.ClientSize = new Size(main.LogicalToDeviceUnits(640), main.LogicalToDeviceUnits(600));
         await Task.Delay(600);
-        MainForm.SaveImage(main, En("small"));
+        MainForm.SaveImage(main, ShotPath("small"));
 
         var dlg = new CloseDialog { StartPosition = FormStartPosition.Manual };
         using (dlg)
@@ -85,7 +85,7 @@ internal static class Screenshots
             // with a 400-wide dialog gives x = 100 + 300 = 400.
             dlg.Location = new Point(main.Left + (main.Width - dlg.Width) / 2, main.Top + (main.Height - dlg.Height) / 2);
             await Task.Delay(500);
-            MainForm.SaveImage(dlg, En("close-dialog"));
+            MainForm.SaveImage(dlg, ShotPath("close-dialog"));
             dlg.Hide();
         }
 
@@ -93,7 +93,7 @@ internal static class Screenshots
         var m = app.TrayMenu;
         m.Show(new Point(main.Right - 40, main.Top + 120));
         await Task.Delay(500);
-        MainForm.SaveImage(m, En("tray-menu"));
+        MainForm.SaveImage(m, ShotPath("tray-menu"));
         m.Close();
 
         // A second main window scaled to 150%.
@@ -108,13 +108,13 @@ internal static class Screenshots
             // Set directly in device pixels; 1410 is the 940 design width times 1.5.
             big.ClientSize = new Size(1410, 1170);
             await Task.Delay(900);
-            MainForm.SaveImage(big, En("dpi150"));
+            MainForm.SaveImage(big, ShotPath("dpi150"));
             big.Hide();
         }
 
         app.SimulateEmpty();
         await Task.Delay(500);
-        MainForm.SaveImage(main, En("empty"));
+        MainForm.SaveImage(main, ShotPath("empty"));
         // The run ends the app once the last capture is saved.
         app.Exit();
     }

@@ -87,10 +87,9 @@ internal sealed class SettingsForm : Form
                 MaximumSize = new System.Drawing.Size(500, 0), ForeColor = Theme.Muted,
                 Font = Theme.Ui(9), Margin = new Padding(40, 0, 0, 4) });
             stack.Controls.Add(_auction);
-            var auctionHint = new Label { Text = Strings.S("set.auction.hint"), AutoSize = true,
+            stack.Controls.Add(new Label { Text = Strings.S("set.auction.hint"), AutoSize = true,
                 MaximumSize = new System.Drawing.Size(520, 0), ForeColor = Theme.Muted,
-                Font = Theme.Ui(9), Margin = new Padding(20, 0, 0, 4) };
-            stack.Controls.Add(auctionHint);
+                Font = Theme.Ui(9), Margin = new Padding(20, 0, 0, 4) });
             stack.Controls.Add(_autostart);
             stack.Controls.Add(_askClose);
             stack.Controls.Add(_beta);

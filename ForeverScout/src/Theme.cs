@@ -144,7 +144,7 @@ internal static class Theme
         Ray(1, 0, Gold, Hex(0xA97A2B));
         Ray(0, 1, Gold, Hex(0xA97A2B));
         Ray(-1, 0, Gold, Hex(0xA97A2B));
-        Ray(0, -1, GoldHi, Hex(0xD9A441));
+        Ray(0, -1, GoldHi, Gold);
         float dot = Math.Max(1f, r.Width * 0.07f);
         using (var b = new SolidBrush(Bg)) g.FillEllipse(b, cx - dot / 2, cy - dot / 2, dot, dot);
     }

@@ -1,12 +1,12 @@
 namespace ForeverScout;
 
-/// <summary>トレイアイコンの状態（色で表す）。</summary>
+/// <summary>The tray icon's state, shown by its colour.</summary>
 public enum TrayState
 {
-    /// <summary>通常（接続済み）: 金色。</summary>
+    /// <summary>Normal (connected): gold.</summary>
     Normal,
-    /// <summary>アップロード中: 緑。</summary>
+    /// <summary>Uploading: green.</summary>
     Uploading,
-    /// <summary>エラーあり: 赤。</summary>
+    /// <summary>An error: red.</summary>
     Error,
 }
