@@ -3,7 +3,7 @@ using ForeverScout.Core;
 namespace ForeverScout;
 
 /// <summary>
-/// Asks what should happen when the user clicks X with a session running:
+/// Asks what should happen when the user clicks X:
 /// close, keep running in the tray, or cancel.
 /// </summary>
 internal sealed class CloseDialog : Form

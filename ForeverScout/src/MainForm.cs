@@ -26,7 +26,7 @@ internal sealed class MainForm : Form
     /// </summary>
     private readonly (string Text, Color Color)[] _rowStatus = new (string, Color)[Enum.GetValues<DataKind>().Length];
 
-    // The savings account
+    // The contribution card
     private readonly Label _points = BigNumber(ColorTranslator.FromHtml("#F4C15B"));
     private readonly Label _rank = BigNumber(Theme.Text);
     private readonly Label _confirmedCount = BigNumber(Theme.Ok);
@@ -227,7 +227,7 @@ internal sealed class MainForm : Form
         gridFrame.Controls.Add(_grid);
         body.Controls.Add(gridFrame, 0, 5);
 
-        // "My savings" and "Recent changes", side by side. Narrow windows stack them (see Reflow).
+        // "My contribution" and "Recent activity", side by side. Narrow windows stack them (see Reflow).
         _lower = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 2, BackColor = Color.Transparent, Margin = Padding.Empty };
         _lower.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 55));
         _lower.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 45));
@@ -273,7 +273,7 @@ internal sealed class MainForm : Form
     private static RoundedPanel StatCard(string caption, Label value)
     {
         // A caption above the number says what the number counts.
-        var card = new RoundedPanel { FillColor = ColorTranslator.FromHtml("#262025"), BorderColor = ColorTranslator.FromHtml("#4D3B3C"), Radius = 9, Dock = DockStyle.Fill, AutoSize = true, Padding = new Padding(14, 12, 14, 12), Margin = new Padding(0, 0, 10, 0) };
+        var card = new RoundedPanel { FillColor = Theme.Surface, BorderColor = ColorTranslator.FromHtml("#4D3B3C"), Radius = 9, Dock = DockStyle.Fill, AutoSize = true, Padding = new Padding(14, 12, 14, 12), Margin = new Padding(0, 0, 10, 0) };
         var stack = Stack();
         stack.Controls.Add(new Label { Text = caption.ToUpper(Strings.Culture), AutoSize = true, Font = Theme.Ui(8.25f), ForeColor = ColorTranslator.FromHtml("#D0BEB2"), BackColor = Color.Transparent, Margin = Padding.Empty });
         stack.Controls.Add(value);
@@ -911,8 +911,8 @@ internal sealed class MainForm : Form
             try { ok = PrintWindow(c.Handle, hdc, 2); } catch (EntryPointNotFoundException) { ok = false; }
             g.ReleaseHdc(hdc);
         }
-        // DrawToBitmap is used only when PrintWindow reports failure, and it draws over the same
-        // bitmap.
+        // Only when PrintWindow reports failure is the same bitmap drawn another way: copied from
+        // the screen on Mono, by DrawToBitmap elsewhere.
         if (!ok && mono)
         {
             // Only what is on the screen can be copied: the 150% window outgrows a small screen.
