@@ -4,8 +4,8 @@ using System.Text;
 namespace ForeverScout.Core;
 
 /// <summary>
-/// Decodes the exact little subset of CBOR that addon/CaldaLia/Transport.lua
-/// can produce.
+/// Decodes the little subset of CBOR found in the blobs Auctionator keeps inside
+/// the Lua strings of its price database (see <see cref="AuctionatorReader"/>).
 ///
 /// Why not a library: there is no Swift CBOR library, and "just use a
 /// dependency" would mean the Windows build can decode something the Mac
@@ -21,13 +21,13 @@ namespace ForeverScout.Core;
 /// </summary>
 public static class Cbor
 {
-    /// Deep enough for any sane addon version history, shallow enough that a
-    /// file of nested `{` from a hostile producer cannot blow the stack.
+    /// Deep enough for any sane price history, shallow enough that a blob
+    /// of nested arrays or maps from a hostile producer cannot blow the stack.
     public const int MaxDepth = 32;
 
-    /// Total items we will materialise. A 2 MB file cannot contain this many
-    /// (a one-byte value is itself an item); it exists so the bound is
-    /// explicit rather than emergent from the file-size check.
+    /// Total items we will materialise (a one-byte value is itself an item);
+    /// it exists so the bound is explicit rather than emergent from the
+    /// file-size check.
     public const int MaxItems = 5_000_000;
 
     /// Per-string cap. Item ids and lang codes are tiny; nothing legitimate
@@ -123,7 +123,7 @@ public static class Cbor
                 // so every byte becomes exactly one char and the length stays the byte count.
                 return major == 3 ? Encoding.UTF8.GetString(bytes) : Encoding.Latin1.GetString(bytes);
             }
-            // Indefinite-length string: a sequence of chunks of the same series,
+            // Indefinite-length string: a sequence of chunks of the same major type,
             // terminated by a break.
             var sb = new StringBuilder();
             while (true)

@@ -44,7 +44,7 @@ public static class SilentSession
                 try
                 {
                     folderUtc = SafeFs.DirectoryWriteTimeUtc(folder);
-                    fileUtc = SafeFs.Stat(Path.Combine(folder, "ForeverScout.lua"))?.Item2;
+                    fileUtc = SafeFs.Stat(Path.Combine(folder, "ForeverScout.lua"))?.Mtime;
                 }
                 catch (SafeFsException) { continue; }
                 // Accounts with neither stamp readable are left out entirely; a failure on one

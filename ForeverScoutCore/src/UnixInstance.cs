@@ -71,23 +71,23 @@ public sealed class UnixInstance : IDisposable
 
         try
         {
-            var sock = SafeFs.Check(Sock, SafeFs.Access.Write, makeDirs: false);
+            var sockPath = SafeFs.Check(Sock, SafeFs.Access.Write, makeDirs: false);
             // A path too long for a socket still keeps the lock; the instance simply cannot be
             // asked by later starts.
-            if (!SocketUsable(sock))
+            if (!SocketUsable(sockPath))
             {
                 // uttaget kan inte sättas upp – men låset är vårt, så vi kör utan lyssnare
                 return new UnixInstance(fileLock, null, null);
             }
             // A leftover socket file from a crashed run would make Bind fail, so it is removed
             // first; this is only safe because the lock is now held.
-            SafeFs.DeleteFile(sock);
+            SafeFs.DeleteFile(sockPath);
 
             var server = new Socket(AddressFamily.Unix, SocketType.Stream, System.Net.Sockets.ProtocolType.IP);
-            try { server.Bind(new UnixDomainSocketEndPoint(sock)); server.Listen(4); }
+            try { server.Bind(new UnixDomainSocketEndPoint(sockPath)); server.Listen(4); }
             catch { server.Dispose(); throw; }
 
-            return new UnixInstance(fileLock, server, sock);
+            return new UnixInstance(fileLock, server, sockPath);
         }
         catch { fileLock.Dispose(); throw; }
     }
