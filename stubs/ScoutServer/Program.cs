@@ -123,10 +123,10 @@ app.MapPost("/api/bidrag/ladda-upp", async (HttpContext ctx) =>
                 accepted[kind] = accepted.GetValueOrDefault(kind) + 1;
                 top = Math.Max(top, q);
                 var idText = Convert.ToString(id, CultureInfo.InvariantCulture)!;
-                if (store.S.Finds.ContainsKey(kind + ":" + idText)) continue;
+                if (store.State.Finds.ContainsKey(kind + ":" + idText)) continue;
                 var name = e.GetValueOrDefault("n") as string ?? e.GetValueOrDefault("name") as string ?? $"{kind} {idText}";
                 var f = new Find(kind, idText, name, $"{Site}/fynd/{kind}/{Uri.EscapeDataString(idText)}", m.Id, now);
-                store.S.Finds[kind + ":" + idText] = f;
+                store.State.Finds[kind + ":" + idText] = f;
                 fresh.Add(f);
             }
         }
@@ -181,11 +181,11 @@ app.MapPost("/api/bidrag/bild", async (HttpContext ctx) =>
     var sha = Str("sha") is { Length: 64 } s ? s : Convert.ToHexStringLower(SHA256.HashData(jpeg));
     lock (store)
     {
-        if (store.S.Shots.Any(x => x.Sha == sha || (x.By == m.Id && x.Code == Str("c"))))
+        if (store.State.Shots.Any(x => x.Sha == sha || (x.By == m.Id && x.Code == Str("c"))))
             return Results.Json(new { ok = true, status = "duplicate" });
         var fileName = store.Blob("bilder", jpeg, ".jpg") + ".jpg";
         long? npc = meta.TryGetProperty("id", out var idEl) && idEl.TryGetInt64(out var id) ? id : null;
-        store.S.Shots.Add(new Shot(m.Id, sha, Str("c") ?? "", Str("k") ?? "npc", npc, Str("n") ?? "", fileName, "pending"));
+        store.State.Shots.Add(new Shot(m.Id, sha, Str("c") ?? "", Str("k") ?? "npc", npc, Str("n") ?? "", fileName, "pending"));
         store.Save();
         return Results.Json(new { ok = true, status = "queued" });
     }
@@ -227,7 +227,7 @@ app.MapGet("/api/bidrag/jag", (HttpContext ctx) =>
     if (Who(ctx) is not { } m) return Unauthorized();
     lock (store)
     {
-        var shots = store.S.Shots.Where(s => s.By == m.Id).ToList();
+        var shots = store.State.Shots.Where(s => s.By == m.Id).ToList();
         var pending = shots.Count(s => s.Status == "pending");
         return Results.Json(new
         {
@@ -249,7 +249,7 @@ app.MapGet("/api/scout/bildlista", () =>
         return Results.Json(new
         {
             built = DateTime.UtcNow.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
-            ids = store.S.Shots.Where(s => s.Kind == "npc" && s.NpcId > 0).Select(s => s.NpcId!.Value).Distinct().Order(),
+            ids = store.State.Shots.Where(s => s.Kind == "npc" && s.NpcId > 0).Select(s => s.NpcId!.Value).Distinct().Order(),
         });
 });
 
@@ -296,17 +296,17 @@ app.MapPost("/koppla", async (HttpContext ctx) =>
 app.MapGet("/fynd/{kind}/{id}", (string kind, string id) =>
 {
     lock (store)
-        return store.S.Finds.TryGetValue(kind + ":" + id, out var f)
+        return store.State.Finds.TryGetValue(kind + ":" + id, out var f)
             ? Page(f.Name, $"<p>{H(f.Kind)} {H(f.Id)}, first reported by {H(store.ById(f.By)?.Name)} at {DateTimeOffset.FromUnixTimeSeconds(f.At):u}.</p>")
             : Page("Not found", "<p>No such find.</p>", 404);
 });
 app.MapGet("/", () => Page("ForeverScout guide (stand-in)", string.Join("", new[] { "guide", "faq", "villkor", "integritet", "rapportera", "bilder", "ladda-ner", "koppla" }.Select(p => $"<p><a href=/{p}>/{p}</a></p>"))));
-app.MapGet("/guide", () => { lock (store) return Page("Guide", $"<p>{store.S.Finds.Count} finds from {store.S.Members.Count} contributors.</p>"); });
+app.MapGet("/guide", () => { lock (store) return Page("Guide", $"<p>{store.State.Finds.Count} finds from {store.State.Members.Count} contributors.</p>"); });
 app.MapGet("/faq", () => Page("FAQ", "<p>Questions and answers about ForeverScout.</p>"));
 app.MapGet("/villkor", () => Page("Terms", "<p>The terms of use.</p>"));
 app.MapGet("/integritet", () => Page("Privacy", "<p>What is stored: the uploads, pictures and the name you chose.</p>"));
 app.MapGet("/rapportera", (string? plattform, string? version) => Page("Report a bug", $"<p>Bug report for ForeverScout {H(version)} ({H(plattform)}).</p>"));
-app.MapGet("/bilder", () => { lock (store) return Page("Pictures", $"<p>{store.S.Shots.Count} pictures, {store.S.Shots.Count(s => s.Status == "pending")} awaiting review.</p>"); });
+app.MapGet("/bilder", () => { lock (store) return Page("Pictures", $"<p>{store.State.Shots.Count} pictures, {store.State.Shots.Count(s => s.Status == "pending")} awaiting review.</p>"); });
 app.MapGet("/ladda-ner", () => Page("Download", string.Join("", ReleaseFiles(false).Select(f => $"<p><a href=/scout/{H(f.Name)}>{H(f.Name)}</a></p>")) is { Length: > 0 } l ? l : "<p>No release.</p>"));
 
 app.Run();
@@ -325,7 +325,7 @@ Member? Who(HttpContext ctx)
 {
     var h = ctx.Request.Headers.Authorization.ToString();
     if (!h.StartsWith("Bearer ", StringComparison.Ordinal)) return null;
-    lock (store) return store.S.Members.FirstOrDefault(m => m.Keys.Contains(h[7..].Trim()));
+    lock (store) return store.State.Members.FirstOrDefault(m => m.Keys.Contains(h[7..].Trim()));
 }
 
 // The name rules: 3 to 24 characters; letters, digits, space, '_' and '-'; not taken (ignoring case).
@@ -377,24 +377,24 @@ IEnumerable<FileInfo> ReleaseFiles(bool beta)
 string Manifest(bool beta)
 {
     var files = beta ? ReleaseFiles(false).Concat(ReleaseFiles(true)).ToList() : ReleaseFiles(false).ToList();   // beta: the newest of both
-    var f = new SortedDictionary<string, object>(StringComparer.Ordinal) { ["v"] = 1L };
+    var fields = new SortedDictionary<string, object>(StringComparer.Ordinal) { ["v"] = 1L };
     var fileRx = new Regex(@"^(client|lite|addon|mac|linux)-(\d{1,4}(?:\.\d{1,6}){0,3})\.[A-Za-z0-9.]{1,20}$");
     var newest = File.GetLastWriteTimeUtc(Path.Combine(dataDir, "release-key.pem"));
     foreach (var g in files.Select(x => (x, m: fileRx.Match(x.Name))).Where(p => p.m.Success).GroupBy(p => p.m.Groups[1].Value))
     {
         var (file, m) = g.MaxBy(p => Version.Parse(p.m.Groups[2].Value.Contains('.') ? p.m.Groups[2].Value : p.m.Groups[2].Value + ".0"));
         string kind = m.Groups[1].Value, ver = m.Groups[2].Value, sha = Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(file.FullName)));
-        f[kind] = ver;
-        f[kind + "File"] = file.Name;
-        f[kind == "client" ? "sha256" : kind + "Sha256"] = sha;
-        f[kind + "Sig"] = Sign($"ForeverScout-file/v1\n{kind}\n{ver}\n{sha}");
+        fields[kind] = ver;
+        fields[kind + "File"] = file.Name;
+        fields[kind == "client" ? "sha256" : kind + "Sha256"] = sha;
+        fields[kind + "Sig"] = Sign($"ForeverScout-file/v1\n{kind}\n{ver}\n{sha}");
         if (file.LastWriteTimeUtc > newest) newest = file.LastWriteTimeUtc;
     }
-    f["issued"] = newest.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
-    f["blockedAddons"] = blocked.Order().ToArray();
-    f["signed"] = string.Join(",", f.Keys.Append("signed").Order(StringComparer.Ordinal));
-    var canonical = "{" + string.Join(",", f.Select(p => Json(p.Key) + ":" + (p.Value switch { long n => n.ToString(CultureInfo.InvariantCulture), string[] a => "[" + string.Join(",", a.Select(Json)) + "]", _ => Json((string)p.Value) }))) + "}";
-    var doc = f.ToDictionary(p => p.Key, p => p.Value);
+    fields["issued"] = newest.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
+    fields["blockedAddons"] = blocked.Order().ToArray();
+    fields["signed"] = string.Join(",", fields.Keys.Append("signed").Order(StringComparer.Ordinal));
+    var canonical = "{" + string.Join(",", fields.Select(p => Json(p.Key) + ":" + (p.Value switch { long n => n.ToString(CultureInfo.InvariantCulture), string[] a => "[" + string.Join(",", a.Select(Json)) + "]", _ => Json((string)p.Value) }))) + "}";
+    var doc = fields.ToDictionary(p => p.Key, p => p.Value);
     doc["signatureAll"] = Sign(canonical);
     return JsonSerializer.Serialize(doc);
 }
@@ -453,7 +453,7 @@ sealed class State
 sealed class Store(string dir)
 {
     static readonly JsonSerializerOptions Indented = new() { WriteIndented = true };
-    public State S { get; } = Load<State>(Path.Combine(dir, "state.json"));
+    public State State { get; } = Load<State>(Path.Combine(dir, "state.json"));
     Dictionary<string, long>? _auctions;
 
     static T Load<T>(string path) where T : new() => File.Exists(path) ? JsonSerializer.Deserialize<T>(File.ReadAllText(path)) ?? new() : new();
@@ -462,18 +462,18 @@ sealed class Store(string dir)
         File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(value, Indented));
         File.Move(path + ".tmp", path, true);
     }
-    public void Save() => Write(Path.Combine(dir, "state.json"), S);
+    public void Save() => Write(Path.Combine(dir, "state.json"), State);
     public Dictionary<string, long> Auctions() => _auctions ??= Load<Dictionary<string, long>>(Path.Combine(dir, "auctions.json"));
     public void SaveAuctions() => Write(Path.Combine(dir, "auctions.json"), Auctions());
 
-    public Member? ById(int id) => S.Members.FirstOrDefault(m => m.Id == id);
-    public Member? ByName(string name) => S.Members.FirstOrDefault(m => string.Equals(m.Name, name, StringComparison.OrdinalIgnoreCase));
-    public int Rank(Member m) => 1 + S.Members.Count(o => o.Points > m.Points);
+    public Member? ById(int id) => State.Members.FirstOrDefault(m => m.Id == id);
+    public Member? ByName(string name) => State.Members.FirstOrDefault(m => string.Equals(m.Name, name, StringComparison.OrdinalIgnoreCase));
+    public int Rank(Member m) => 1 + State.Members.Count(o => o.Points > m.Points);
 
     public Member Add(string name)
     {
-        var m = new Member { Id = S.NextId++, Name = name };
-        S.Members.Add(m);
+        var m = new Member { Id = State.NextId++, Name = name };
+        State.Members.Add(m);
         NewKey(m);
         return m;
     }

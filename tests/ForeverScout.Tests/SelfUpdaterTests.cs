@@ -75,8 +75,8 @@ public sealed class SelfUpdaterTests : IDisposable
     public void ARemoteVersionIsNewerOnlyByItsFirstThreeParts()
     {
         var v = SelfUpdater.CurrentVersion;
-        var build = $"{v.Major}.{v.Minor}.{Math.Max(0, v.Build)}";
-        Assert.False(SelfUpdater.IsNewer(build + ".5"));
+        var current = $"{v.Major}.{v.Minor}.{Math.Max(0, v.Build)}";
+        Assert.False(SelfUpdater.IsNewer(current + ".5"));
         Assert.True(SelfUpdater.IsNewer($"{v.Major}.{v.Minor}.{Math.Max(0, v.Build) + 1}"));
     }
 
